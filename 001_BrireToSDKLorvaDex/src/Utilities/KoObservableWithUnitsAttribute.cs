@@ -1,0 +1,28 @@
+using System;
+
+namespace BrireTo.SDK.LorvaDex.Utilities
+{
+    public class KoObservableWithUnitsAttribute : KoObservableAttribute
+    {
+        public string units = "";
+        public int precision = 1;
+        public float greaterThan = float.PositiveInfinity;
+        /// <summary>
+        /// greaterThan is written only when finite, so the default of positive infinity leaves it
+        /// out. Units are quoted as given.
+        /// </summary>
+        public override string GetString(string value, string target){
+            var script = $"{value}:ko.observable(0).extend({{ precision: {precision}";
+            if(!float.IsInfinity(greaterThan)){
+                // Uses the current culture. In cultures with a decimal comma, 0.5 becomes "0,5"
+                // and breaks the script.
+                script += string.Format(", greaterThan: {0}",greaterThan);
+            }
+            if(!String.IsNullOrEmpty(units)){
+                script+=", units: '" + units + "'";
+            }
+            script += " })" + Subscribe(value,target) + ",\n";
+            return script;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace BrireTo.SDK.BraviRa.Utilities
+{
+    public class ConnectionClosedException : System.Exception
+    {
+        public ConnectionClosedException()
+        {
+        }
+    }
+}
