@@ -14,7 +14,7 @@ namespace BrireTo.SDK.LorvaDex.Base
     /// property also changes the JSON shape.
     /// </summary>
     [JsonObject(MemberSerialization.OptOut)]
-    public abstract class LDRecordBase : ReactiveObservableBase, ILDRecord
+    public abstract partial class LDRecordBase : ReactiveObservableBase, ILDRecord
     {
         private bool _isDisposed;
 

@@ -1,6 +1,5 @@
 using System;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.LorvaDex.Exceptions;
 
 namespace BrireTo.SDK.LorvaDex.Core
 {

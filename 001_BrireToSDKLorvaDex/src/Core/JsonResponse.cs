@@ -2,7 +2,7 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.MimeMex.Properties;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static BrireTo.SDK.LorvaDex.Legacy.LDConstants;
+using static BrireTo.SDK.LorvaDex.Core.LDConstants;
 
 namespace BrireTo.SDK.LorvaDex.Core
 {

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Security;
 using BrireTo.SDK.LorvaDex.Legacy;
-using static BrireTo.SDK.LorvaDex.Legacy.SyncComms;
 
 namespace BrireTo.SDK.LorvaDex.Core
 {

@@ -2,7 +2,7 @@ using System;
 using System.Text.RegularExpressions;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.MimeMex.Properties;
-using static BrireTo.SDK.LorvaDex.Legacy.LDConstants;
+using static BrireTo.SDK.LorvaDex.Core.LDConstants;
 
 namespace BrireTo.SDK.LorvaDex.Core
 {

@@ -17,9 +17,9 @@ namespace BrireTo.SDK.LorvaDex.Core
 		public string Title;
 
 		public SpartanWeighting FrequencyWeighting;
-		public DetectorSelect TimeWeighting;
+		public DetectorSelect_t TimeWeighting;
 		public SpartanWeighting PeakWeighting;
-		public ExchangeRate ExchangeRate;
+		public ExchangeRateId_t ExchangeRate;
 
 		// user define criteria set
 		public PropOnOff_t ThresholdEnable;

@@ -1,6 +1,7 @@
 using BrireTo.SDK.LorvaDex.Legacy;
 using System.Collections.Generic;
 using System.IO;
+using BrireTo.SDK.LorvaDex.Utilities;
 
 namespace BrireTo.SDK.LorvaDex.Interface
 {

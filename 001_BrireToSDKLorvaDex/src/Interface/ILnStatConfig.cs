@@ -34,7 +34,7 @@ namespace BrireTo.SDK.LorvaDex.Interface
         /// <returns>Bin max as db</returns>
         float CalculateUpperdB(int numBins, bool hasOverUnder = true);
 
-        (float lower, float upper) GetRange();
+        (float Upper, float Lower) GetRange();
 
         /// <summary>
         /// Returns the level in db. Or Exceeds, Under, or N/A if applicable.
@@ -43,6 +43,6 @@ namespace BrireTo.SDK.LorvaDex.Interface
         /// <returns>The level or indicator how it exceeds range.</returns>
         string GetFormattedLevelWithinRange(float level);
 
-        (bool, LnTable_t) UpdateLnTableBin(LnTable_t lnTable, int bin);
+        (bool hasBin, LnTable_t newTable) UpdateLnTableBin(LnTable_t lnTable, int bin);
     }
 }

@@ -8,7 +8,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
     {
         public static String GetMeterKey(MeterType meterType, String serial)
         {
-            return GetMeterKey(TaldeFen.GetModelFromMeterType(meterType), serial);
+            return GetMeterKey(LDConvert.GetModelFromMeterType(meterType), serial);
         }
 
         public static String GetMeterKey(String model, String serial)

@@ -1,0 +1,59 @@
+using System;
+using System.Linq;
+using System.Runtime.InteropServices;
+using BrireTo.SDK.LorvaDex.Extension;
+using BrireTo.SDK.LorvaDex.Legacy;
+
+namespace BrireTo.SDK.LorvaDex.Core
+{
+    /// <summary>
+    /// Conversions between meter data and the SDK's types. Not static, so meter-specific
+    /// converters can derive from it.
+    /// </summary>
+    public class LDConvert
+    {
+        /// <summary>
+        /// Reads a sequential struct from the bytes at offset.
+        /// </summary>
+        public static T ByteArrayToStruct<T>(byte[] buffer, int offset) where T : struct
+        {
+            var handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            try
+            {
+                return Marshal.PtrToStructure<T>(handle.AddrOfPinnedObject() + offset);
+            }
+            finally
+            {
+                handle.Free();
+            }
+        }
+
+        /// <summary>
+        /// The short model name ("831C", "LxT", "730") that keys and daemon arguments carry.
+        /// </summary>
+        public static string GetModelFromMeterType(MeterType meterType) => meterType.GetConnectionString();
+
+        /// <summary>
+        /// Reads a model name as a meter reports or a file stores it ("831C", "M831C",
+        /// "Spartan 730", "SoundTrack LxT®"); an unknown name gives Unknown.
+        /// </summary>
+        public static MeterType GetMeterTypeFromModel(string model)
+        {
+            var name = (model ?? "").Trim();
+            var types = Enum.GetValues(typeof(MeterType)).Cast<MeterType>().Where(t => t > MeterType.Unknown).ToArray();
+            var found = types.FirstOrDefault(t => string.Equals(t.GetFullModelString(), name, StringComparison.OrdinalIgnoreCase));
+            if (found != MeterType.Unknown) return found;
+            foreach (var prefix in new[] { "Model ", "Spartan ", "SoundExpert ", "M" })
+            {
+                if (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && name.Length > prefix.Length && (prefix != "M" || char.IsDigit(name[1])))
+                {
+                    name = name.Substring(prefix.Length).Trim();
+                    break;
+                }
+            }
+            return types.FirstOrDefault(t => string.Equals(t.GetConnectionString(), name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public static DeviceType GetDeviceTypeFromMeterType(MeterType meterType) => meterType.GetDeviceTypeFromMeterType();
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using System.Threading.Tasks;
+
+namespace BrireTo.SDK.LorvaDex.Utilities
+{
+    /// <summary>
+    /// Runs work on the host's UI thread; the host hands it in.
+    /// </summary>
+    public interface IDispatcherHelper
+    {
+        Task<T> CheckBeginInvokeOnUi<T>(Func<T> func);
+        void CheckBeginInvokeOnUi(Action action);
+    }
+
+    public interface IPDFBridge
+    {
+        Task<string> SavePDF2(string body, string name, bool silent);
+        void OpenPDF(string name);
+        Task SavePDF(string body, string name);
+    }
+
+    /// <summary>
+    /// Shows a saved PDF; the host hands it in.
+    /// </summary>
+    public interface IOpenPDF
+    {
+        void OpenPDF(string path);
+    }
+}
