@@ -3,10 +3,11 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
 using Newtonsoft.Json.Linq;
 
-namespace BrireTo.SDK.LorvaDex.Core
+namespace BrireTo.SDK.LorvaDex.Utilities
 {
     /// <summary>
     /// Everything needed to open a connection to a meter; a class, so a factory can fill in what
@@ -33,7 +34,10 @@ namespace BrireTo.SDK.LorvaDex.Core
         public int timeOutMS;
         public JObject connectJsonObject;
     }
+}
 
+namespace BrireTo.SDK.LorvaDex.Core
+{
     /// <summary>
     /// A session cookie taken from a Set-Cookie header; ToString gives the "name=value" text of a
     /// Cookie header.

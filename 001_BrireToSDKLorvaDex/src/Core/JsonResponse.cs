@@ -38,6 +38,17 @@ namespace BrireTo.SDK.LorvaDex.Core
         }
 
         /// <summary>
+        /// Takes over a raw reply's outcome and bytes; Json is left for the caller to parse.
+        /// </summary>
+        public void FromRawResponse(IRawResponse raw)
+        {
+            this.Success  = raw.Success;
+            this.Error    = raw.Error;
+            this.ErrorMsg = raw.ErrorMsg;
+            this.Data     = raw.Data;
+        }
+
+        /// <summary>
         /// Falls back to the raw text once Json has been cleared by Dispose.
         /// </summary>
         public override string ToString()

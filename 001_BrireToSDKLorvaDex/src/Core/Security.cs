@@ -8,6 +8,12 @@ namespace BrireTo.SDK.LorvaDex.Core
 		Off = 0,
 		SslRequired = Off + 1,
 		OpenGuest = SslRequired + 1,
-		AuthRequired = OpenGuest + 1
+		AuthRequired = OpenGuest + 1,
+		// The names the connection layer uses: authenticated over WPA is its own level.
+		None = Off,
+		SSL = SslRequired,
+		Ssl = SslRequired,
+		Authenticated = AuthRequired,
+		AuthenticatedWpa = AuthRequired + 1
 	}
 }

@@ -559,6 +559,19 @@ namespace BrireTo.SDK.BraviRa.Base
 			}
 		}
 
+		[JsonIgnore]
+		[IgnoreDataMember]
+		public bool ShowDebug { get; set; }
+
+		[JsonIgnore]
+		[IgnoreDataMember]
+		public string ClassAndKey { get; set; }
+
+		// GetJson turns the meter's "---" and "nan" placeholders into numbers before parsing.
+		[JsonIgnore]
+		[IgnoreDataMember]
+		public JsonSanitization Sanitization { get; protected set; } = JsonSanitization.InvalidTokens;
+
 		#region Events
 		public event AsyncEventHandler<HandleRequestFailureEventArgs> HandleFailure;
 		#endregion

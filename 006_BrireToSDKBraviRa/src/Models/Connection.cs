@@ -301,7 +301,7 @@ namespace BrireTo.SDK.BraviRa.Models
                 // ErrorDaemonUnknown when no code is given.
                 if (result?.Success ?? false)
                 {
-                    ConnectJsonObject = result.Json;
+                    ConnectJsonObject = (JObject)result.Json;
 
                     // Throws if Result is not a string value; that lands in the catch below.
                     string resultStr = (string)ConnectJsonObject["Result"] ?? "";

@@ -1,6 +1,6 @@
-using BrireTo.SDK.VelmeRaStd.Core;
-using BrireTo.SDK.VelmeRaStd.Interface;
-using BrireTo.SDK.VelmeRaStd.Utilities;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Utilities;
 using ReactiveUI;
 using System.Runtime.Serialization;
 using System.Threading;

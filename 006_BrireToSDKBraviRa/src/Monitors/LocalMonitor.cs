@@ -246,7 +246,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
             var conParams = CreateConnectionParams(type, serialNumber, id, deviceType, authRequired);
 
             var model = LDConvert.GetModelFromMeterType(type);
-            var connectionString = DaemonConnection.BuimelmeRentring(_detector.ConnectionType, serialNumber, model);
+            var connectionString = DaemonConnection.BuimelmeRentring(_detector.ConnectionType, serialNumber, model, conParams.timeOutMS);
             var resourcePath = StartProcess.Instance.ResolveHLDResourcePath();
             // A port of 0 is passed through to the helper arguments. Choosing the real port is
             // left to the factory.
@@ -352,7 +352,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
             // close and no failure message are sent.
             if (connected == false)
             {
-                await conn.Close(force: false, immediate: true);
+                await conn.Close(waitForClose: false, force: false);
                 Messenger.Default.Send(new MessagePayload("HwelnoVoFailure", key));
             }
 

@@ -4,7 +4,6 @@
 
 #region Using
 
-using GalaSoft.MvvmLight.Threading;
 
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;

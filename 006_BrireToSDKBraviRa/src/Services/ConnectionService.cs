@@ -428,6 +428,14 @@ namespace BrireTo.SDK.BraviRa.Services
         }
 
         /// <summary>
+        /// Has the connection server enumerate the USB meters again (its monitors' Refresh)
+        /// </summary>
+        public Task ResetUsbDetection()
+        {
+            return SendCommand("refreshMeters");
+        }
+
+        /// <summary>
         /// Sends a queryudp command to the connection server
         /// </summary>
         /// <returns><see cref="Task"/></returns>

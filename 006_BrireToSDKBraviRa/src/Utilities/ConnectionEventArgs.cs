@@ -1,4 +1,4 @@
-using BrireTo.SDK.VelmeRaStd.Interface;
+using BrireTo.SDK.LorvaDex.Interface;
 using System;
 
 namespace BrireTo.SDK.BraviRa.Utilities

@@ -1,6 +1,6 @@
-using BrireTo.SDK.VelmeRaStd.Core;
-using BrireTo.SDK.VelmeRaStd.Legacy;
-using BrireTo.SDK.VelmeRaStd.Utilities;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.BraviRa.Interface;
 using Newtonsoft.Json.Linq;
 using GalaSoft.MvvmLight.Ioc;
@@ -10,7 +10,8 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using BrireTo.SDK.VelmeRaStd.Interface;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Extension;
 
 namespace BrireTo.SDK.BraviRa.Utilities
 {

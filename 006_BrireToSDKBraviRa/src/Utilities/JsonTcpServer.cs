@@ -1,5 +1,5 @@
-using BrireTo.SDK.VelmeRaStd.Core;
-using BrireTo.SDK.VelmeRaStd.Utilities;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.BraviRa.Interface;
 using Newtonsoft.Json.Linq;
 using System;

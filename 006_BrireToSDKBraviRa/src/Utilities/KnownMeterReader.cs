@@ -115,7 +115,7 @@ namespace BrireTo.SDK.BraviRa.Utilities
             InitializeItems();
         }
 
-        private System.Threading.Tasks.Task Watcher_Changed()
+        private System.Threading.Tasks.Task Watcher_Changed(IDataStore store)
         {
             InitializeItems();
             return System.Threading.Tasks.Task.CompletedTask;

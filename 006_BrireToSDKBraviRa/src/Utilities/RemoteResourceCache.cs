@@ -12,12 +12,9 @@ using GalaSoft.MvvmLight.Ioc;
 
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.BraviRa.Extension;
 using BrireTo.SDK.BraviRa.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Logging;
-using BrireTo.SDK.LorvaDex.Receiver;
 
 namespace BrireTo.SDK.BraviRa.Utilities
 {
