@@ -111,8 +111,6 @@ namespace BrireTo.SDK.LorvaDex.Core
         connsrvname,
         autosrvname,
         uploadretries,
-        uploadblock,
-        hld,
-        r
+        uploadblock
     }
 }

@@ -6,10 +6,10 @@ using BrireTo.SDK.LorvaDex.Interface;
 
 namespace BrireTo.SDK.LorvaDex.Utilities
 {
-    public class LDEnvironment
+    public partial class LDEnvironment : ILdEnvironment
     {
         private readonly IFileSystemHelper _fileSystemHelper;
-        public bool InManufacturing { get; }
+        public bool InManufacturing { get; set; }
 
         public string[] CommandLineArgs { get; private set; }
         public bool Debug { get; private set; }
