@@ -115,8 +115,6 @@ namespace BrireTo.SDK.LorvaDex.Core
         connsrvname,
         autosrvname,
         uploadretries,
-        uploadblock,
-        hld,
-        r
+        uploadblock
     }
 }
