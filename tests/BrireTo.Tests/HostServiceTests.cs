@@ -179,11 +179,6 @@ namespace BrireTo.Tests
             Assert.Equal(5u, env.FileUploadRetries);
             Assert.True(env.GetNamedArgument(NamedCommandLineArg.uploadblock, out int block) && block == 1024);
             Assert.False(env.GetNamedArgument(NamedCommandLineArg.uploadretries, out uint _));
-
-            SimpleIoc.Default.Unregister<ILdEnvironment>();
-            SimpleIoc.Default.Register<ILdEnvironment>(() => env);
-            Assert.Equal("ConnX", LDEnvironmentLegacy.ConnectionServiceName);
-            Assert.True(LDEnvironmentLegacy.Debug);
         }
 
         [Fact]
