@@ -81,7 +81,10 @@ namespace BrireTo.Tests
 
         public void Dispose()
         {
-            try { new HttpClient().GetAsync($"http://{Endpoint}/sdk?func=closeDown").Wait(3000); } catch (Exception) { }
+            using (var client = new HttpClient())
+            {
+                try { client.GetAsync($"http://{Endpoint}/sdk?func=closeDown").Wait(3000); } catch (Exception) { }
+            }
             if (!_process.WaitForExit(5000)) _process.Kill();
         }
     }
