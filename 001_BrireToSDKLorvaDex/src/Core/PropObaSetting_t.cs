@@ -7,6 +7,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 	{
 		PROP_OFF = 0,
 		PROP_11 = (PROP_OFF + 1),	// default ANSI S1.11
-		PROP_13 = (PROP_11 + 1)	// ANSI S1.13
+		PROP_13 = (PROP_11 + 1),	// ANSI S1.13
+		PROP_0 = PROP_OFF
 	};
 }

@@ -15,6 +15,7 @@ namespace BrireTo.SDK.LorvaDex.Core
         public uint tmax;
         public float min;
         public uint tmin;
+        public float dose;
     }
 
     /// <summary>
@@ -32,16 +33,17 @@ namespace BrireTo.SDK.LorvaDex.Core
 
     /// <summary>
     /// Running time-weighted average of one dosimeter: level is the linear mean, time the
-    /// seconds averaged.
+    /// seconds averaged, count the overall updates; dose and dosefract hold the high and low 32
+    /// bits of the weighted sum.
     /// </summary>
     [Serializable]
     public struct Twa_t : ISupportByteArrayConversion
     {
         public float level;
-        public uint time;
-        public uint count;
-        public float dose;
-        public float dosefract;
+        public float time;
+        public int count;
+        public uint dose;
+        public uint dosefract;
     }
 
     [Serializable]

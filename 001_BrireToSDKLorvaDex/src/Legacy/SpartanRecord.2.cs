@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using BrireTo.SDK.LorvaDex.Object;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Extension;

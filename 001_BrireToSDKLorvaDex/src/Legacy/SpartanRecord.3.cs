@@ -3,7 +3,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Data.Model;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Extension;
 using System.Globalization;

@@ -13,7 +13,6 @@ using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.LorvaDex.Serialization.SPL;
 using BrireTo.SDK.LorvaDex.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
