@@ -114,9 +114,10 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
                 var manifestStart = ManifestBlock.NextMetaBlockPos = fs.Position;
                 WriteBlock(fs, BlockTag.Manifest, JsonConvert.SerializeObject(ManifestBlock), ManifestToken);
+                var fromEnd = (int)(manifestStart - (fs.Position + TrailerSize));
                 var writer = new BinaryWriter(fs);
                 writer.Write(ManifestToken);
-                writer.Write((int)(manifestStart - (fs.Position + TrailerSize)));
+                writer.Write(fromEnd);
                 writer.Flush();
             }
 
