@@ -12,7 +12,6 @@ using BrireTo.SDK.TelvoTec.Base;
 using BrireTo.SDK.TelvoTec.Interface;
 using System.Globalization;
 using System.Runtime.InteropServices;
-using BrireTo.SDK.LorvaDex.Models;
 using Newtonsoft.Json.Linq;
 using BrireTo.SDK.LorvaDex.Extension;
 

@@ -16,7 +16,7 @@ using BrireTo.SDK.TelvoTec.Interface;
 
 namespace BrireTo.SDK.TelvoTec
 {
-    public class HvmTranslator : TranslatorBase, IHvmTranslator
+    public abstract class HvmTranslator : TranslatorBase, IHvmTranslator
     {
         /// <summary>
         /// This class translates HVM files
@@ -49,6 +49,10 @@ namespace BrireTo.SDK.TelvoTec
         public HvmTranslator()
         {
         }
+
+        public abstract Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName, bool autoMerge);
+
+        public abstract Tuple<ServiceReply, IDataFileInfo> TranslateOverallComplete(string fileName);
 
         public override GeneralInfo ReadMetaData(ILDRecord record, string filename)
         {

@@ -50,7 +50,17 @@ namespace BrireTo.SDK.LorvaDex.Core
         Hvm200,
         Spartan,
         HVM200Raw,
-        Invalid
+        Invalid,
+        // Names the translators and 002 use for the same formats.
+        Slm = LDBin,
+        LdBin = LDBin,
+        SlmXdr = Slmdl,
+        SlmOld = Slmdl,
+        Hvm1 = Hvm100,
+        Hvm2 = Hvm200,
+        RawHvm = HVM200Raw,
+        NotValid = Invalid,
+        Ld7
     }
     public enum UpgradeType
     {

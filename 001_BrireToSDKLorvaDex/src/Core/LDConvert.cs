@@ -55,5 +55,7 @@ namespace BrireTo.SDK.LorvaDex.Core
         }
 
         public static DeviceType GetDeviceTypeFromMeterType(MeterType meterType) => meterType.GetDeviceTypeFromMeterType();
+
+        public static int ConvertHoursToSeconds(int hours) => hours * 3600;
     }
 }

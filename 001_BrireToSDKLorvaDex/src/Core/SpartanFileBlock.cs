@@ -16,5 +16,6 @@ namespace BrireTo.SDK.LorvaDex.Core
 		SoundRecords	=	0x10,
 		MeasHist		=	0x20,
 		AgencyApproval	=	0x40,
+		ALL				=	All,
 	}
 }

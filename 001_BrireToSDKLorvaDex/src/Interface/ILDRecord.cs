@@ -123,5 +123,7 @@ namespace BrireTo.SDK.LorvaDex.Interface
         /// pre-calibration data.
         /// </summary>
         Calibration GetPreCalData(bool skipSessionLog = false);
+
+        string Note { get; set; }
     }
 }
