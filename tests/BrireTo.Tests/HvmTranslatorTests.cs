@@ -1,0 +1,157 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Services;
+using BrireTo.SDK.TelvoTec;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BrireTo.Tests
+{
+    public class HvmTranslatorTests : IDisposable
+    {
+        private const int Start = 1700000000;
+        private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "hvm" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public void Dispose() => Directory.Delete(_dir, true);
+
+        // An .hvm2 file as Hvm200Translator reads it: header lines up to "TimeHistory":[, one row
+        // per line, "]," and the footer. Units cm/s², 5 s averaging; the second row overloads X.
+        private string WriteHvm2(bool withSummary)
+        {
+            var props = new JObject();
+            foreach (var k in "ACCELEROMETER_30 AC_DC_OUTPUT_X_40 AC_DC_OUTPUT_Y_41 AC_DC_OUTPUT_Z_42 DB_REFERENCE_51 INTEGRATION_32 GAIN_X_22 GAIN_Y_23 GAIN_Z_24 OPERATING_MODE_20 SENSITIVITY_X_46 SENSITIVITY_Y_47 SENSITIVITY_Z_48 CAL_LEVEL_49 SUM_FACTOR_KX_34 SUM_FACTOR_KY_35 SUM_FACTOR_KZ_36 WEIGHTING_X_37 WEIGHTING_Y_38 WEIGHTING_Z_39 HAND_ARM_EXPOSURE_RE_52 FULL_OCTAVE_54 THIRD_OCTAVE_55 REPORT_HEADER_0_6 REPORT_HEADER_1_7 REPORT_HEADER_2_8 STORE_RAW_53 BAUD_RATE_9 HISTORY_VALUE_44 PRINT_HISTORY_50".Split(' '))
+                props["TAG_" + k] = 0;
+            props["TAG_DETECTOR_RATE_21"] = 5;
+            props["TAG_DISPLAY_UNIT_31"] = (int)HvmUnits.SelectUnitsCms;
+            var summary = new JObject { ["FinishTime"] = Start + 10, ["OverUnder"] = 1, ["PESum"] = 7 };
+            foreach (var k in new[] { "Aeq", "Amp", "Vdv", "Amin", "Amax" }.SelectMany(p => new[] { "X", "Y", "Z", "Sum" }.Select(a => p + a))
+                .Concat(new[] { "A1", "A2", "A4", "A8", "A8Exp", "CFmp" }.SelectMany(p => new[] { "x", "y", "z", "Sum" }.Select(a => p + a)))
+                .Concat(new[] { "X", "Y", "Z" }.SelectMany(a => new[] { "OverUnderTime" + a, "OverUnderOccurances" + a })))
+                summary[k] = k == "AeqX" ? 0.5 : 0;
+            var header = new JObject { ["StartDateTime"] = Start, ["UnitName"] = "HVM200", ["Version"] = "1.3", ["SerialNum"] = "2001", ["GeneralNote"] = "a||b" };
+            string file = Path.Combine(_dir, withSummary ? "run.hvm2" : "cut.hvm2");
+            File.WriteAllLines(file, new[]
+            {
+                "{\"Header\":" + header.ToString(0) + ",",
+                "\"TimeHistoryColumns\":{},",
+                "\"MeasurementProperties\":{\"MeasProperties\":" + props.ToString(0) + "},",
+                "\"TimeHistory\":[",
+                Row(Start, 0),
+                "," + Row(Start + 5, 9),
+                "],",
+                $"\"Notes\":[{{\"O{Start}\":\"overall\"}},{{\"N{Start + 5}\":\"bump\"}}],\"EditBands\":[]" + (withSummary ? ",\"Summary\":" + summary.ToString(0) : "") + "}"
+            });
+            return file;
+        }
+
+        // Time, RMS and peak of x, y, z, sum, then VDV, min, max and raw values, then the flags.
+        private static string Row(int time, int flags) => $"[{time},0.1,0.2,0.3,0.4,1,1,1,2,{string.Join(",", Enumerable.Repeat(0, 15))},{flags}]";
+
+        [Fact]
+        public void Hvm2FileTranslatesIntoOneRecord()
+        {
+            var (reply, info) = new Hvm200Translator().TranslateFileComplete(WriteHvm2(true), false);
+            Assert.Equal(ServiceResponse.Successful, reply.Response);
+            var rec = (HvmRecord)info.RecordList.Single().Record;
+            Assert.Equal(("HVM200", "2001", HvmType.Hvm200), (rec.Model, rec.SerialNumber, rec.DeviceType));
+            Assert.Equal(LDConstants.Epoch.AddSeconds(Start), rec.MeasStartTime);
+            Assert.Equal("a" + Environment.NewLine + "b", rec.Note);
+            Assert.Equal((HvmUnits.SelectUnitsCms, IntervalTimeEnum._5_sec, "cm/s\u00b2"), (rec.SelectedUnits, rec.IntervalTime, rec.SelectedUnitsString));
+            Assert.Equal(2, rec.NumberOfTimeSlots);
+            var second = (H2IntervalData)rec.HVMSampleData[1];
+            Assert.Equal(20f, second.RmsY, 3);
+            Assert.True(second.OverloadX && second.UnderrangeX && !second.OverloadY);
+            Assert.Equal(50f, rec.OvAeqX, 3);
+            Assert.Equal((10, 10, 7f), (rec.Duration, rec.RunTimeSeconds, rec.PE_Sum));
+            Assert.Equal("overall", rec.OverallNote.noteText);
+            Assert.Equal("bump", rec.MeterNotesList.Single().noteText);
+        }
+
+        [Fact]
+        public void OverallOnlyReadsHeaderSetupAndSummary()
+        {
+            var (reply, info) = new Hvm200Translator().TranslateOverallComplete(WriteHvm2(true));
+            var rec = (HvmRecord)info.RecordList.Single().Record;
+            Assert.Equal(ServiceResponse.Successful, reply.Response);
+            Assert.Equal((50f, 10, 0), ((float)Math.Round(rec.OvAeqX, 3), rec.Duration, rec.HVMSampleData.Count));
+            Assert.Equal(HvmUnits.SelectUnitsCms, rec.SelectedUnits);
+        }
+
+        [Fact]
+        public void FileWithoutSummaryIsReported()
+        {
+            string file = WriteHvm2(false);
+            var (reply, info) = new Hvm200Translator().TranslateFileComplete(file);
+            Assert.Equal((ServiceResponse.NotImplemented, "No Summary data exists in the file"), (reply.Response, reply.Message));
+            Assert.Equal(2, ((HvmRecord)info.RecordList.Single().Record).HVMSampleData.Count);
+
+            // An incomplete file still gives its header data when only the overall is asked for.
+            (reply, info) = new Hvm200Translator().TranslateOverallComplete(file);
+            Assert.Equal(ServiceResponse.Successful, reply.Response);
+            Assert.Equal("2001", info.RecordList.Single().Record.SerialNumber);
+        }
+
+        // The project's HVM100 layout constants.
+        private class Layout : Hvm100Translator
+        {
+            public byte[] Record(ushort register, uint start, string runTime, float aeq, params short[] samples)
+            {
+                var b = new byte[RecordLength];
+                var setup = new Hvm100Setup_t { intervalTime = 5, startTime = start, version = 12, serialNumber = 1234, sumX = 140, fileName = Encoding.ASCII.GetBytes($"RUN{register:00000}.DAT") };
+                Bytes(setup).CopyTo(b, 0);
+                for (int i = 0; i < samples.Length; i++)
+                    BitConverter.GetBytes(samples[i]).CopyTo(b, SetupSize + i * BytesPerSample);
+                Encoding.ASCII.GetBytes(runTime).CopyTo(b, RunTimeOffset);
+                BitConverter.GetBytes(register).CopyTo(b, FileRegisterOffset);
+                var sum = LDConvert.ByteArrayToStruct<Hvm100Summary_t>(new byte[LastSectionLength], 0);
+                sum.aeq[0] = sum.amax[0] = aeq;
+                Bytes(sum).CopyTo(b, RecordLength - LastSectionLength);
+                return b;
+            }
+
+            private static byte[] Bytes<T>(T s) where T : struct
+            {
+                var b = new byte[Marshal.SizeOf<T>()];
+                var h = GCHandle.Alloc(b, GCHandleType.Pinned);
+                Marshal.StructureToPtr(s, h.AddrOfPinnedObject(), false);
+                h.Free();
+                return b;
+            }
+        }
+
+        [Fact]
+        public void Hvm100RegistersTranslateAndMerge()
+        {
+            var layout = new Layout();
+            string file = Path.Combine(_dir, "run.hvm1");
+            // Register 1: 10 s, two intervals, the second overloading Y; register 2 follows it.
+            File.WriteAllBytes(file, layout.Record(1, Start, "00:00:10", 1f, 0, 512, 0, 0, 5120, 0, 0, 0, 0, short.MaxValue)
+                .Concat(layout.Record(2, Start + 10, "00:00:05", 2f, 1024)).ToArray());
+
+            var (reply, info) = new Hvm100Translator().TranslateFileComplete(file, false);
+            Assert.Equal(ServiceResponse.Success, reply.Response);
+            var recs = info.RecordList.Select(r => (HvmRecord)r.Record).ToList();
+            Assert.Equal(("1", "RUN00001.DAT", "HVM100", "1234", "1.2"), (recs[0].FileRegNum, recs[0].FileName, recs[0].Model, recs[0].SerialNumber, recs[0].FwVersion));
+            Assert.Equal((2, 10, 1.4f), (recs[0].HVMSampleData.Count, recs[0].Duration, recs[0].Sum_X));
+            var first = recs[0].HVMSampleData[0];
+            Assert.Equal((1f, 2f, 1024f), (first.RmsX, first.RmsY, first.PeakX));
+            Assert.True(recs[0].HVMSampleData[1].OverloadY);
+            Assert.Equal(LDConstants.Epoch.AddSeconds(Start + 5), recs[0].Overloads.Single());
+            Assert.Equal((1f, 2f), (recs[0].OvAeqX, recs[1].OvAeqX));
+
+            (reply, info) = new Hvm100Translator().TranslateFileComplete(file, true);
+            var merged = (HvmRecord)info.RecordList.Single().Record;
+            Assert.EndsWith("MergeResult: 2 file register(s) merged into 1 record(s)", reply.Message);
+            Assert.Equal(("1, 2", 3, 15), (merged.FileRegNum, merged.HVMSampleData.Count, merged.Duration));
+            Assert.Equal(((float)Math.Sqrt(2), 2f), (merged.OvAeqX, merged.OvAmaxX));
+
+            File.AppendAllText(file, "x");
+            Assert.Equal(ServiceResponse.InvalidDataFile, new Hvm100Translator().TranslateFileComplete(file).Item1.Response);
+        }
+    }
+}
