@@ -15,18 +15,17 @@ namespace BrireTo.SDK.TelvoTec
     }
 
     /// <summary>
-    /// One record of a file: where it lies in the file and the record it was translated into. A
-    /// record without a name is named by its position (Index + 1) when it is written out.
+    /// One record of a file: where it lies in the file and the record it was translated into. Its
+    /// name is the record's own (the long name the meter stored), empty until that is read.
     /// </summary>
     public class DataRecordInfo : IDataRecordInfo
     {
-        public DataRecordInfo(ILDRecord record, string name = null)
+        public DataRecordInfo(ILDRecord record)
         {
             Record = record;
-            Name = name;
         }
 
-        public string Name { get; }
+        public string Name => Record?.DataFileName;
         public int Index { get; set; }
         public long StartPos { get; set; }
         public long EndPos { get; set; }
