@@ -3,11 +3,9 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Members;
 using BrireTo.SDK.LorvaDex.Legacy;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using X21Db;
 
 namespace BrireTo.SDK.LorvaDex.Core
 {

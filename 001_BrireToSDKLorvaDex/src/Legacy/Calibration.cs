@@ -22,6 +22,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public float CalibrationScale { get; set; }
         public float CalibrationLevel { get; set; }
         public float Deviation { get; set; }
+        public int PreampType { get; set; }
 
         public DateTime GetCalDateTime() => LDConstants.Epoch.AddSeconds(CalibrationDate);
 

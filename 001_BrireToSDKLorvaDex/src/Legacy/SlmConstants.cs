@@ -13,5 +13,23 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public const float LnMaxPercent = 99.99f;
         public const int NumStatBins = 2000;
         public const int NumLnStatBins = NumStatBins + 2;
+
+        // Ln tables of this version or older count whole dB bins.
+        public const int LegacyLnTableVersion = 0;
+        public const int NumLns = 6;
+        public const int FullOctaveBins = 12;
+        public const int ThirdOctaveBins = 36;
+        public const int FullOctave = 1;
+        public const int ThirdOctave = 3;
+        public const int NumWeights = 3;
+        public const int DoseChannels = 2;
+        public const int NumMarkers = 10;
+        public const int NumEventCounters = 5;
+        public const int CalHists = 10;
+        public const int CalTypes = 2;
+        public const int MaxStructVersion = 100;
+        public const int MaxDecaysPerPosition = 10;
+        public const int NumRt60TimeSamples = 100;
+        public const int NumCommunityNoise = 7;
     }
 }

@@ -97,7 +97,7 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen
             {
                 // The detector index is passed only in Exposure integration; otherwise -1 leaves
                 // the detector out of the peak label.
-                int detectorNdx = model.Integration == SlmConfig.IntegrationMode.Exposure ? (int)(byte)model.DetectorIndex : -1;
+                int detectorNdx = model.Integration == IntegrationMethod.Exposure ? (int)(byte)model.DetectorIndex : -1;
 
                 return SlmLegacy.MakeLWeightDetectorString((int)(byte)model.PeakWeightIndex, detectorNdx, "pk") + " > ";
             }

@@ -119,7 +119,7 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen
         {
             get
             {
-                int detectorNdx = model.Integration == SlmConfig.IntegrationMode.Exposure ? (int)(byte)model.DetectorIndex : -1;
+                int detectorNdx = model.Integration == IntegrationMethod.Exposure ? (int)(byte)model.DetectorIndex : -1;
 
                 return SlmLegacy.MakeLWeightDetectorString((int)(byte)model.PeakWeightIndex, detectorNdx, "");
             }
@@ -136,7 +136,7 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen
         public bool HasDose
         {
             // Checks the dose flag in the option bitmask.
-            get { return (model.PurOptions & (int)LD.SLM.PUR_OPTION.PUR_HAS_DOSE) != 0; }
+            get { return (model.PurOptions & (int)PurchasedOptionFlags.DoseOption) != 0; }
         }
 
         // Helper Functions

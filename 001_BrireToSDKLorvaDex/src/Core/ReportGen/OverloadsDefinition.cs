@@ -39,8 +39,8 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen
         {
             get
             {
-                return ((model.PurOptions & (int)LD.SLM.PUR_OPTION.PUR_HAS_OCT_FULL) > 0 && model.FullOctaveSpectra.bandWidth > 0) ||
-                       ((model.PurOptions & (int)LD.SLM.PUR_OPTION.PUR_HAS_OCT_THIRD) > 0 && model.ThirdOctaveSpectra.bandWidth > 0);
+                return ((model.PurOptions & (int)PurchasedOptionFlags.SpectraOption) > 0 && model.FullOctaveSpectra.bandWidth > 0) ||
+                       ((model.PurOptions & (int)PurchasedOptionFlags.ThirdSpectra) > 0 && model.ThirdOctaveSpectra.bandWidth > 0);
             }
         }
     }

@@ -17,9 +17,9 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen
             model = record;
             _preCal = model.GetPreCalData();
             _postCal = model.GetPostCalData();
-            if (_preCal.CalibrationType == SlmCal.CalibrationType.InvalidHme)
+            if (_preCal.CalibrationType == CalibrationType.InvalidHme)
                 _preCal = null;
-            if (_postCal.CalibrationType == SlmCal.CalibrationType.InvalidHme)
+            if (_postCal.CalibrationType == CalibrationType.InvalidHme)
                 _postCal = null;
         }
 
