@@ -20,6 +20,8 @@ namespace BrireTo.SDK.LorvaDex.Archive
     public enum ArchiveOp : int
     {
         Load = 0,
-        Store = 1
+        Store = 1,
+        LOAD = Load,
+        STORE = Store
     }
 }

@@ -13,10 +13,19 @@ namespace BrireTo.SDK.LorvaDex.Core
     public class LDConvert
     {
         /// <summary>
-        /// Reads a sequential struct from the bytes at offset.
+        /// Reads a sequential struct from the bytes at offset; fields past the end of the bytes
+        /// read as zero.
         /// </summary>
-        public static T ByteArrayToStruct<T>(byte[] buffer, int offset) where T : struct
+        public static T ByteArrayToStruct<T>(byte[] data, int offset = 0) where T : struct
         {
+            var buffer = data;
+            var size = Marshal.SizeOf<T>();
+            if (data.Length - offset < size)
+            {
+                buffer = new byte[size];
+                Array.Copy(data, offset, buffer, 0, Math.Max(0, data.Length - offset));
+                offset = 0;
+            }
             var handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
             try
             {

@@ -223,3 +223,92 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         On = 1
     }
 }
+
+namespace BrireTo.SDK.LorvaDex.Legacy
+{
+    /// <summary>
+    /// Time-history sample period: 0 = off, then 100 ms, 500 ms, 1 s, 2 s, 5 s, 10 s, 30 s, 60 s.
+    /// </summary>
+    public enum TimeHistoryPeriod
+    {
+        Off = 0, Ms100, Ms500, S1, S2, S5, S10, S30, S60
+    }
+
+    /// <summary>
+    /// A frequency setting: the broadband weightings, then the third-octave bands from 6.3 Hz
+    /// to 20 kHz (band n of the spectra is Frequency n + 2).
+    /// </summary>
+    public enum Frequency
+    {
+        BAND_LIN = 0,
+        BAND_A = 1,
+        BAND_6_3, BAND_8, BAND_10, BAND_12_5, BAND_16, BAND_20, BAND_25, BAND_31_5, BAND_40, BAND_50,
+        BAND_63, BAND_80, BAND_100, BAND_125, BAND_160, BAND_200, BAND_250, BAND_315, BAND_400, BAND_500,
+        BAND_630, BAND_800, BAND_1K, BAND_1K25, BAND_1K6, BAND_2K, BAND_2K5, BAND_3K15, BAND_4K, BAND_5K,
+        BAND_6K3, BAND_8K, BAND_10K, BAND_12K5, BAND_16K, BAND_20K,
+        BAND_FULL_2ND = BAND_8
+    }
+
+    public enum HeaterState
+    {
+        Off = 0,
+        On = 1,
+        Auto = 2
+    }
+
+    /// <summary>
+    /// The units a meter shows weather and position in.
+    /// </summary>
+    public enum UnitConversion
+    {
+        Metric = 0,
+        English = 1
+    }
+
+    /// <summary>
+    /// Random-incidence correction setting of the meter.
+    /// </summary>
+    public enum RandomCorrection
+    {
+        Off = 0, Rear, Side, Front, Diffuse, Windscreen, RearWindscreen, SideWindscreen, FrontWindscreen
+    }
+
+    /// <summary>
+    /// Kinds of weather and position values (the pieces name several the same way).
+    /// </summary>
+    public enum UnitType
+    {
+        Temperature = 0,
+        TEMPERATURE = Temperature,
+        AmbientTemperature = Temperature,
+        TemperatureUnits = Temperature,
+        Humidity = 1,
+        RelativeHumidity = Humidity,
+        HumidityUnits = Humidity,
+        Pressure = 2,
+        Barometer = Pressure,
+        BarometricPressure = Pressure,
+        PressureUnits = Pressure,
+        Wind = 3,
+        HorizontalWindSpeed = Wind,
+        SpeedUnits = Wind,
+        Altitude = 4,
+        Precipitation = 5,
+        RainAccum = Precipitation,
+        RainUnits = Precipitation,
+        PrecipRate = 6,
+        RainRate = PrecipRate,
+        RainRateUnits = PrecipRate,
+        Hail = 7,
+        HailAccum = Hail,
+        HailUnits = Hail,
+        HailRate = 8,
+        HailRateUnits = HailRate
+    }
+
+    public enum LabelFormat
+    {
+        SHORT = 0,
+        LONG_UNITS = 1
+    }
+}
