@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Text;
+using BrireTo.SDK.LorvaDex.Archive;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Core.ReportGen;
 using BrireTo.SDK.LorvaDex.Legacy;
@@ -104,6 +107,87 @@ namespace BrireTo.Tests
             Assert.Equal(0.32, rec.GetSE(8), 5);
             rec.RunTime = 0;
             Assert.Equal(LDConstants.InvalidVal, rec.GetSEL());
+        }
+
+        [Fact]
+        public void Rt60DecayTimesComeFromTheSchroederSlopeAndAverageOverIncludedDecays()
+        {
+            var rec = new SlmRecord { Rt60SamplePeriod = Rt60SamplePeriod.Ms10, Rt60Bandwidth = Rt60Bandwidth.ThirdOctave };
+            // -0.6 dB a 10 ms sample is 60 dB a second: T20, T30 and EDT are all 1 s.
+            var curve = new float[100];
+            for (var n = 0; n < curve.Length; n++) curve[n] = -0.6f * n;
+            var lims = new Rt60DataLimits_t { startPoint = 8, twentydBPoint = 42, thirtydBPoint = 58, stopPoint = 90 };
+            DataLimitsEDT_t edt = default;
+            Rt60Data_t rt = default;
+            rec.rt60_calc_slopes(curve, lims, ref edt, 0, ref rt);
+            Assert.Equal((-0.6, 1.0, 1.0, 1.0), (Math.Round(rt.slopeT20, 4), Math.Round(rt.T20, 4), Math.Round(rt.T30, 4), Math.Round(rt.EDT, 4)));
+            Assert.Equal(25, edt.tendBPoint);
+
+            foreach (var (pos, t20, inc) in new[] { (0, 1.0f, true), (1, 1.2f, true), (1, 9f, false) })
+            {
+                var e = new EventInfo();
+                e.T2.Position = pos;
+                e.T2.IncludeInAvg = inc;
+                e.T2.Rt60.stSpl.stSam.data[(int)Rt60RecType.T20].sample[22] = t20;
+                rec.Events.Add(e);
+            }
+            rec.MetaRec.Rt60DecayBlock.Decays[2] = true;
+            rec.MetaRec.Rt60DecayBlock.Decays[1] = false;
+            rec.UpdateDecaysWithMetaData();
+            Assert.Equal(2, rec.Rt60CalcData(rec));
+            Assert.Equal(5f, rec.GetRT60Data(rec.P1.Rx.T2, Rt60RecType.T20, 22, rec.Rt60TriggerMethod));
+            Assert.Equal("1k", rec.GetRT60DataAsString(Rt60RecType.RT60_NORECORD, 22, rec.Rt60TriggerMethod));
+            Assert.Equal(1, rec.GetRT60DecaysPerPosition(1));
+        }
+
+        [Fact]
+        public void FftLevelsAndLinesComeFromTheOverallSpectrum()
+        {
+            var rec = new SlmRecord();
+            rec.FftOverall.FrequencySpan = FftFrequencySpan.Span1k;
+            rec.FftOverall.NumLines = FftLines.Lines400;
+            rec.FftOverall.Fft = new FftRecord_t { stInfo = new FftInfo_t { arrSize = 4, leq = 1e8f, count = 3 } };
+            rec.FftOverall.InitLevelArrays(4);
+            rec.FftOverall.Fft.stLevels.levelAvg[2] = 1e6f;
+            Assert.Equal(80f, rec.GetFftLeq(VsqConvert.Dbx10), 3);
+            Assert.Equal(60f, rec.GetFftData(FftLevel.FFT_AVG, 2, VsqConvert.Dbx10), 3);
+            Assert.Equal(LDConstants.InvalidVal, rec.GetFftData(FftLevel.FFT_MAX, 9, VsqConvert.Dbx10));
+            // 1000 Hz over 400 lines: 2.5 Hz a line.
+            Assert.Equal(10.0, rec.GetFrequencyFromLine(4), 6);
+        }
+
+        [Fact]
+        public void SerializeReadsALegacyArchiveRecord()
+        {
+            var ms = new MemoryStream();
+            var bw = new BinaryWriter(ms);
+            void Str(string s)
+            {
+                if (s.Length < 255) bw.Write((byte)s.Length);
+                else { bw.Write((byte)0xFF); bw.Write((ushort)s.Length); }
+                bw.Write(Encoding.Latin1.GetBytes(s));
+            }
+            bw.Write(7); bw.Write(8); bw.Write(1);
+            foreach (var s in new[] { "831", "0001234", "2.3", "831_Data.001", "user", "site", "job", new string('n', 300) }) Str(s);
+            bw.Write(1000000u); bw.Write(1000600u); bw.Write(600f); bw.Write(0u);
+            bw.Write(new byte[] { (byte)WeightingNdx.A, (byte)WeightingNdx.C, (byte)DetectorNdx.Impulse, (byte)IntegrationMethod.Linear });
+            foreach (var f in new[] { 71f, 71f, 75f, 90f, 40f, 110f }) bw.Write(f);
+            bw.Write(1000100u); bw.Write(1000200u); bw.Write(1000300u);
+            bw.Write(2); bw.Write(10f); bw.Write(90f);
+            bw.Write(4); bw.Write(4); foreach (var c in new[] { 0, 0, 2, 2 }) bw.Write(c);
+            ms.Position = 0;
+
+            var ar = new MfcArchive(ms, ArchiveOp.Load);
+            int head = 0, mkr = 0, cnt = 0;
+            ar.Read(ref head); ar.Read(ref mkr); ar.Read(ref cnt);
+            var rec = new SlmRecord();
+            rec.Serialize(ar);
+            Assert.Equal((7, 8, 1), (head, mkr, cnt));
+            Assert.Equal((MeterType.M831, "0001234", 300, 600u), (rec.MeterType, rec.SerialNumber, rec.Note.Length, rec.RunTimeSeconds));
+            Assert.Equal((DetectorId.Impulse, PeakWeightId.C, 110f, 1000300u), (rec.Detector, rec.PeakWeighting, rec.Peak, rec.PeakMaxTime));
+            // L10 of a table whose 4 samples sit at 0.2 and 0.3 dB.
+            Assert.Equal(0.3f, rec.GetLn(0), 3);
+            Assert.Equal(ms.Length, ms.Position);
         }
     }
 }

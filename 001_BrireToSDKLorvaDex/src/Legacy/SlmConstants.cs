@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace BrireTo.SDK.LorvaDex.Legacy
 {
@@ -62,7 +63,75 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             return format == LabelFormat.LONG_UNITS && units && s.Length > 0 ? s + " Hz" : s;
         }
 
+        // The values the workbooks share with the other records.
+        public static float InvalidVal => Core.LDConstants.InvalidVal;
+        public static DateTime Epoch => Core.LDConstants.Epoch;
+        public static int HoursPerDay => Core.LDConstants.HoursPerDay;
+        public static int MaxExcelRows => Core.LDConstants.MaxExcelRows;
+        public static float ValidPTBSeal => Core.LDConstants.ValidPTBSeal;
+
+        // Rows a workbook writer streams at a time.
+        public const int ChunkSize = 1000;
+
+        public static readonly string[] Weights = { "A", "C", "Z" };
+
+        // Labels of the random-incidence correction settings (RandomCorrection).
+        public static readonly string[] RICorrections =
+            { "Off", "Rear", "Side", "Front", "Diffuse", "Windscreen", "Rear + Windscreen", "Side + Windscreen", "Front + Windscreen" };
+
+        // RT60 quality limits: the bandwidth-time product a decay needs, the dynamic range (dB
+        // above the background) T20 and T30 need, and the curvature limits as fractions and per mil.
+        public const float BtLowLimit = 16f;
+        public const float T20BkLowLimitdB = 35f;
+        public const float T30BkLowLimitdB = 45f;
+        public const float Percent05 = 0.05f;
+        public const float Percent10 = 0.10f;
+        public const float Permil05 = 5f;
+        public const float Permil10 = 10f;
+
+        /// <summary>
+        /// ISO 3382-2 grades by Rt60MeasurementGrade: the source-microphone positions and decays
+        /// per position each needs, and its octave and third-octave band ranges.
+        /// </summary>
+        public static readonly IsoGrade[] IsoGrades =
+        {
+            new IsoGrade("Basic", 1, 1, Frequency.BAND_250, Frequency.BAND_2K, Frequency.BAND_250, Frequency.BAND_2K),
+            new IsoGrade("Survey", 2, 1, Frequency.BAND_250, Frequency.BAND_2K, Frequency.BAND_250, Frequency.BAND_2K),
+            new IsoGrade("Engineering", 6, 2, Frequency.BAND_125, Frequency.BAND_4K, Frequency.BAND_100, Frequency.BAND_5K),
+            new IsoGrade("Precision", 12, 3, Frequency.BAND_125, Frequency.BAND_4K, Frequency.BAND_100, Frequency.BAND_5K)
+        };
+
+        /// <summary>
+        /// The RT60 summary columns in order (RT60_NORECORD is a blank column).
+        /// </summary>
+        public static readonly Rt60SumColumn_t[] Rt60SumAll = new[]
+        {
+            Rt60RecType.EDT, Rt60RecType.T20, Rt60RecType.T20_BkdB, Rt60RecType.T20_0586Slope, Rt60RecType.T20_0586Error,
+            Rt60RecType.T20_0586Percent, Rt60RecType.T30, Rt60RecType.T30_BkdB, Rt60RecType.T30_0586Slope, Rt60RecType.T30_0586Error,
+            Rt60RecType.T30_0586Percent, Rt60RecType.MxError, Rt60RecType.MxPercent, Rt60RecType.RT60_NORECORD,
+            Rt60RecType.Leq, Rt60RecType.Lmax, Rt60RecType.RT60_BK
+        }.Select(t => new Rt60SumColumn_t { id = (int)t }).ToArray();
+
         // Units of a wind direction by WindDirection setting.
         public static readonly string[] WindDirUnits = { "", "Compass", "°", "%", "V", "mil" };
+    }
+
+    public class IsoGrade
+    {
+        public IsoGrade(string name, int positions, int decaysPerPosition, Frequency loOct, Frequency hiOct, Frequency lo3, Frequency hi3)
+        {
+            str = name; srcMicPos = positions; decays = decaysPerPosition;
+            loOctave = loOct; hiOctave = hiOct; loThird = lo3; hiThird = hi3;
+        }
+
+        public string str;
+        public int srcMicPos;
+        public int decays;
+        public Frequency loOctave, hiOctave, loThird, hiThird;
+    }
+
+    public struct Rt60SumColumn_t
+    {
+        public int id;
     }
 }

@@ -173,11 +173,14 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = SlmConstants.WindDirStatsBins)] public uint[] WindDirStats;
     }
 
-    [Serializable, StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Ansi)]
+    /// <summary>
+    /// Model and serial number of the environmental (outdoor) preamp; 0 when there is none.
+    /// </summary>
+    [Serializable, StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct EnvPreampInfo_t : ISupportByteArrayConversion
     {
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)] public string modelnum;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)] public string serialnum;
+        public int modelnum;
+        public int serialnum;
     }
 
     /// <summary>

@@ -185,22 +185,27 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         };
 
         /// <summary>
-        /// The ISO 3382-2 grade the measurement reaches: precision (AAA) takes 12 decays over at
-        /// least 3 positions, engineering (AA) 6 over 2, survey (A) 2, otherwise basic. The
-        /// setting says whether the grading followed the 3-second method; row and column are
-        /// where the grade is found in the summary (the positions and their decays).
+        /// The highest ISO 3382-2 grade (SlmConstants.IsoGrades) whose source-microphone
+        /// positions and decays per position the ensemble average reaches. Row and column give
+        /// where that grade's limits stand in the table (grade, positions column); the setting
+        /// says whether the meter ran the full 120 s method (60 s runs, at least two) or the
+        /// 3-second one.
         /// </summary>
         public Rt60MeasurementGrade GetRT60MeasurementGrade(ref int row, ref int col, ref Rt60GradeSetting setting)
         {
-            var decays = GetRT60AverageCount();
             var positions = GetRT60Positions();
-            row = positions;
-            col = decays;
+            var perPos = P1.Rx.T2.Rt60.stAvg.decaysPerPosition.Where(d => d > 0).DefaultIfEmpty(0).Min();
             setting = Rt60RunTime == Rt60RunTime.Seconds60 && Rt60RunCount >= 2 ? Rt60GradeSetting.Rt60GradeFull120s : Rt60GradeSetting.Rt60GradeIso3Second;
-            if (decays >= 12 && positions >= 3) return Rt60MeasurementGrade.RT60_MEASUREMENT_GRADE_AAA;
-            if (decays >= 6 && positions >= 2) return Rt60MeasurementGrade.RT60_MEASUREMENT_GRADE_AA;
-            if (decays >= 2) return Rt60MeasurementGrade.RT60_MEASUREMENT_GRADE_A;
-            return Rt60MeasurementGrade.RT60_MEASUREMENT_GRADE_BASIC;
+            var grade = Rt60MeasurementGrade.RT60_MEASUREMENT_GRADE_BASIC;
+            for (var g = SlmConstants.IsoGrades.Length - 1; g > 0; g--)
+                if (positions >= SlmConstants.IsoGrades[g].srcMicPos && perPos >= SlmConstants.IsoGrades[g].decays)
+                {
+                    grade = (Rt60MeasurementGrade)g;
+                    break;
+                }
+            row = (int)grade;
+            col = 1;
+            return grade;
         }
 
         /// <summary>
