@@ -110,7 +110,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             Rt60RecType.T20_0586Percent, Rt60RecType.T30, Rt60RecType.T30_BkdB, Rt60RecType.T30_0586Slope, Rt60RecType.T30_0586Error,
             Rt60RecType.T30_0586Percent, Rt60RecType.MxError, Rt60RecType.MxPercent, Rt60RecType.RT60_NORECORD,
             Rt60RecType.Leq, Rt60RecType.Lmax, Rt60RecType.RT60_BK
-        }.Select(t => new Rt60SumColumn_t { id = (int)t }).ToArray();
+        }.Select(t => new Rt60SumColumn_t { id = t }).ToArray();
 
         // Units of a wind direction by WindDirection setting.
         public static readonly string[] WindDirUnits = { "", "Compass", "°", "%", "V", "mil" };
@@ -132,6 +132,6 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
     public struct Rt60SumColumn_t
     {
-        public int id;
+        public Rt60RecType id;
     }
 }

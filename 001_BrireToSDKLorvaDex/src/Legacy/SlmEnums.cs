@@ -15,6 +15,17 @@ namespace BrireTo.SDK.LorvaDex.Legacy
     }
 
     /// <summary>
+    /// A weighting as the label helpers index it.
+    /// </summary>
+    public enum WeightingOption
+    {
+        Aweight = 0,
+        Cweight = 1,
+        Zweight = 2,
+        Bweight = 3
+    }
+
+    /// <summary>
     /// Detector as the meter's controls index it (0..3 => Fast, Slow, Unweighted, Impulse).
     /// </summary>
     public enum DetectorNdx : byte
@@ -137,6 +148,13 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         BroadbandCorrection = 0x400,
         CartMode = 0x800,
         Tonality = 0x1000
+    }
+
+    [Flags]
+    public enum SlmAvailableOptions : uint
+    {
+        Opt13OBA = PurchasedOption.ThirdOba,
+        OptOBA = PurchasedOption.FullOba
     }
 
     [Flags]

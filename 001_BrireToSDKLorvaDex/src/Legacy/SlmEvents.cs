@@ -13,12 +13,12 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public int ExcTHIndex { get; set; }
         public int EventRecordVersion { get; set; }
         public uint StartTime { get; set; }
-        public double StartTimeMicro { get; set; }
+        public float StartTimeMicro { get; set; }
         public float Duration { get; set; }
         public float Leq { get; set; }
         public float MaxSPL { get; set; }
         public uint MaxSPLTime { get; set; }
-        public double MaxSPLTimeMicro { get; set; }
+        public float MaxSPLTimeMicro { get; set; }
         public float PeakMax { get; set; }
         public float TrigLevel { get; set; }
         public float TriggerLevel { get; set; }
@@ -120,8 +120,9 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public float Peak { get; set; }
         public uint PeakMaxTime { get; set; }
         public float[] LnValues { get; set; } = new float[SlmConstants.NumLns];
+        public float[] LnPercents { get; set; } = new float[SlmConstants.NumLns];
         public float[] TWA { get; set; } = new float[SlmConstants.DoseChannels];
-        public EventCounter_t[] ExceedCnts { get; set; } = new EventCounter_t[SlmConstants.NumEventCounters];
+        public ExceedCount_t[] ExceedCnts { get; set; } = new ExceedCount_t[SlmConstants.NumEventCounters];
         public Overload_t CurrentOverloads { get; set; }
         public SpectraInfo_t FullOctaveSpectra { get; set; } = SpectraInfo_t.Create(SlmConstants.FullOctave);
         public SpectraInfo_t ThirdOctaveSpectra { get; set; } = SpectraInfo_t.Create(SlmConstants.ThirdOctave);
@@ -136,10 +137,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
     }
 
     /// <summary>
-    /// The measurement-history intervals and the Ln percentiles they report.
+    /// Count and seconds of one exceedance trigger within an interval.
     /// </summary>
-    public class IntervalList : List<IntervalInfo>
+    public struct ExceedCount_t
     {
-        public float[] LnPercents { get; set; } = new float[SlmConstants.NumLns];
+        public int count;
+        public float duration;
     }
 }

@@ -127,6 +127,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public float Bw { get; set; }
         public float BwEff { get; set; }
         public float CriticalBw { get; set; }
+        public float Bw3dB { get; set; }
         public int CritBandStart { get; set; }
         public int CritBandEnd { get; set; }
         public bool GoodRegLine { get; set; } = true;
@@ -183,7 +184,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         /// <summary>
         /// Hz between lines: the span over the number of lines.
         /// </summary>
-        public double GetResolution() => GetSpanHz() / (double)GetNumLines();
+        public float GetResolution() => GetSpanHz() / GetNumLines();
 
         public string GetWindowAsString() => Window switch
         {

@@ -70,23 +70,33 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         #region Exposure
 
         /// <summary>
-        /// Sound exposure level: Leq plus 10 log of the run time in seconds.
+        /// Sound exposure level of the run: Leq plus 10 log of the run time in seconds.
         /// </summary>
-        public float GetSEL()
+        public float GetSEL() => GetSEL(Leq, RunTime);
+
+        /// <summary>
+        /// Sound exposure level of a level held for the given seconds.
+        /// </summary>
+        public float GetSEL(float leq, float seconds)
         {
-            if (RunTime <= 0 || Leq <= LDConstants.InvalidVal) return LDConstants.InvalidVal;
-            return (float)(Leq + 10 * Math.Log10(RunTime));
+            if (seconds <= 0 || leq <= LDConstants.InvalidVal) return LDConstants.InvalidVal;
+            return (float)(leq + 10 * Math.Log10(seconds));
         }
 
         /// <summary>
-        /// A-weighted sound exposure in Pa²h over the run (hours = 0) or normalised to the given
+        /// A-weighted sound exposure of the run in Pa²h (hours = 0) or normalised to the given
         /// hours (8 for EA8, 40 for EA40).
         /// </summary>
-        public float GetSE(int hours)
+        public float GetSE(int hours) => GetSE(hours, LAeq, RunTime);
+
+        /// <summary>
+        /// Sound exposure in Pa²h of a level held for the given seconds, or normalised to hours.
+        /// </summary>
+        public float GetSE(int hours, float leq, float seconds)
         {
-            if (LAeq <= LDConstants.InvalidVal) return LDConstants.InvalidVal;
-            var t = hours > 0 ? hours : RunTime / 3600.0;
-            return (float)(RefPressure * RefPressure * Math.Pow(10, LAeq / 10.0) * t);
+            if (leq <= LDConstants.InvalidVal) return LDConstants.InvalidVal;
+            var t = hours > 0 ? hours : seconds / 3600.0;
+            return (float)(RefPressure * RefPressure * Math.Pow(10, leq / 10.0) * t);
         }
 
         #endregion

@@ -143,7 +143,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         #region Histories
 
-        public IntervalList Intervals { get; } = new IntervalList();
+        public List<IntervalInfo> Intervals { get; } = new List<IntervalInfo>();
         public List<EventInfo> Events { get; } = new List<EventInfo>();
         public SessionLog SessionLog { get; } = new SessionLog();
         public TimeHistoryManager THMngr { get; } = new TimeHistoryManager();

@@ -134,7 +134,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public float GetFftData(FftLevel level, int bin, VsqConvert c) => FftOverall.GetData(level, bin, c);
         public float GetFftFrequencySpan() => FftOverall.GetSpanHz();
         public int GetFftNumLines() => FftOverall.GetNumLines();
-        public double GetFftResolution() => FftOverall.GetResolution();
+        public float GetFftResolution() => FftOverall.GetResolution();
 
         /// <summary>
         /// The tone seek step in dB.
@@ -149,7 +149,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         /// <summary>
         /// The frequency (Hz) of FFT line n.
         /// </summary>
-        public double GetFrequencyFromLine(int line) => line * GetFftResolution();
+        public float GetFrequencyFromLine(int line) => line * GetFftResolution();
 
         #endregion
     }
