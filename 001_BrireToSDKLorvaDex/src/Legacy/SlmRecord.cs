@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.MetaData;
@@ -143,7 +144,14 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         public override bool TmsEnabled => false;
 
-        public override long GetTimeHistoryTimestamp(int entryNum) => StartTime + entryNum;
+        /// <summary>
+        /// The time of a time-history entry: its own stamp, or for an entry not read the start
+        /// plus that many sample periods.
+        /// </summary>
+        public override long GetTimeHistoryTimestamp(int entryNum) =>
+            entryNum >= 0 && entryNum < THMngr.THRecs.Count
+                ? THMngr.THRecs[entryNum].TimeStamp
+                : StartTime + (long)(entryNum * GetTimeHistorySamplePeriod());
 
         public override string GetMicrophoneInfo() => PreampName ?? string.Empty;
 
@@ -153,5 +161,16 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         }
 
         #endregion
+
+        /// <summary>
+        /// Releases the streams of the session's voice and sound recordings.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                foreach (var sr in SessionLog.VoiceData.Concat(SessionLog.AudioData))
+                    sr.DataStream?.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }
