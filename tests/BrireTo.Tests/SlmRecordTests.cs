@@ -5,6 +5,8 @@ using BrireTo.SDK.LorvaDex.Archive;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Core.ReportGen;
 using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.MetaData;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace BrireTo.Tests
@@ -188,6 +190,33 @@ namespace BrireTo.Tests
             // L10 of a table whose 4 samples sit at 0.2 and 0.3 dB.
             Assert.Equal(0.3f, rec.GetLn(0), 3);
             Assert.Equal(ms.Length, ms.Position);
+        }
+    
+        [Fact]
+        public void MetadataIsAppendedAfterTheMeterDataWithAManifestTrailer()
+        {
+            var meta = new MetaDataRecord();
+            meta.GeneralBlock.GeneralInfo.User = "u1";
+            meta.ManifestBlock.NextMetaBlockPos = 100;
+            var ms = new MemoryStream();
+            ms.Write(new byte[120]);
+            meta.AppendMetaBlocks(ms);
+
+            // The last 8 bytes: the manifest token, then the manifest's offset from the end.
+            var br = new BinaryReader(ms);
+            ms.Seek(-8, SeekOrigin.End);
+            Assert.Equal((int)BlockToken.Manifest, br.ReadInt32());
+            ms.Seek(br.ReadInt32(), SeekOrigin.End);
+            var hdr = new[] { br.ReadUInt32(), br.ReadUInt32(), br.ReadUInt32(), br.ReadUInt32(), br.ReadUInt32() };
+            Assert.Equal(((uint)BlockTag.Manifest, (uint)BlockToken.Manifest), (hdr[0], hdr[4]));
+            var mf = JsonConvert.DeserializeObject<ManifestMetaBlock>(Encoding.UTF8.GetString(br.ReadBytes((int)hdr[1] - 20)));
+            Assert.Equal(6, mf.BlockList.Count);
+            Assert.Equal((BlockTag.GeneralInfo, 100L), (mf.BlockList[0].BlockTag, mf.BlockList[0].Offset));
+
+            ms.Position = 100;
+            var gh = new[] { br.ReadUInt32(), br.ReadUInt32(), br.ReadUInt32(), br.ReadUInt32(), br.ReadUInt32() };
+            var gi = JsonConvert.DeserializeObject<GeneralMetaBlock>(Encoding.UTF8.GetString(br.ReadBytes((int)gh[1] - 20)));
+            Assert.Equal(("u1", (uint)BlockTag.BLOCK_GENERAL), (gi.GeneralInfo.User, gh[0]));
         }
     }
 }
