@@ -163,7 +163,7 @@ namespace BrireTo.Tests
         public void MeasurementHistoryRowsLineUpWithTheirHeaders()
         {
             var rec = NewRecord();
-            rec.MeasSettings = new MeasSettingsSpartan_t { LNEnable = PropOnOff_t.PROP_ON, LNPerc1 = 10, LNPerc2 = 50, LNPerc3 = 90 };
+            rec.MeasSettings = new MeasSettingsSpartan_t { LNEnable = PropOnOff_t.PROP_ON, LNTimeWeighting = DetectorSelect_t.DETECTOR_SLOW, LNPerc1 = 10, LNPerc2 = 50, LNPerc3 = 90 };
             rec.SetLnPercentiles();
             var interval = new SpartanInterval { StartTime = Start, RunTime = 60, PauseTime = 5, LnValues = new float[] { 71, 65, 60, 0, 0, 0 } };
             interval.Lweq[0] = 68.24f;
@@ -181,7 +181,7 @@ namespace BrireTo.Tests
             Assert.Equal("2023-11-14", (string)row[1]);
             Assert.Equal(" 00:01:05.0", (string)row[3]);
             Assert.Equal("68.2", (string)row[headers.IndexOf("L<sub>Aeq</sub>")]);
-            Assert.Equal("79.5", (string)row[headers.IndexOf("L<sub>AFmax</sub>")]);
+            Assert.Equal("79.5", (string)row[headers.IndexOf("L<sub>ASmax</sub>")]);
             Assert.Equal("65.00", (string)row[headers.IndexOf("L<sub>AS</sub> <sub>50.0</sub>")]);
             Assert.Equal(2, (int)row[row.Count - 2]);
         }

@@ -11,10 +11,10 @@ namespace BrireTo.SDK.LorvaDex.Core
 
     public enum DetectorSelect_t
     {
-        DETECTOR_SLOW,
         DETECTOR_FAST,
-        DETECTOR_IMPULSE,
-        DETECTOR_LINEAR
+        DETECTOR_SLOW,
+        DETECTOR_LINEAR,
+        DETECTOR_IMPULSE
     }
 
     public enum DoseMode_t

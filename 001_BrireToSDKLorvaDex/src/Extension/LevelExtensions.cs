@@ -8,9 +8,10 @@ namespace BrireTo.SDK.LorvaDex.Extension
     public static class LevelExtensions
     {
         /// <summary>
-        /// A linear squared level in dB (see SlmConvert.ToDecibels).
+        /// A linear squared level in dB; with limit, a value that is not positive gives the
+        /// invalid level instead of minus infinity.
         /// </summary>
-        public static float ToDecibels(this float value, bool limit) => SlmConvert.ToDecibels(value, limit);
+        public static float ToDecibels(this float value, bool limit) => (float)((double)value).ToDecibels(limit);
 
         /// <summary>
         /// The same in double precision (limited), also for a float given no limit argument.
