@@ -537,10 +537,10 @@ namespace BrireTo.SDK.TelvoTec
                     dataRec.DeviceInfo = m_overallFile.deviceInfo;
                     // These strings are fixed-size char arrays, so padding NULs are trimmed from
                     // both ends.
-                    dataRec.Model = new string(m_overallFile.deviceInfo.Model.value).Trim('\0');
-                    dataRec.SerialNumber = new string(m_overallFile.deviceInfo.SerialNumber.value).Trim('\0');
-                    dataRec.FwVersion = new string(m_overallFile.deviceInfo.FWVersion.value).Trim('\0');
-                    dataRec.Manufacturer = new string(m_overallFile.deviceInfo.Manufacturer.value).Trim('\0');
+                    dataRec.Model = m_overallFile.deviceInfo.Model.Trim('\0');
+                    dataRec.SerialNumber = m_overallFile.deviceInfo.SerialNumber.Trim('\0');
+                    dataRec.FwVersion = m_overallFile.deviceInfo.FWVersion.Trim('\0');
+                    dataRec.Manufacturer = m_overallFile.deviceInfo.Manufacturer.Trim('\0');
                     ++parseSuccesses;
                 }
             }

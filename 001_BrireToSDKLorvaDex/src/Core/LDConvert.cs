@@ -15,7 +15,7 @@ namespace BrireTo.SDK.LorvaDex.Core
         /// <summary>
         /// Reads a sequential struct from the bytes at offset.
         /// </summary>
-        public static T ByteArrayToStruct<T>(byte[] buffer, int offset) where T : struct
+        public static T ByteArrayToStruct<T>(byte[] buffer, int offset = 0) where T : struct
         {
             var handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
             try

@@ -17,5 +17,8 @@ namespace BrireTo.SDK.LorvaDex.Core
 		MeasHist		=	0x20,
 		AgencyApproval	=	0x40,
 		ALL				=	All,
+		SectOverall		=	Overall,
+		FileAndOverallHeaders	=	Overall,
+		SpartanFileHistMeasHistory	=	MeasHist,
 	}
 }

@@ -23,5 +23,21 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         // First 721/821 firmware whose measurement history carries Ln values and octave data.
         public const string X21MeasHistLnAvailableVersion = "1.200";
         public const string X21MeasHistObaAvailableVersion = "1.200";
+        // Lowest block versions the overall section parser accepts: the struct versions the
+        // present layouts (DeviceInfoSpartan_t, SysSettingsSpartan_t, ...) stand for.
+        public const int DeviceInfoVersion = 3;
+        public const int SystemSettingsVersion = 4;
+        public const int MeasSettingsVersion = 3;
+        public const int OverallDataVersion = 2;
+        public const int ObaDataVersion = 1;
+        public const int ExcdDataVersion = 1;
+        public const int LnDataVersion = 1;
+        public const int DailyDataVersion = 1;
+        public const int ProfileDataVersion = 1;
+        public const int RangeDataVersion = 1;
+        public const int PrePostCalVersion = 2;
+        // Floats in the profile and range blocks (OverallDataFileSpartan_t.profileData/rangeData).
+        public const int ProfileGraphPoints = 120;
+        public const int RangeDataSize = 65;
     }
 }

@@ -33,7 +33,7 @@ namespace BrireTo.SDK.TelvoTec.Interface
         /// <summary>
         /// By default reads all blocks, starting at the first record, with a record count of one.
         /// </summary>
-        Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName, SpartanFileBlock blockSelect = SpartanFileBlock.ALL, int index = 0, int numRecords = 1);
+        Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName, SpartanFileBlock blockSelect = SpartanFileBlock.ALL, int shotNumber = 0, int offsetFileBytes = 1);
     }
 
     public interface ILDTranslator : IDisposable
