@@ -17,6 +17,7 @@
 //   -indicators <n>  the status "indicators" bits (default 0).
 //   -r <dir>         resources folder, served zipped as resources.zip (else a zip of its status).
 //   -idle <seconds>  exits after this long with no request (default 600; 0 = never).
+//   -host <address>  another loopback address served too (e.g. 127.0.0.2, a "remote" meter).
 // Probe mode: "HttpLD.exe inbootmode <serial> <meterType int>" exits 1 when the program's folder
 // holds a file named "bootmode_<serial>" (that meter shows its boot loader), 0 when it does not,
 // and 2 when the serial or the type is missing or the type is not a number.
@@ -98,6 +99,7 @@ namespace BrireTo.Stubs.HttpLD
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Prefixes.Add($"http://localhost:{port}/");
+            if (opt.TryGetValue("-host", out v)) listener.Prefixes.Add($"http://{v}:{port}/");
             try { listener.Start(); }
             catch (Exception e) { Console.Error.WriteLine($"HttpLD cannot listen on {port}: {e.Message}"); return 3; }
             Console.WriteLine($"HttpLD listening on 127.0.0.1:{port}");

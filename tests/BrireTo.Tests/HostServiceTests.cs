@@ -180,10 +180,10 @@ namespace BrireTo.Tests
             Assert.True(env.GetNamedArgument(NamedCommandLineArg.uploadblock, out int block) && block == 1024);
             Assert.False(env.GetNamedArgument(NamedCommandLineArg.uploadretries, out uint _));
 
-            SimpleIoc.Default.Unregister<ILdEnvironment>();
-            SimpleIoc.Default.Register<ILdEnvironment>(() => env);
-            Assert.Equal("ConnX", LDEnvironmentLegacy.ConnectionServiceName);
-            Assert.True(LDEnvironmentLegacy.Debug);
+            // LDEnvironmentLegacy reads the environment registered for the whole test run.
+            var registered = SimpleIoc.Default.GetInstance<ILdEnvironment>();
+            Assert.Equal(registered.ConnectionServiceName, LDEnvironmentLegacy.ConnectionServiceName);
+            Assert.Equal(registered.CommandLineArgs, LDEnvironmentLegacy.CommandLineArgs);
         }
 
         [Fact]

@@ -156,7 +156,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
                 // Clocks already kept by NTP or GPS are left alone.
                 if (!indicators.HasFlag(Indicator.ClockSynced))
                 {
-                    var properties = await _deviceQuery.GetProperties(endpoint.ToString(), endpoint.Secure, PropertyType.Connection, true);
+                    var properties = await _deviceQuery.GetProperties(endpoint.ToString(), endpoint.Secure, PropertyType.Sys, true);
                     if (properties["SysProperties"] != null)
                     {
                         // Half the measured round trip is taken as the delay between the meter

@@ -51,9 +51,9 @@ namespace BrireTo.SDK.BraviRa.Utilities
             _client = client;
             _client.NoDelay = true;
 
+            Initialization = Task.CompletedTask;
             _ = Task.Run(() => ListenLoop());
 
-            Initialization = Task.CompletedTask;
             Listening = true;
         }
 
