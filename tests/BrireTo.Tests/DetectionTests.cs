@@ -174,7 +174,7 @@ namespace BrireTo.Tests
             var entries = new[]
             {
                 new KnownMeterEntry { Id = 1, Type = MeterType.M831C, SerialNumber = "1001", Nickname = "North" },
-                new KnownMeterEntry { Id = 1, Type = MeterType.M831C, SerialNumber = "1002", ActiveHost = "10.0.0.9", ActivePort = 80, FixedSite = true },
+                new KnownMeterEntry { Id = 1, Type = MeterType.M831C, SerialNumber = "1002", ActiveHost = "127.0.0.5", ActivePort = 80, FixedSite = true },
                 new KnownMeterEntry { Id = 4, Type = MeterType.M831C, SerialNumber = "1003" },
             };
             var text = JsonConvert.SerializeObject(entries);
@@ -221,6 +221,21 @@ namespace BrireTo.Tests
 
             using var reader = new KnownMeterReader(_options, _dsp, _logs);
             Assert.Equal(new[] { "1 North True 1001", "3  False 1003" }, reader.Items.Select(i => $"{i.Id} {i.Nickname} {i.Hidden} {i.SerialNumber}"));
+        }
+
+        [Theory]
+        [InlineData("{\"Id\":2,\"SerialNumber\":\"12\"}", "1 2")]
+        [InlineData("{\"Id\":2,\"SerialNumber\":\"12\",", "1 2")]
+        [InlineData("{\"Id\":2,\"SerialNumber\":\"12\"", "1 2")]
+        [InlineData("{\"Id\":2}]]", "")]
+        public void ACutListIsClosedWhereItWasCut(string tail, string ids)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(MiscFile("x")));
+            File.WriteAllText(MiscFile("knownmeterlist.json"), "[{\"Id\":1,\"SerialNumber\":\"11\"}," + tail);
+            using var reader = new KnownMeterReader(_options, _dsp, _logs);
+            Assert.Equal(ids, string.Join(" ", reader.Items.Select(i => i.Id)));
+            Assert.True(reader.HadParseIssue);
+            Assert.Single(Directory.GetFiles(Path.GetDirectoryName(MiscFile("x")), "*.recovery"));
         }
 
         [Fact]
@@ -443,6 +458,10 @@ namespace BrireTo.Tests
                 using (var status = await added.NewConnection.ConnectAsync())
                     Assert.Equal("6001", (string)status.Json["Status"]["sSerialNumber"]);
                 Assert.Same(added.NewConnection, service.GetActiveConnections().Single());
+
+                // A second launch finds the running server on its singleton pipe and starts none.
+                proc.LaunchConnectionServer();
+                Assert.Single(Process.GetProcessesByName("MelmeRenerver"));
 
                 await service.SetNickname(id, "Pole 2");
                 await service.Exclude(id);

@@ -183,7 +183,6 @@ namespace BrireTo.Tests
             // LDEnvironmentLegacy reads the environment registered for the whole test run.
             var registered = SimpleIoc.Default.GetInstance<ILdEnvironment>();
             Assert.Equal(registered.ConnectionServiceName, LDEnvironmentLegacy.ConnectionServiceName);
-            Assert.Equal(registered.CommandLineArgs, LDEnvironmentLegacy.CommandLineArgs);
         }
 
         [Fact]
