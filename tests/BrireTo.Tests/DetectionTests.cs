@@ -52,6 +52,7 @@ namespace BrireTo.Tests
             SimpleIoc.Default.Register<ILdEnvironment>(() => env);
             SimpleIoc.Default.Register<IHttpClientFactory>(() => new HttpClientFactory());
             _ = LDEnvironmentLegacy.CommandLineArgs;
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
         }
 
         public static ushort FreePort()
