@@ -24,39 +24,20 @@ namespace BrireTo.Tests
 {
     /// <summary>
     /// The meter daemon stand-in (stubs/HttpLD) started as a network meter on 127.0.0.1 for the
-    /// tests of a class. The host services the connection layer resolves are registered once; the
-    /// environment's "-hld" and "-r" arguments point at the stand-in and a resources folder (the
-    /// legacy environment keeps the first one it is asked for, for the whole test run).
+    /// tests of a class; the host services it needs are registered once for the run (DetectionHost).
     /// </summary>
     public sealed class HttpLDMeter : IDisposable
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "BrireTo-conn-" + Guid.NewGuid().ToString("N"));
         public static readonly string Resources = Path.Combine(Root, "res");
 
-        /// <summary>
-        /// The stand-in's build output: stubs/HttpLD/bin/&lt;configuration&gt;/&lt;framework&gt;, like this
-        /// test project's own.
-        /// </summary>
-        public static string Folder
-        {
-            get
-            {
-                var framework = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-                var dir = framework;
-                while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs", "HttpLD"))) dir = dir.Parent;
-                return Path.Combine(dir.FullName, "stubs", "HttpLD", "bin", framework.Parent.Name, framework.Name);
-            }
-        }
+        public static string Folder => Path.GetDirectoryName(DetectionHost.Stub("HttpLD", "HttpLD.exe"));
 
         static HttpLDMeter()
         {
             Directory.CreateDirectory(Resources);
             File.WriteAllText(Path.Combine(Resources, "app.js"), "var page = 1;");
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
-            if (!SimpleIoc.Default.IsRegistered<IHttpClientFactory>()) SimpleIoc.Default.Register<IHttpClientFactory>(() => new HttpClientFactory());
-            var env = new LDEnvironment(new FileDataStoreProvider(Root), new NoOpFileSystemHelper(), new[] { "-hld", Folder, "-r", Resources });
-            SimpleIoc.Default.Unregister<ILdEnvironment>();
-            SimpleIoc.Default.Register<ILdEnvironment>(() => env);
         }
 
         private readonly Process _process;
@@ -70,15 +51,6 @@ namespace BrireTo.Tests
             Port = ushort.Parse(line.Substring(line.LastIndexOf(':') + 1));
         }
 
-        public static ushort FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = (ushort)((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         public void Dispose()
         {
             using (var client = new HttpClient())
@@ -89,6 +61,7 @@ namespace BrireTo.Tests
         }
     }
 
+    [Collection("processes")]
     public class ConnectionTests : IClassFixture<HttpLDMeter>
     {
         private readonly HttpLDMeter _meter;
@@ -179,7 +152,7 @@ namespace BrireTo.Tests
         public async Task DaemonIsStartedOnAFreePortAnsweredAndClosed()
         {
             var jobs = new Jobs();
-            var factory = new DaemonFactory(new PortProvider(HttpLDMeter.FreePort()), jobs);
+            var factory = new DaemonFactory(new PortProvider(DetectionHost.FreePort()), jobs);
             var connString = DaemonConnection.BuimelmeRentring(ConnectionType.Usb, "4321", "M831C", 0);
             var args = $"-p 0 -d {(int)DeviceType.Slm} -c {connString} -r \"{StartProcess.Instance.ResolveHLDResourcePath()}\"";
             var p = new ConnectionParams { connectionType = ConnectionType.USB, meterType = MeterType.M831C, serialNumber = "4321", host = "127.0.0.1", daemonPath = StartProcess.Instance.ResolveHLDPath(), daemonArgs = args };

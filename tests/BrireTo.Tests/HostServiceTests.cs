@@ -179,6 +179,10 @@ namespace BrireTo.Tests
             Assert.Equal(5u, env.FileUploadRetries);
             Assert.True(env.GetNamedArgument(NamedCommandLineArg.uploadblock, out int block) && block == 1024);
             Assert.False(env.GetNamedArgument(NamedCommandLineArg.uploadretries, out uint _));
+
+            // LDEnvironmentLegacy reads the environment registered for the whole test run.
+            var registered = SimpleIoc.Default.GetInstance<ILdEnvironment>();
+            Assert.Equal(registered.ConnectionServiceName, LDEnvironmentLegacy.ConnectionServiceName);
         }
 
         [Fact]
