@@ -7,7 +7,6 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LorvaDex.Reader;
 using BrireTo.SDK.TelvoTec.Interface;
 using BrireTo.SDK.TelvoTec.Base;
 namespace BrireTo.SDK.TelvoTec

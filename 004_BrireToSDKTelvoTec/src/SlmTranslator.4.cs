@@ -5,7 +5,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LDStringsStd;
 using BrireTo.SDK.TelvoTec.Base;
 using BrireTo.SDK.TelvoTec.Interface;
 

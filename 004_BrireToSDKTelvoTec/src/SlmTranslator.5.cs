@@ -6,12 +6,12 @@ namespace BrireTo.SDK.TelvoTec
    using System.Runtime.InteropServices;
    using System.Text;
 
-   using LDCommonStd.Core;
-   using LDCommonStd.Legacy;
-   using LDCommonStd.Utilities;
+   using BrireTo.SDK.LorvaDex.Core;
+   using BrireTo.SDK.LorvaDex.Legacy;
+   using BrireTo.SDK.LorvaDex.Utilities;
 
-   using LDTranslatorStd.Base;
-   using LDTranslatorStd.Interface;
+   using BrireTo.SDK.TelvoTec.Base;
+   using BrireTo.SDK.TelvoTec.Interface;
 
    public partial class SlmTranslator : TranslatorBase
    {
@@ -441,7 +441,7 @@ namespace BrireTo.SDK.TelvoTec
                   // regardless of FullAndThird, allow user to pick order
                   thRec.RecordNum = h;
 
-                  var upperMetricIndex = slm.THMngr.NumTimeHistoryItems;
+                  var upperMetricIndex = slm.THMngr.NumTimeHistoryItems();
 
                   var curFullOctIndex = 0;
                   var curThirdOctIndex = 0;
@@ -474,7 +474,7 @@ namespace BrireTo.SDK.TelvoTec
                            }
                            else
                            {
-                              fs.Read(array: levelBytes, count: FloatSize, offset: 0);
+                              fs.Read(buffer: levelBytes, count: FloatSize, offset: 0);
                               levelLinear = BitConverter.ToSingle(value: levelBytes, startIndex: 0);
                            }
                            thRec.THFloatVals[curFloatIndex++] = SlmConvert.ToDecibels(leq: levelLinear, peaklike: true);
@@ -492,7 +492,7 @@ namespace BrireTo.SDK.TelvoTec
                               }
                               else
                               {
-                                 fs.Read(array: levelBytes, count: FloatSize, offset: 0);
+                                 fs.Read(buffer: levelBytes, count: FloatSize, offset: 0);
                                  levelLinear = BitConverter.ToSingle(value: levelBytes, startIndex: 0);
                               }
 
@@ -511,7 +511,7 @@ namespace BrireTo.SDK.TelvoTec
                               }
                               else
                               {
-                                 fs.Read(array: levelBytes, count: FloatSize, offset: 0);
+                                 fs.Read(buffer: levelBytes, count: FloatSize, offset: 0);
                                  levelLinear = BitConverter.ToSingle(value: levelBytes, startIndex: 0);
                               }
                               thRec.THThirdOctaveOba[curThirdOctIndex, j] = SlmConvert.ToDecibels(leq: levelLinear, peaklike: true);
@@ -526,7 +526,7 @@ namespace BrireTo.SDK.TelvoTec
                            }
                            else
                            {
-                              fs.Read(array: levelBytes, count: FloatSize, offset: 0);
+                              fs.Read(buffer: levelBytes, count: FloatSize, offset: 0);
                               levelLinear = BitConverter.ToSingle(value: levelBytes, startIndex: 0);
 
                               if (THOptionType.DspRms == timeHistoryType && levelLinear <= -1e11f )

@@ -11,7 +11,7 @@ namespace BrireTo.SDK.TelvoTec
     /// <summary>
     /// Translator class for legacy LD *.slm files.
     /// </summary>
-    public partial class SlmTranslator : TranslatorBase, LDTranslatorStd.Interface.ILDTranslator, IDisposable, LDTranslatorStd.Interface.ISlmTranslator
+    public partial class SlmTranslator : TranslatorBase, BrireTo.SDK.TelvoTec.Interface.ILDTranslator, IDisposable, BrireTo.SDK.TelvoTec.Interface.ISlmTranslator
     {
         /// <summary>
         /// Process block_event, read all event records at once
@@ -19,7 +19,7 @@ namespace BrireTo.SDK.TelvoTec
         /// <param name="fs"></param>
         /// <param name="dataRec"></param>
         /// <param name="bi"></param>
-        private void ProcessBlockEventRecord(FileStream fs, LDTranslatorStd.Interface.IDataRecordInfo dataRec, BlockInfo bi)
+        private void ProcessBlockEventRecord(FileStream fs, BrireTo.SDK.TelvoTec.Interface.IDataRecordInfo dataRec, BlockInfo bi)
         {
             SlmRecord rec = dataRec.Record as SlmRecord;
             if (rec != null)
@@ -173,7 +173,7 @@ namespace BrireTo.SDK.TelvoTec
         /// <param name="dataRec"></param>
         /// <param name="bi"></param>
         /// <param name="ethOffset"></param>
-        private void ProcessBlockEventTimeHistory(FileStream fs, LDTranslatorStd.Interface.IDataRecordInfo dataRec, BlockInfo bi, long ethOffset)
+        private void ProcessBlockEventTimeHistory(FileStream fs, BrireTo.SDK.TelvoTec.Interface.IDataRecordInfo dataRec, BlockInfo bi, long ethOffset)
         {
             SlmRecord rec = dataRec.Record as SlmRecord;
             if (rec != null)
@@ -292,7 +292,7 @@ namespace BrireTo.SDK.TelvoTec
         /// <param name="fs"></param>
         /// <param name="dataRec"></param>
         /// <param name="bi"></param>
-        private void ProcessBlockOverload(FileStream fs, LDTranslatorStd.Interface.IDataRecordInfo dataRec, BlockInfo bi)
+        private void ProcessBlockOverload(FileStream fs, BrireTo.SDK.TelvoTec.Interface.IDataRecordInfo dataRec, BlockInfo bi)
         {
             SlmRecord rec = dataRec.Record as SlmRecord;
             if (rec != null)
@@ -317,7 +317,7 @@ namespace BrireTo.SDK.TelvoTec
         /// <param name="fs"></param>
         /// <param name="dataRec"></param>
         /// <param name="bi"></param>
-        private void ProcessBlockDailyNoise(FileStream fs, LDTranslatorStd.Interface.IDataRecordInfo dataRec, BlockInfo bi)
+        private void ProcessBlockDailyNoise(FileStream fs, BrireTo.SDK.TelvoTec.Interface.IDataRecordInfo dataRec, BlockInfo bi)
         {
             SlmRecord rec = dataRec.Record as SlmRecord;
             if (rec != null)
@@ -343,7 +343,7 @@ namespace BrireTo.SDK.TelvoTec
         /// <param name="fs"></param>
         /// <param name="dataRec"></param>
         /// <param name="bi"></param>
-        private void ProcessBlockGPS(FileStream fs, LDTranslatorStd.Interface.IDataRecordInfo dataRec, BlockInfo bi)
+        private void ProcessBlockGPS(FileStream fs, BrireTo.SDK.TelvoTec.Interface.IDataRecordInfo dataRec, BlockInfo bi)
         {
             SlmRecord rec = dataRec.Record as SlmRecord;
             if (rec != null)
@@ -368,7 +368,7 @@ namespace BrireTo.SDK.TelvoTec
         /// <param name="fs"></param>
         /// <param name="dataRec"></param>
         /// <param name="bi"></param>
-        private void ProcessBlockSpectralLn(FileStream fs, LDTranslatorStd.Interface.IDataRecordInfo dataRec, BlockInfo bi)
+        private void ProcessBlockSpectralLn(FileStream fs, BrireTo.SDK.TelvoTec.Interface.IDataRecordInfo dataRec, BlockInfo bi)
         {
             SlmRecord rec = dataRec.Record as SlmRecord;
             if (rec != null)
@@ -397,7 +397,7 @@ namespace BrireTo.SDK.TelvoTec
         /// <param name="fs"></param>
         /// <param name="dataRec"></param>
         /// <param name="bi"></param>
-        private void ProcessBlockWeather(FileStream fs, LDTranslatorStd.Interface.IDataRecordInfo dataRec, BlockInfo bi)
+        private void ProcessBlockWeather(FileStream fs, BrireTo.SDK.TelvoTec.Interface.IDataRecordInfo dataRec, BlockInfo bi)
         {
             SlmRecord rec = dataRec.Record as SlmRecord;
             if (rec != null)
@@ -427,7 +427,7 @@ namespace BrireTo.SDK.TelvoTec
         /// <param name="fs"></param>
         /// <param name="dataRec"></param>
         /// <param name="bi"></param>
-        private void ProcessBlockCalHistory(FileStream fs, LDTranslatorStd.Interface.IDataRecordInfo dataRec, BlockInfo bi)
+        private void ProcessBlockCalHistory(FileStream fs, BrireTo.SDK.TelvoTec.Interface.IDataRecordInfo dataRec, BlockInfo bi)
         {
             SlmRecord rec = dataRec.Record as SlmRecord;
             if (rec != null)
@@ -453,7 +453,7 @@ namespace BrireTo.SDK.TelvoTec
         /// <param name="fs"></param>
         /// <param name="dataRec"></param>
         /// <param name="bi"></param>
-        private void ProcessBlockCalCheckHistory(FileStream fs, LDTranslatorStd.Interface.IDataRecordInfo dataRec, BlockInfo bi)
+        private void ProcessBlockCalCheckHistory(FileStream fs, BrireTo.SDK.TelvoTec.Interface.IDataRecordInfo dataRec, BlockInfo bi)
         {
             SlmRecord rec = dataRec.Record as SlmRecord;
             if (rec != null)
@@ -496,7 +496,7 @@ namespace BrireTo.SDK.TelvoTec
         /// <param name="fs"></param>
         /// <param name="dataRec"></param>
         /// <param name="bi"></param>
-        private void ProcessBlockEnvPreampInfo(FileStream fs, LDTranslatorStd.Interface.IDataRecordInfo dataRec, BlockInfo bi)
+        private void ProcessBlockEnvPreampInfo(FileStream fs, BrireTo.SDK.TelvoTec.Interface.IDataRecordInfo dataRec, BlockInfo bi)
         {
             SlmRecord rec = dataRec.Record as SlmRecord;
             if (rec != null)
@@ -521,7 +521,7 @@ namespace BrireTo.SDK.TelvoTec
         /// <param name="fs"></param>
         /// <param name="dataRec"></param>
         /// <param name="bi"></param>
-        private void ProcessBlockEnvPreampData(FileStream fs, LDTranslatorStd.Interface.IDataRecordInfo dataRec, BlockInfo bi)
+        private void ProcessBlockEnvPreampData(FileStream fs, BrireTo.SDK.TelvoTec.Interface.IDataRecordInfo dataRec, BlockInfo bi)
         {
             SlmRecord rec = dataRec.Record as SlmRecord;
             if (rec != null)

@@ -1,8 +1,6 @@
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.TelvoTec.Interface;
-using BrireTo.SDK.TelvoTec.Legacy.Base;
-using BrireTo.SDK.TelvoTec.ObjectModel;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -269,7 +267,7 @@ namespace BrireTo.SDK.TelvoTec
         }
 
 #if !NETFX_CORE
-        public int Rt60CalcData(IDataRecordInfo dataRec, int posIndex)
+        public int Rt60CalcData(IDataRecordInfo dataRec, int posIndex = -1)
         {
             SlmRecord r = dataRec.Record as SlmRecord;
             if (r != null)

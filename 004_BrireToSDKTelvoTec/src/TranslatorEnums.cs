@@ -12,13 +12,4 @@ namespace BrireTo.SDK.TelvoTec
         HVM1_MERGED,
         LD7_MERGED
     }
-
-    /// <summary>
-    /// How the samples of an audio block are stored: Ogg Vorbis or 16-bit PCM wave.
-    /// </summary>
-    public enum AudioFormat
-    {
-        OGG,
-        WAV16
-    }
 }

@@ -66,5 +66,17 @@ namespace BrireTo.SDK.LorvaDex.Core
         public static DeviceType GetDeviceTypeFromMeterType(MeterType meterType) => meterType.GetDeviceTypeFromMeterType();
 
         public static int ConvertHoursToSeconds(int hours) => hours * 3600;
+
+        public static float ConvertMicroToMilliSeconds(uint microSeconds) => microSeconds / 1000f;
+
+        /// <summary>
+        /// UTF-8 text of the bytes up to the first zero byte (or all of them).
+        /// </summary>
+        public static string ByteArrayToString(byte[] bytes)
+        {
+            if (bytes == null) return string.Empty;
+            var n = Array.IndexOf(bytes, (byte)0);
+            return System.Text.Encoding.UTF8.GetString(bytes, 0, n < 0 ? bytes.Length : n);
+        }
     }
 }
