@@ -93,7 +93,7 @@ namespace BrireTo.SDK.LorvaDex.Core
     /// </summary>
     public class ProgressEventArgs : EventArgs
     {
-        public string Message { get; }
+        public string Message { get; set; }
         public int Percent { get; }
         public int Count { get; }
         public int Total { get; }
