@@ -6,6 +6,7 @@ using System.Text;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
+using BrireTo.SDK.TalmeDexStd;
 using BrireTo.SDK.TelvoTec;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -55,9 +56,9 @@ namespace BrireTo.Tests
         [Fact]
         public void Hvm2FileTranslatesIntoOneRecord()
         {
-            var (reply, info) = new Hvm200Translator().TranslateFileComplete(WriteHvm2(true), false);
+            var (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, WriteHvm2(true));
             Assert.Equal(ServiceResponse.Successful, reply.Response);
-            var rec = (HvmRecord)info.RecordList.Single().Record;
+            var rec = (HvmRecord)recs.Single();
             Assert.Equal(("HVM200", "2001", HvmType.Hvm200), (rec.Model, rec.SerialNumber, rec.DeviceType));
             Assert.Equal(LDConstants.Epoch.AddSeconds(Start), rec.MeasStartTime);
             Assert.Equal("a" + Environment.NewLine + "b", rec.Note);
@@ -75,8 +76,8 @@ namespace BrireTo.Tests
         [Fact]
         public void OverallOnlyReadsHeaderSetupAndSummary()
         {
-            var (reply, info) = new Hvm200Translator().TranslateOverallComplete(WriteHvm2(true));
-            var rec = (HvmRecord)info.RecordList.Single().Record;
+            var (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, WriteHvm2(true), overallOnly: true);
+            var rec = (HvmRecord)recs.Single();
             Assert.Equal(ServiceResponse.Successful, reply.Response);
             Assert.Equal((50f, 10, 0), ((float)Math.Round(rec.OvAeqX, 3), rec.Duration, rec.HVMSampleData.Count));
             Assert.Equal(HvmUnits.SelectUnitsCms, rec.SelectedUnits);
@@ -86,14 +87,14 @@ namespace BrireTo.Tests
         public void FileWithoutSummaryIsReported()
         {
             string file = WriteHvm2(false);
-            var (reply, info) = new Hvm200Translator().TranslateFileComplete(file);
+            var (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, file);
             Assert.Equal((ServiceResponse.NotImplemented, "No Summary data exists in the file"), (reply.Response, reply.Message));
-            Assert.Equal(2, ((HvmRecord)info.RecordList.Single().Record).HVMSampleData.Count);
+            Assert.Equal(2, ((HvmRecord)recs.Single()).HVMSampleData.Count);
 
             // An incomplete file still gives its header data when only the overall is asked for.
-            (reply, info) = new Hvm200Translator().TranslateOverallComplete(file);
+            (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, file, overallOnly: true);
             Assert.Equal(ServiceResponse.Successful, reply.Response);
-            Assert.Equal("2001", info.RecordList.Single().Record.SerialNumber);
+            Assert.Equal("2001", recs.Single().SerialNumber);
         }
 
         // The project's HVM100 layout constants.
@@ -133,9 +134,9 @@ namespace BrireTo.Tests
             File.WriteAllBytes(file, layout.Record(1, Start, "00:00:10", 1f, 0, 512, 0, 0, 5120, 0, 0, 0, 0, short.MaxValue)
                 .Concat(layout.Record(2, Start + 10, "00:00:05", 2f, 1024)).ToArray());
 
-            var (reply, info) = new Hvm100Translator().TranslateFileComplete(file, false);
+            var (reply, list) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm100, file);
             Assert.Equal(ServiceResponse.Success, reply.Response);
-            var recs = info.RecordList.Select(r => (HvmRecord)r.Record).ToList();
+            var recs = list.Cast<HvmRecord>().ToList();
             Assert.Equal(("1", "RUN00001.DAT", "HVM100", "1234", "1.2"), (recs[0].FileRegNum, recs[0].FileName, recs[0].Model, recs[0].SerialNumber, recs[0].FwVersion));
             Assert.Equal((2, 10, 1.4f), (recs[0].HVMSampleData.Count, recs[0].Duration, recs[0].Sum_X));
             var first = recs[0].HVMSampleData[0];
@@ -144,14 +145,14 @@ namespace BrireTo.Tests
             Assert.Equal(LDConstants.Epoch.AddSeconds(Start + 5), recs[0].Overloads.Single());
             Assert.Equal((1f, 2f), (recs[0].OvAeqX, recs[1].OvAeqX));
 
-            (reply, info) = new Hvm100Translator().TranslateFileComplete(file, true);
-            var merged = (HvmRecord)info.RecordList.Single().Record;
-            Assert.EndsWith("MergeResult: 2 file register(s) merged into 1 record(s)", reply.Message);
+            (reply, list) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm100, file, autoMerge: true);
+            var merged = (HvmRecord)list.Single();
+            Assert.Equal("2 file register(s) merged into 1 record(s)", reply.Message);
             Assert.Equal(("1, 2", 3, 15), (merged.FileRegNum, merged.HVMSampleData.Count, merged.Duration));
             Assert.Equal(((float)Math.Sqrt(2), 2f), (merged.OvAeqX, merged.OvAmaxX));
 
             File.AppendAllText(file, "x");
-            Assert.Equal(ServiceResponse.InvalidDataFile, new Hvm100Translator().TranslateFileComplete(file).Item1.Response);
+            Assert.EndsWith(": InvalidDataFile", Assert.Throws<Exception>(() => new TranslateManager().TranslateBinaryData(TranslateType.Hvm100, file)).Message);
         }
     }
 }

@@ -6,6 +6,7 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
+using BrireTo.SDK.TalmeDexStd;
 using BrireTo.SDK.TelvoTec;
 using BrireTo.SDK.TelvoTec.Utilities;
 using Xunit;
@@ -83,10 +84,10 @@ namespace BrireTo.Tests
         [Fact]
         public void TranslatesTheSectionsTheManifestLists()
         {
-            var (reply, info) = new SpartanTranslator().TranslateFileComplete(WriteFile(), SpartanFileBlock.All, shotNumber: 0, offsetFileBytes: 1);
+            var (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Spartan, WriteFile());
 
             Assert.Equal(ServiceResponse.Success, reply.Response);
-            var rec = (SpartanRecord)info.RecordList.Single().Record;
+            var rec = (SpartanRecord)recs.Single();
             Assert.Equal(("Spartan 821", "A1234", "run1", 8), (rec.Model, rec.SerialNumber, rec.DataFileName, rec.OverallDataVer));
             Assert.Equal(Start + 100, rec.OverallData.stopTime);
             Assert.True(rec.FileHadMetaRecord);
@@ -100,16 +101,16 @@ namespace BrireTo.Tests
         [Fact]
         public void ABlockWithAWrongCrcIsLeftOut()
         {
-            var (reply, info) = new SpartanTranslator().TranslateFileComplete(WriteFile(FileTagSpartan.OverallData));
+            var (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Spartan, WriteFile(FileTagSpartan.OverallData));
             Assert.Equal(ServiceResponse.Processed, reply.Response);
-            var rec = (SpartanRecord)info.RecordList.Single().Record;
+            var rec = (SpartanRecord)recs.Single();
             Assert.Equal("A1234", rec.SerialNumber);
             Assert.Null(rec.OverallData.detectors);
 
             // A wrong CRC on the manifest leaves nothing to read.
-            (reply, info) = new SpartanTranslator().TranslateFileComplete(WriteFile(FileTagSpartan.Manifest));
+            (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Spartan, WriteFile(FileTagSpartan.Manifest));
             Assert.Equal(ServiceResponse.BadData, reply.Response);
-            Assert.Empty(info.RecordList);
+            Assert.Empty(recs);
         }
     }
 }

@@ -76,9 +76,7 @@ namespace BrireTo.SDK.LorvaDex.Core
         Successful = Success,
         OK = Success,
         Processed,
-        Information,
         Initializing,
-        Warning,
         FileWarning,
         FilePaused,
         Error,
@@ -94,7 +92,11 @@ namespace BrireTo.SDK.LorvaDex.Core
         NoResponse,
         NotImplemented,
         TransferError,
-        Unknown
+        Unknown,
+        // The translators report a record translated with parse errors as Processed and one cut
+        // short as Timeout; TranslateManager keeps the records of Information and Warning replies.
+        Information = Processed,
+        Warning = Timeout
     }
 
     /// <summary>

@@ -1,0 +1,190 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Services;
+using BrireTo.SDK.TalmeDexStd;
+using Xunit;
+
+namespace BrireTo.Tests
+{
+    public class SlmTranslatorTests : IDisposable
+    {
+        const uint Start = 1700000000;
+        readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        readonly TranslateManager _tm = new TranslateManager();
+
+        public void Dispose() { _tm.Dispose(); Directory.Delete(_dir, true); }
+
+        static byte[] Bytes<T>(T value) where T : struct
+        {
+            var bytes = new byte[Marshal.SizeOf<T>()];
+            var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+            Marshal.StructureToPtr(value, handle.AddrOfPinnedObject(), false);
+            handle.Free();
+            return bytes;
+        }
+
+        static T Blank<T>() where T : struct => LDConvert.ByteArrayToStruct<T>(new byte[Marshal.SizeOf<T>()]);
+
+        static byte[] Block(BlockTag tag, int records, params byte[][] payload) =>
+            Bytes(new BlockHeader_t { tag = (uint)tag, length = (uint)(Marshal.SizeOf<BlockHeader_t>() + payload.Sum(p => p.Length)), records = (uint)records, ver = 3 })
+                .Concat(payload.SelectMany(p => p)).ToArray();
+
+        // One record of an 831 in C weighting, linear integration: 3600 s at LCeq 80 dB (LAeq 70) with
+        // its system, preferences, measurement, overall (LTm5 after it), noise floor, two
+        // measurement-history intervals and a start/stop session log; extra blocks go last.
+        static byte[] Record(string serial, params byte[][] extra)
+        {
+            var sys = Blank<SystemSettings_t>();
+            sys.XducerSensitivity.data = 50f;
+            var pref = Blank<UserPreferences_t>();
+            pref.Language.data = (int)Language.French;
+            var meas = Blank<MeasControls_t>();
+            meas.SlmFrequencyWeighting.data = (int)WeightingNdx.C;
+            meas.OverallTitle.data = "Site A";
+            var overall = Blank<slm2>();
+            overall.c.linear.level = 1e8f;
+            overall.a.linear.level = 1e7f;
+            overall.count = 36000;
+            overall.starttime = Start;
+            var nf = Blank<NoiseFloor_t>();
+            nf.noiseFloor[1] = 1e2f;
+            var log = new SessionLog_t { flags = (uint)ActionCause.Start, timestamp = Start, count = 1 };
+            var header = new DataFileHeader_t { version = "2.5", serialnum = serial, model = "831", longname = "run", began = Start, ended = Start + 3600, runtime = 3600, nummsmt = 2 };
+            header.size = Marshal.SizeOf(header);
+            var blocks = new[]
+            {
+                Bytes(header),
+                Block(BlockTag.System, 1, Bytes(sys)),
+                Block(BlockTag.Preferences, 1, Bytes(pref)),
+                Block(BlockTag.Meas_Props, 1, Bytes(meas), Encoding.ASCII.GetBytes("Setup1".PadRight(16, '\0'))),
+                Block(BlockTag.Overall, 1, Bytes(overall), BitConverter.GetBytes(1e9f)),
+                Block(BlockTag.NoiseFloor, 1, Bytes(nf)),
+                Block(BlockTag.Interval, 2, Bytes(overall), Bytes(Blank<slm2>())),
+                Block(BlockTag.SessionLog, 2, Bytes(log), Bytes(new SessionLog_t { flags = (uint)ActionCause.Stop, timestamp = Start + 3600 }))
+            };
+            return blocks.Concat(extra).SelectMany(b => b).ToArray();
+        }
+
+        // The .ldbin container: tag, device, version, record count, each record's length, records.
+        string LdBin(string name, params byte[][] records) => LdBin(name, 0, records);
+
+        string LdBin(string name, int lengthExcess, params byte[][] records)
+        {
+            var ints = new[] { (int)srmdatatype_e.SRMDATATYPE_Default, (int)DeviceId.FireFly, 1, records.Length }.Concat(records.Select(r => r.Length + lengthExcess));
+            var path = Path.Combine(_dir, name);
+            File.WriteAllBytes(path, ints.SelectMany(BitConverter.GetBytes).Concat(records.SelectMany(r => r)).ToArray());
+            return path;
+        }
+
+        static SlmRecord Single(Tuple<ServiceReply, System.Collections.Generic.IList<BrireTo.SDK.LorvaDex.Interface.ILDRecord>> r) => (SlmRecord)r.Item2.Single();
+
+        [Fact]
+        public void OneRecordFileTranslates()
+        {
+            var file = LdBin("run.ldbin", Record("1234567"));
+            var result = _tm.TranslateBinaryData(TranslateType.Slm, file);
+
+            Assert.Equal(ServiceResponse.Success, result.Item1.Response);
+            var rec = Single(result);
+            Assert.Equal((1234567, "831", MeterType.M831, 2.5f, "run.ldbin"), (rec.SerialNum, rec.Model, rec.MeterType, rec.FWVersion, rec.LdbinFileName));
+            Assert.Equal((50f, (int)Language.French, "Setup1", "Site A"), (rec.XducerSensitivity, rec.Language, rec.SetupName, rec.OverallTitle));
+            Assert.Equal((RmsWeightId.C, DetectorId.Fast), (rec.FrequencyWeighting, rec.Detector));
+            Assert.Equal((80f, 70f, 90f, 3600f, Start), (rec.Leq, rec.LAeq, rec.LTm5, rec.RunTime, rec.StartTime));
+            Assert.Equal(new[] { ActionCause.Start, ActionCause.Stop }, rec.SessionLog.RunRecords.Select(r => r.Type));
+            Assert.Equal(1e2f, rec.NFUnderNoiseFloor[1]);
+            Assert.Equal(2, rec.Intervals.Count);
+            Assert.Equal((80f, 3600f), (rec.Intervals[0].Leq, rec.Intervals[0].RunTime));
+        }
+
+        [Fact]
+        public void TwoRecordFileIsSplitIntoTwoFiles()
+        {
+            var result = _tm.TranslateBinaryData(TranslateType.Slm, LdBin("two.ldbin", Record("1111111"), Record("2222222")));
+
+            Assert.Equal(ServiceResponse.Processed, result.Item1.Response);
+            Assert.Equal(new[] { (1111111, "two_1.ldbin"), (2222222, "two_2.ldbin") }, result.Item2.Cast<SlmRecord>().Select(r => (r.SerialNum, r.LdbinFileName)));
+            Assert.True(File.Exists(Path.Combine(_dir, "two_2.ldbin")));
+        }
+
+        [Fact]
+        public void PropertiesOnlyStopsAfterTheSetupBlocks()
+        {
+            var result = _tm.ExtractProperties(TranslateType.Slm, LdBin("props.ldbin", Record("1234567")));
+
+            Assert.Equal(ServiceResponse.Success, result.Item1.Response);
+            var rec = Single(result);
+            Assert.Equal(("Setup1", RmsWeightId.C), (rec.SetupName, rec.FrequencyWeighting));
+            Assert.NotEqual(80f, rec.Leq);
+            Assert.Empty(rec.SessionLog.RunRecords);
+        }
+
+        [Fact]
+        public void TruncatedFilesAreReported()
+        {
+            // The length table promises more than the file holds, but every block is whole.
+            var result = _tm.TranslateBinaryData(TranslateType.Slm, LdBin("long.ldbin", 100, Record("1234567")));
+            Assert.Equal(ServiceResponse.Timeout, result.Item1.Response);
+            Assert.Contains("Success but file was truncated", result.Item1.Message);
+            Assert.Equal(80f, Single(result).Leq);
+
+            // Cut inside the session log, which is then missing: a critical section fails.
+            var cut = Record("1234567");
+            result = _tm.TranslateBinaryData(TranslateType.Slm, LdBin("cut.ldbin", 10, cut.Take(cut.Length - 10).ToArray()));
+            Assert.Equal(ServiceResponse.GetTimeoutError, result.Item1.Response);
+            Assert.Contains("error(s) in critical section(s)", result.Item1.Message);
+            Assert.Empty(result.Item2);
+        }
+
+        [Fact]
+        public void BadBlockHeaderIsSkippedByTheRescan()
+        {
+            var bad = Enumerable.Repeat((byte)0xFF, Marshal.SizeOf<BlockHeader_t>()).Concat(new byte[8]).ToArray();
+            var rec = Record("1234567");
+            var interval = Block(BlockTag.Interval, 1, Bytes(Blank<slm2>()));
+
+            // The rescan finds the interval block after the bad header.
+            var result = _tm.TranslateBinaryData(TranslateType.Slm, LdBin("bad.ldbin", rec.Concat(bad).Concat(interval).ToArray()));
+            Assert.Equal(ServiceResponse.Success, result.Item1.Response);
+            Assert.Equal(3, Single(result).Intervals.Count);
+
+            // With nothing after it, the missing section is named.
+            result = _tm.TranslateBinaryData(TranslateType.Slm, LdBin("badend.ldbin", rec.Concat(bad).ToArray()));
+            Assert.Equal(ServiceResponse.Processed, result.Item1.Response);
+            Assert.Contains("bad blocks of data", result.Item1.Message);
+            Assert.Equal(80f, Single(result).Leq);
+        }
+
+        [Fact]
+        public void LegacySlmdlArchivesAndRedirects()
+        {
+            var ms = new MemoryStream();
+            var bw = new BinaryWriter(ms);
+            bw.Write(1); bw.Write(2); bw.Write(2);
+            foreach (var serial in new[] { "0000001", "0000002" })
+            {
+                foreach (var s in new[] { "831", serial, "2.3", "a.001", "", "", "", "" }) { bw.Write((byte)s.Length); bw.Write(Encoding.Latin1.GetBytes(s)); }
+                bw.Write(Start); bw.Write(Start + 60); bw.Write(60f); bw.Write(0u);
+                bw.Write(new byte[4]);
+                foreach (var f in new[] { 71f, 71f, 75f, 90f, 40f, 110f }) bw.Write(f);
+                bw.Write(new byte[3 * 4 + 4 + 4 + 4]);
+            }
+            var slmdl = Path.Combine(_dir, "old.slmdl");
+            File.WriteAllBytes(slmdl, ms.ToArray());
+
+            var result = _tm.TranslateBinaryData(TranslateType.SlmXdr, slmdl);
+            Assert.Equal(ServiceResponse.Success, result.Item1.Response);
+            Assert.Equal(new[] { ("0000001", 71f), ("0000002", 71f) }, result.Item2.Cast<SlmRecord>().Select(r => (r.SerialNumber, r.Leq)));
+
+            // An .slmdl holding an .ldbin goes to the binary translator.
+            var file = LdBin("new.slmdl", Record("1234567"));
+            result = _tm.TranslateBinaryData(TranslateType.SlmXdr, file);
+            Assert.Equal(ServiceResponse.Success, result.Item1.Response);
+            Assert.Equal(1234567, Single(result).SerialNum);
+        }
+    }
+}
