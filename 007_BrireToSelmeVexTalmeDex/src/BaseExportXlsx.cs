@@ -10,8 +10,8 @@ using ClosedXML.Excel;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using BrireTo.SelmeVex.VelmeRa.Core;
-using BrireTo.SelmeVex.VelmeRa.Legacy;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
 
 namespace BrireTo.SelmeVex.TalmeDex {
     public abstract class BaseExportXlsx : IBaseExport {
@@ -1920,10 +1920,10 @@ namespace BrireTo.SelmeVex.TalmeDex {
 
                 var resourceLocation = string.Empty;
                 if (hvm) {
-                    resourceLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Resources\\HvmSpreadsheetStyles.xml";
+                    resourceLocation = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Resources", "HvmSpreadsheetStyles.xml");
                 }
                 else {
-                    resourceLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Resources\\SpreadsheetStyles.xml";
+                    resourceLocation = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Resources", "SpreadsheetStyles.xml");
                 }
                 using (var r = new StreamReader(resourceLocation)) {
                     var stylesdata = r.ReadToEnd();

@@ -6,10 +6,9 @@ using System.Text;
 using System.Data;
 using ClosedXML.Excel;
 
-using BrireTo.SelmeVex.VelmeRa;
-using BrireTo.SelmeVex.VelmeRa.Core;
-using BrireTo.SelmeVex.VelmeRa.Legacy;
-using BrireTo.SelmeVex.VelmeRa.Collections;
+using BrireTo.SDK.LorvaDex;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
 
 namespace BrireTo.SelmeVex.TalmeDex
 {
@@ -139,7 +138,7 @@ namespace BrireTo.SelmeVex.TalmeDex
             r++;
 
             str = "Serial Number";
-            val = (float)rec.SerialNumber;
+            val = (float)rec.SerialNum;
             // A seven-digit zero-padded format, so serial 1234 shows as 0001234.
             fmt = "0000000";
             AddSummaryRow(ws, r, c, str, val, null, null, fmt);

@@ -7,11 +7,11 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using ClosedXML.Excel;
-using BrireTo.SelmeVex.VelmeRa.Core;
-using BrireTo.SelmeVex.VelmeRa.Legacy;
-using BrireTo.SelmeVex.VelmeRa.Utilities;
-using static BrireTo.SelmeVex.VelmeRa.Legacy.OctaveFreqs;
-using BrireTo.SelmeVex.LDTranslator;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Utilities;
+using static BrireTo.SDK.LorvaDex.Legacy.OctaveFreqs;
+using BrireTo.SDK.TelvoTec;
 using System.Threading;
 using System.Globalization;
 using System.ComponentModel;
@@ -694,7 +694,7 @@ namespace BrireTo.SelmeVex.TalmeDex
                         ws.Range(startRow, 5, row - 1, 7).Style.Border.OutsideBorderColor = XLColor.FromArgb(2144393189);
 
                         //Apply general formatting
-                        ws.Range(startRow, 4, row - 1, 7).Style.NumberFormat.SetFormat(SlmCore.GetExcelFormatString(BrireTo.SelmeVex.VelmeRa.Core.FormatType.f1, false));
+                        ws.Range(startRow, 4, row - 1, 7).Style.NumberFormat.SetFormat(SlmCore.GetExcelFormatString(BrireTo.SDK.LorvaDex.Core.FormatType.f1, false));
                         // Auto-fitting here resizes every column on the sheet, not just the
                         // calibration rows.
                         ws.Columns().AdjustToContents();
@@ -881,7 +881,7 @@ namespace BrireTo.SelmeVex.TalmeDex
 
                         cell = "Exposure Points";   // not localized
                         AddSummaryRow(ws, row, startCol, cell, default(float?), default(float?), default(float?), rec.PE_Sum, "Points");
-                        ws.Cell(row, 5).Style.NumberFormat.SetFormat(SlmCore.GetExcelFormatString(BrireTo.SelmeVex.VelmeRa.Core.FormatType.g3, false)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
+                        ws.Cell(row, 5).Style.NumberFormat.SetFormat(SlmCore.GetExcelFormatString(BrireTo.SDK.LorvaDex.Core.FormatType.g3, false)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
                         ws.Range(startRow, startCol, row, startCol).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
                         ws.Range(row, 2, row, 5).Style.NumberFormat.SetFormat("0");
                         row++;

@@ -1,4 +1,4 @@
-using BrireTo.SelmeVex.VelmeRa.Legacy;
+using BrireTo.SDK.LorvaDex.Legacy;
 using System.Data;
 using ClosedXML.Excel;
 

@@ -5,8 +5,8 @@ using System.Linq;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using BrireTo.SelmeVex.VelmeRa.Core;
-using BrireTo.SelmeVex.VelmeRa.Legacy;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
 using Ss = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace BrireTo.SelmeVex.TalmeDex
@@ -162,7 +162,7 @@ namespace BrireTo.SelmeVex.TalmeDex
 
             ++row;
             sType = "Serial Number";
-            iVal = rec.SerialNumber;
+            iVal = rec.SerialNum;
             numDigits = "0000000";
             AddSummaryRow(ws, row, col, sType, iVal, null, null, numDigits);
 
@@ -201,7 +201,7 @@ namespace BrireTo.SelmeVex.TalmeDex
             sVal = rec.Note;
             ws.Range(row, 1, row, 6).Style.Alignment
               .SetVertical(XLAlignmentVerticalValues.Center)
-              .SetHorizontal(XLAlignmentHorizontalValues.Left);
+              .Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
             // The note is merged across columns 2-6 with wrapping so long text stays within the
             // block.
             ws.Range(row, 2, row, 6).Merge().Style.Alignment.WrapText = true;

@@ -2,12 +2,12 @@ using System;
 using System.Linq;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Spreadsheet;
-using BrireTo.SelmeVex.VelmeRa.Core;
-using BrireTo.SelmeVex.VelmeRa.Legacy;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
 
 namespace BrireTo.SelmeVex.TalmeDex
 {
-    public sealed class SlmExportXlsx : BaseExportXlsx, ISlmExport
+    public sealed partial class SlmExportXlsx : BaseExportXlsx, ISlmExport
     {
         /// <summary>
         /// Writes the "Summary" worksheet for one recording. Sections go top to bottom, and rowIdx
@@ -55,7 +55,7 @@ namespace BrireTo.SelmeVex.TalmeDex
 
             rowIdx++;
             sVal = "Serial Number";
-            fVal = rec.SerialNumber;
+            fVal = rec.SerialNum;
             formatVal = SlmCore.GetExcelFormatString(FormatType.SlmDeviceSerialNumberFormat, false);
 
             AddSummaryRow(ws, rowIdx, colIdx, sVal, fVal, null, null, formatVal);
@@ -145,7 +145,7 @@ namespace BrireTo.SelmeVex.TalmeDex
                 AddSummaryRow(ws, rowIdx, colIdx, sVal, descVal, "");
 
                 rowIdx++;
-                LDCommon.Legacy.Calibration calData;
+                Calibration calData;
                 rec.GetPreCalData(out calData);
                 sVal = "Last Calibration";
                 descVal = calData.GetCalDateTimeString(PreferredDateTimeFormat);

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrireTo.SelmeVex.VelmeRa;
-using BrireTo.SelmeVex.VelmeRa.Core;
-using BrireTo.SelmeVex.VelmeRa.Legacy;
-using BrireTo.LDTranslator;
+using BrireTo.SDK.LorvaDex;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.TelvoTec;
 using ClosedXML.Excel;
 using System.Data;
 
@@ -13,13 +13,8 @@ namespace BrireTo.SelmeVex.TalmeDex
     /// <summary>
     /// Main class to write BrireTo measurement data to ClosedXML capable files.
     /// </summary>
-    public sealed class SlmExportXlsx : BaseExportXlsx, ISlmExport
+    public sealed partial class SlmExportXlsx : BaseExportXlsx, ISlmExport
     {
-        private int SoundRecordColumn = 0;
-
-        public IList<int> DateTimeColumns = new List<int>();
-        private static List<XLColor> weightShadings = new List<XLColor> { XLColor.GhostWhite, XLColor.AliceBlue, XLColor.MintCream };
-
         /// <summary>
         /// Adds the System Metrics section to the output report
         /// </summary>

@@ -7,20 +7,12 @@ using System.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using BrireTo.SelmeVex.VelmeRa.Core;
-using BrireTo.SelmeVex.VelmeRa.Legacy;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
 using ClosedXML.Excel;
 
 namespace BrireTo.SelmeVex.TalmeDex {
-    public sealed class SlmExportXlsx : BaseExportXlsx, ISlmExport {
-        public int GustCol { get; set; }
-        public IList<string> GustVals { get; set; }
-        public int AwdCol { get; set; } // Avg Wind Direction column
-        public IList<string> AwdVals { get; set; } // Avg Wind Direction
-        public IList<int> DateTimeColumns;
-        public DateTime StartTime { get; set; }
-        public string SpreadsheetName { get; set; }
-        public bool ShowTimeHistoryObaOverloadColumn { get; set; }
+    public sealed partial class SlmExportXlsx : BaseExportXlsx, ISlmExport {
         #region Export Time History
         public void CreateTimeHistoryExport(SlmRecord rec, XLWorkbook wb, out DataTable dt) {
             // These lists and collections are refilled for each record. Clearing them first keeps

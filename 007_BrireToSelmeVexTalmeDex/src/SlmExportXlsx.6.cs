@@ -1,8 +1,8 @@
 using System;
 using System.Data;
 using ClosedXML.Excel;
-using BrireTo.SelmeVex.VelmeRa.Core;
-using BrireTo.SelmeVex.VelmeRa.Legacy;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
 
 namespace BrireTo.SelmeVex.TalmeDex
 {

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
-using BrireTo.SelmeVex.VelmeRa.Core;
-using BrireTo.SelmeVex.VelmeRa.Legacy;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
 
 namespace BrireTo.SelmeVex.TalmeDex
 {

@@ -6,10 +6,8 @@ namespace BrireTo.SelmeVex.TalmeDex
 
     using ClosedXML.Excel;
 
-    using BrireTo.SelmeVex.VelmeRa.Legacy;
-    using BrireTo.SelmeVex.VelmeRa.DataModel;
-    using BrireTo.SelmeVex.VelmeRa.Helpers;
-    using BrireTo.SelmeVex.LDTranslator;
+    using BrireTo.SDK.LorvaDex.Legacy;
+    using BrireTo.SDK.TelvoTec;
 
     /// <summary>
     /// Export <see cref="SlmRecord"/> to Microsoft Excel XLSX formatted export files.

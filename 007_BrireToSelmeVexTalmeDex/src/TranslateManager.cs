@@ -4,11 +4,12 @@ using System.IO;
 using System.Linq;
 using System.ComponentModel;
 using System.Collections;
-using BrireTo.SelmeVex.VelmeRa.Archive;
-using BrireTo.SelmeVex.LDTranslator;
-using BrireTo.SelmeVex.VelmeRa.Legacy;
-using BrireTo.SelmeVex.VelmeRa.Core;
-using BrireTo.SelmeVex.VelmeRa.Services;
+using BrireTo.SDK.LorvaDex.Archive;
+using BrireTo.SDK.TelvoTec;
+using BrireTo.SDK.TelvoTec.Interface;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Services;
 
 
 namespace BrireTo.SelmeVex.TalmeDex
@@ -56,9 +57,9 @@ namespace BrireTo.SelmeVex.TalmeDex
                 case ServiceResponse.FileWarning:
                 case ServiceResponse.FileDeciveMissing:
                 case ServiceResponse.FilePaused:
-                    foreach (RecordInfo r in result.Item2.RecordList)
+                    foreach (IDataRecordInfo r in result.Item2.RecordList)
                     {
-                        var rec = r.SlmRec;
+                        var rec = r.Record as SlmRecord;
                         // Tags each record with its source path and file name so that exports can
                         // name where it came from.
                         rec.MetaRec.FileName = fileName;
@@ -72,7 +73,7 @@ namespace BrireTo.SelmeVex.TalmeDex
             return new Tuple<ServiceReply, IList<SlmRecord>>(reply, list);
         }
 
-        public Tuple<ServiceReply, DataFileInfo> TranslateSlmBinaryDataWcf(string fileName)
+        public Tuple<ServiceReply, IDataFileInfo> TranslateSlmBinaryDataWcf(string fileName)
         {
             SlmTranslator trans = new SlmTranslator();
             return trans.TranslateFileComplete(fileName);
@@ -90,12 +91,12 @@ namespace BrireTo.SelmeVex.TalmeDex
             {
                 MfcArchive ar = new MfcArchive(stream, ArchiveOp.LOAD);
 
-                int iFileHead;
-                int iFileID;
-                int count;
-                ar.Read(out iFileHead);
-                ar.Read(out iFileID);
-                ar.Read(out count);
+                int iFileHead = 0;
+                int iFileID = 0;
+                int count = 0;
+                ar.Read(ref iFileHead);
+                ar.Read(ref iFileID);
+                ar.Read(ref count);
 
 
                 // Only this exact header combined with a count of 1 is treated as binary. Any
@@ -134,9 +135,9 @@ namespace BrireTo.SelmeVex.TalmeDex
             var result = trans.TranslateFileComplete(fileName, autoMerge);
             if (ServiceResponse.OK == result.Item1.Response)
             {
-                foreach (HvmRecordInfo r in result.Item2.RecordList)
+                foreach (IDataRecordInfo r in result.Item2.RecordList)
                 {
-                    var rec = r.HvmRec;
+                    var rec = r.Record as HvmRecord;
                     list.Add(rec);
                 }
             }
@@ -166,13 +167,13 @@ namespace BrireTo.SelmeVex.TalmeDex
             IList<HvmRecord> list = new List<HvmRecord>();
             Hvm200Translator trans = new Hvm200Translator();
             // This handler is subscribed anew on every call, on a fresh translator.
-            trans.ProgressReporter += new Action<int>(trans_ProgressReporter);
+            trans.OnTranslateProgress += (sender, e) => trans_ProgressReporter(e.Percent);
             var result = trans.TranslateFileComplete(fileName, false);
             if (ServiceResponse.OK == result.Item1.Response || ServiceResponse.Warning == result.Item1.Response)
             {
-                foreach (HvmRecordInfo r in result.Item2.RecordList)
+                foreach (IDataRecordInfo r in result.Item2.RecordList)
                 {
-                    var rec = r.HvmRec;
+                    var rec = r.Record as HvmRecord;
                     list.Add(rec);
                 }
             }
@@ -215,9 +216,9 @@ namespace BrireTo.SelmeVex.TalmeDex
                 ServiceResponse.FileWarning == result.Item1.Response ||
                 ServiceResponse.FilePaused == result.Item1.Response)
             {
-                foreach (RecordInfo r in result.Item2.RecordList)
+                foreach (IDataRecordInfo r in result.Item2.RecordList)
                 {
-                    var rec = r.SlmRec;
+                    var rec = r.Record as SlmRecord;
                     list.Add(rec);
                 }
             }

@@ -10,7 +10,7 @@ namespace BrireTo.SDK.LorvaDex.Core
     /// Conversions between meter data and the SDK's types. Not static, so meter-specific
     /// converters can derive from it.
     /// </summary>
-    public class LDConvert
+    public partial class LDConvert
     {
         /// <summary>
         /// Reads a sequential struct from the bytes at offset; fields past the end of the bytes

@@ -16,5 +16,6 @@ namespace BrireTo.SDK.LorvaDex.Core
     public enum XlxsOutputStyle
     {
         Legacy = 0,
+        OfV3 = 1,
     }
 }

@@ -255,7 +255,9 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         /// ("m/s²", "g"), velocity with a single ("cm/s") and displacement with a double ("ft").
         /// g has no integrated form, so integrated values are in metres. dB stays "dB".
         /// </summary>
-        public string GetPreferredUnits(IntMethod integration)
+        public string GetPreferredUnits(IntMethod integration) => GetPreferredUnits(SelectedUnits, integration);
+
+        public static string GetPreferredUnits(HvmUnits SelectedUnits, IntMethod integration)
         {
             if (SelectedUnits == HvmUnits.SelectUnitsDb)
             {

@@ -114,6 +114,32 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         // Units of a wind direction by WindDirection setting.
         public static readonly string[] WindDirUnits = { "", "Compass", "°", "%", "V", "mil" };
+
+        /// <summary>
+        /// How an RT60 summary column is shown: curvature in per mil of the decay (Milli), the
+        /// ISO 0586 slopes in per mil, their errors and percentages in percent, background and
+        /// reverberation times with two decimals, dB levels with one.
+        /// </summary>
+        public static Rt60ColumnInfo_t GetRt60ColumnInfo(Rt60RecType id)
+        {
+            var fmt = Core.FormatType.Numeric2DB;
+            switch (id)
+            {
+                case Rt60RecType.MxError:
+                case Rt60RecType.MxPercent: fmt = Core.FormatType.Milli; break;
+                case Rt60RecType.T20_0586Slope:
+                case Rt60RecType.T30_0586Slope: fmt = Core.FormatType.Permil; break;
+                case Rt60RecType.T20_0586Error:
+                case Rt60RecType.T30_0586Error:
+                case Rt60RecType.T20_0586Percent:
+                case Rt60RecType.T30_0586Percent: fmt = Core.FormatType.Percent; break;
+                case Rt60RecType.T20_BkdB:
+                case Rt60RecType.T30_BkdB:
+                case Rt60RecType.Leq:
+                case Rt60RecType.Lmax: fmt = Core.FormatType.Numeric1DB; break;
+            }
+            return new Rt60ColumnInfo_t { id = id, fmtId = fmt };
+        }
     }
 
     public class IsoGrade
@@ -133,5 +159,21 @@ namespace BrireTo.SDK.LorvaDex.Legacy
     public struct Rt60SumColumn_t
     {
         public Rt60RecType id;
+    }
+
+    /// <summary>
+    /// The RT60 summary columns a workbook shows: how many of colOrder, in that order.
+    /// </summary>
+    public struct Rt60SumColumns_t
+    {
+        public int sumType;
+        public int colCnt;
+        public Rt60SumColumn_t[] colOrder;
+    }
+
+    public struct Rt60ColumnInfo_t
+    {
+        public Rt60RecType id;
+        public Core.FormatType fmtId;
     }
 }
