@@ -15,14 +15,13 @@ namespace BrireTo.SDK.LorvaDex.Legacy
     }
 
     /// <summary>
-    /// A weighting as the label helpers index it.
+    /// The two weightings the measurement history compares, option A minus option B (its rows
+    /// hold LCeq, LAeq and LCeq - LAeq), as the label helpers and under-range limits index them.
     /// </summary>
     public enum WeightingOption
     {
-        Aweight = 0,
-        Cweight = 1,
-        Zweight = 2,
-        Bweight = 3
+        Aweight = WeightingNdx.C,
+        Bweight = WeightingNdx.A
     }
 
     /// <summary>
