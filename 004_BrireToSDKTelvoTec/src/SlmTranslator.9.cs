@@ -79,7 +79,9 @@ namespace BrireTo.SDK.TelvoTec
                 Max = Db(det.max),
                 MaxTime = det.tmax,
                 Min = Db(det.min),
-                MinTime = det.tmin
+                MinTime = det.tmin,
+                // The interval's Ln percentiles are the record's settings.
+                LnPercents = (float[])rec.LnValues.Clone()
             };
 
             var full = info.FullOctaveSpectra;

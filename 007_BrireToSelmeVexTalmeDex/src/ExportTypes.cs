@@ -3,19 +3,22 @@ using BrireTo.SDK.LorvaDex.Core;
 namespace BrireTo.SelmeVex.TalmeDex
 {
     /// <summary>
-    /// Which table a SAX writer streams; it picks the styles of the leading columns.
+    /// Which table a SAX writer streams; it picks the styles of the leading columns. The time
+    /// history is one of the histories: its leading columns are the record number and type, the
+    /// date, the time and the TMS column the Histories styles name.
     /// </summary>
     public enum ExportType
     {
         Detail,
         Histories,
-        TimeHistory,
+        TimeHistory = Histories,
         EventTimeHistory
     }
 
     /// <summary>
     /// Indices of the cell formats (cellXfs) in Resources/SpreadsheetStyles.xml that the SAX
-    /// writers name in a cell's s attribute.
+    /// writers name in a cell's s attribute: whole numbers (record numbers), a date with its time,
+    /// a time of day.
     /// </summary>
     public enum StyleIndex : uint
     {

@@ -15,11 +15,11 @@ namespace BrireTo.Tests
     {
         const uint Start = 1700000000;
         readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-        readonly TranslateManager _tm = new TranslateManager();
+        internal readonly TranslateManager _tm = new TranslateManager();
 
         public void Dispose() { _tm.Dispose(); Directory.Delete(_dir, true); }
 
-        static byte[] Bytes<T>(T value) where T : struct
+        internal static byte[] Bytes<T>(T value) where T : struct
         {
             var bytes = new byte[Marshal.SizeOf<T>()];
             var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
@@ -28,16 +28,21 @@ namespace BrireTo.Tests
             return bytes;
         }
 
-        static T Blank<T>() where T : struct => LDConvert.ByteArrayToStruct<T>(new byte[Marshal.SizeOf<T>()]);
+        internal static T Blank<T>() where T : struct => LDConvert.ByteArrayToStruct<T>(new byte[Marshal.SizeOf<T>()]);
 
-        static byte[] Block(BlockTag tag, int records, params byte[][] payload) =>
+        internal static byte[] Block(BlockTag tag, int records, params byte[][] payload) =>
             Bytes(new BlockHeader_t { tag = (uint)tag, length = (uint)(Marshal.SizeOf<BlockHeader_t>() + payload.Sum(p => p.Length)), records = (uint)records, ver = 3 })
                 .Concat(payload.SelectMany(p => p)).ToArray();
 
         // One record of an 831 in C weighting, linear integration: 3600 s at LCeq 80 dB (LAeq 70) with
         // its system, preferences, measurement, overall (LTm5 after it), noise floor, two
         // measurement-history intervals and a start/stop session log; extra blocks go last.
-        static byte[] Record(string serial, params byte[][] extra)
+        internal static byte[] Record(string serial, params byte[][] extra) => Record(serial, null, extra);
+
+        // What a test may change in the record's header, measurement settings and overall block.
+        internal class Setup { public DataFileHeader_t Header; public MeasControls_t Meas; public slm2 Overall; }
+
+        internal static byte[] Record(string serial, Action<Setup> setup, params byte[][] extra)
         {
             var sys = Blank<SystemSettings_t>();
             sys.XducerSensitivity.data = 50f;
@@ -56,6 +61,9 @@ namespace BrireTo.Tests
             var log = new SessionLog_t { flags = (uint)ActionCause.Start, timestamp = Start, count = 1 };
             var header = new DataFileHeader_t { version = "2.5", serialnum = serial, model = "831", longname = "run", began = Start, ended = Start + 3600, runtime = 3600, nummsmt = 2 };
             header.size = Marshal.SizeOf(header);
+            var s = new Setup { Header = header, Meas = meas, Overall = overall };
+            setup?.Invoke(s);
+            (header, meas, overall) = (s.Header, s.Meas, s.Overall);
             var blocks = new[]
             {
                 Bytes(header),
@@ -71,7 +79,7 @@ namespace BrireTo.Tests
         }
 
         // The .ldbin container: tag, device, version, record count, each record's length, records.
-        string LdBin(string name, params byte[][] records) => LdBin(name, 0, records);
+        internal string LdBin(string name, params byte[][] records) => LdBin(name, 0, records);
 
         string LdBin(string name, int lengthExcess, params byte[][] records)
         {

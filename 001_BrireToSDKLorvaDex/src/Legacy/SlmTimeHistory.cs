@@ -120,12 +120,13 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             index >= 0 && index < THOptions.Length ? THOptions[index].type : THOptionType.DspRms;
 
         /// <summary>
-        /// The record's selected items in logged order; with spectraOnly only the octave spectra.
+        /// The record's selected items in logged order; without includeSpectra the octave spectra
+        /// are left out. The workbook indexes the full list by item, so it asks for the spectra.
         /// </summary>
-        public static IList<stTHItemInfo_t> BuildTHItemInfoList(SlmRecord rec, bool spectraOnly)
+        public static IList<stTHItemInfo_t> BuildTHItemInfoList(SlmRecord rec, bool includeSpectra)
         {
             return Selected(rec.THMngr)
-                .Where(n => !spectraOnly || THOptions[n].type == THOptionType.FullOctave || THOptions[n].type == THOptionType.ThirdOctave)
+                .Where(n => includeSpectra || (THOptions[n].type != THOptionType.FullOctave && THOptions[n].type != THOptionType.ThirdOctave))
                 .Select(n => new stTHItemInfo_t { id = THOptions[n].id, type = THOptions[n].type, label = THOptions[n].label, ndx = n })
                 .ToList();
         }
