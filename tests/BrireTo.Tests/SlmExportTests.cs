@@ -61,7 +61,8 @@ namespace BrireTo.Tests
                 Assert.Equal(new[] { "Summary", "OBA", "Session Log", "Statistics", "Measurement History", "Event History", "Time History" }, wb.Worksheets.Select(w => w.Name));
 
                 var sum = wb.Worksheet("Summary");
-                Assert.Equal(1234567, Row(sum, "Serial Number").Cell(2).GetDouble());
+                var serial = Row(sum, "Serial Number").Cell(2);
+                Assert.Equal((1234567.0, "0000000", "0"), (serial.GetDouble(), serial.Style.NumberFormat.Format, Row(sum, "# Overloads").Cell(2).Style.NumberFormat.Format));
                 var leq = Row(sum, "Leq");
                 Assert.Equal((70.0, 80.0), (leq.Cell(2).GetDouble(), leq.Cell(4).GetDouble()));
                 Assert.Equal(80 + 10 * Math.Log10(3600), Row(sum, "LCE").Cell(2).GetDouble(), 3);

@@ -3,7 +3,7 @@ namespace BrireTo.SDK.LorvaDex.Core
     /// <summary>
     /// The kind of number a workbook cell shows; SlmCore.GetExcelFormatString gives its Excel
     /// number format. Some kinds also mark how a value is scaled before it is written (Percent,
-    /// Permil, Milli). The g/f members are the C-style forms (%g with n digits, %.nf).
+    /// Permil, Milli). The g/f members are the C-style forms (%.ng, %.nf).
     /// </summary>
     public enum FormatType
     {

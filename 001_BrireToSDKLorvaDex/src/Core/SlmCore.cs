@@ -23,7 +23,8 @@ namespace BrireTo.SDK.LorvaDex.Core
                 case FormatType.Text: s = "@"; break;
                 case FormatType.Integer:
                 case FormatType.Count:
-                case FormatType.STANDARD_NDEC:
+                case FormatType.STANDARD_NDEC: s = "0"; break;
+                // Serial numbers show seven digits, as the RT60 and FFT summaries write them.
                 case FormatType.SlmDeviceSerialNumberFormat: s = "0000000"; break;
                 case FormatType.Decimal:
                 case FormatType.Float1:
@@ -47,10 +48,8 @@ namespace BrireTo.SDK.LorvaDex.Core
                 case FormatType.T18defaultS: s = "0.000"; break;
                 case FormatType.Numeric4DB: s = "0.0000"; break;
                 case FormatType.Signed3UnitFormat: s = "+0.000;-0.000;0.000"; break;
-                case FormatType.g3: s = "0.##"; break;
-                case FormatType.g4: s = "0.###"; break;
-                case FormatType.g5: s = "0.####"; break;
-                case FormatType.g9: s = "0.########"; break;
+                // Excel has no significant-digit format; General shows a number in its shortest
+                // form, as %g does, without a trailing decimal point on whole numbers.
                 default: s = "General"; break;
             }
             return isGermanLocale ? s.Replace('.', '\u0001').Replace(',', '.').Replace('\u0001', ',') : s;
