@@ -261,6 +261,10 @@ namespace BrireTo.SDK.TelvoTec
                         cl.regressionLineByFreq[iBin].sample[1] = rt[iBin].interceptT20;
                         cl.regressionLineByFreq[iBin].sample[2] = rt[iBin].slopeT30;
                         cl.regressionLineByFreq[iBin].sample[3] = rt[iBin].interceptT30;
+
+                        // The series is kept in dB, as each decay's series is once its slopes are found.
+                        for (int j = 0; j < s.sampleCount && j < bt.freq[iBin].sample.Length; j++)
+                            bt.freq[iBin].sample[j] = SlmConvert.ToDecibels(bt.freq[iBin].sample[j]);
                     }
                 }
             }
@@ -341,6 +345,7 @@ namespace BrireTo.SDK.TelvoTec
                 r.FftOverall.FrequencySpan = r.FftFreqSpan;
                 r.FftOverall.NumLines = r.FftLines;
                 r.FftOverall.Window = r.FftWindow;
+                r.FftOverall.ToneInfo = FftCore.FindTones(r, r.FftOverall);
             }
         }
 
@@ -426,6 +431,7 @@ namespace BrireTo.SDK.TelvoTec
 
                 lu.FrequencySpan = r.FftFreqSpan;
                 lu.NumLines = r.FftLines;
+                lu.ToneInfo = FftCore.FindTones(r, lu);
 
                 if (Environment.Is64BitProcess || r.FftHistory.Count < 500 || !_limitFor32Bit)
                 {

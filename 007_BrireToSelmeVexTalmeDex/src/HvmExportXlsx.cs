@@ -1211,6 +1211,8 @@ namespace BrireTo.SelmeVex.TalmeDex
                 ws.Column(1).Width = 10;
                 ws.Column(2).Width = 10;
             }
+            // No time slots, no sheet: then no table was built.
+            if (numberOfTabs == 0) dt = null;
 
         }
         /// <summary>

@@ -20,38 +20,7 @@ namespace BrireTo.Tests
 
         public void Dispose() => Directory.Delete(_dir, true);
 
-        // An .hvm2 file as Hvm200Translator reads it: header lines up to "TimeHistory":[, one row
-        // per line, "]," and the footer. Units cm/s², 5 s averaging; the second row overloads X.
-        private string WriteHvm2(bool withSummary)
-        {
-            var props = new JObject();
-            foreach (var k in "ACCELEROMETER_30 AC_DC_OUTPUT_X_40 AC_DC_OUTPUT_Y_41 AC_DC_OUTPUT_Z_42 DB_REFERENCE_51 INTEGRATION_32 GAIN_X_22 GAIN_Y_23 GAIN_Z_24 OPERATING_MODE_20 SENSITIVITY_X_46 SENSITIVITY_Y_47 SENSITIVITY_Z_48 CAL_LEVEL_49 SUM_FACTOR_KX_34 SUM_FACTOR_KY_35 SUM_FACTOR_KZ_36 WEIGHTING_X_37 WEIGHTING_Y_38 WEIGHTING_Z_39 HAND_ARM_EXPOSURE_RE_52 FULL_OCTAVE_54 THIRD_OCTAVE_55 REPORT_HEADER_0_6 REPORT_HEADER_1_7 REPORT_HEADER_2_8 STORE_RAW_53 BAUD_RATE_9 HISTORY_VALUE_44 PRINT_HISTORY_50".Split(' '))
-                props["TAG_" + k] = 0;
-            props["TAG_DETECTOR_RATE_21"] = 5;
-            props["TAG_DISPLAY_UNIT_31"] = (int)HvmUnits.SelectUnitsCms;
-            var summary = new JObject { ["FinishTime"] = Start + 10, ["OverUnder"] = 1, ["PESum"] = 7 };
-            foreach (var k in new[] { "Aeq", "Amp", "Vdv", "Amin", "Amax" }.SelectMany(p => new[] { "X", "Y", "Z", "Sum" }.Select(a => p + a))
-                .Concat(new[] { "A1", "A2", "A4", "A8", "A8Exp", "CFmp" }.SelectMany(p => new[] { "x", "y", "z", "Sum" }.Select(a => p + a)))
-                .Concat(new[] { "X", "Y", "Z" }.SelectMany(a => new[] { "OverUnderTime" + a, "OverUnderOccurances" + a })))
-                summary[k] = k == "AeqX" ? 0.5 : 0;
-            var header = new JObject { ["StartDateTime"] = Start, ["UnitName"] = "HVM200", ["Version"] = "1.3", ["SerialNum"] = "2001", ["GeneralNote"] = "a||b" };
-            string file = Path.Combine(_dir, withSummary ? "run.hvm2" : "cut.hvm2");
-            File.WriteAllLines(file, new[]
-            {
-                "{\"Header\":" + header.ToString(0) + ",",
-                "\"TimeHistoryColumns\":{},",
-                "\"MeasurementProperties\":{\"MeasProperties\":" + props.ToString(0) + "},",
-                "\"TimeHistory\":[",
-                Row(Start, 0),
-                "," + Row(Start + 5, 9),
-                "],",
-                $"\"Notes\":[{{\"O{Start}\":\"overall\"}},{{\"N{Start + 5}\":\"bump\"}}],\"EditBands\":[]" + (withSummary ? ",\"Summary\":" + summary.ToString(0) : "") + "}"
-            });
-            return file;
-        }
-
-        // Time, RMS and peak of x, y, z, sum, then VDV, min, max and raw values, then the flags.
-        private static string Row(int time, int flags) => $"[{time},0.1,0.2,0.3,0.4,1,1,1,2,{string.Join(",", Enumerable.Repeat(0, 15))},{flags}]";
+        private string WriteHvm2(bool withSummary) => TestFiles.Hvm2(_dir, withSummary);
 
         [Fact]
         public void Hvm2FileTranslatesIntoOneRecord()

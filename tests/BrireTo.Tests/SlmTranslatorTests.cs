@@ -8,78 +8,21 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.TalmeDexStd;
 using Xunit;
+using static BrireTo.Tests.TestFiles;
 
 namespace BrireTo.Tests
 {
     public class SlmTranslatorTests : IDisposable
     {
-        const uint Start = 1700000000;
+        const uint Start = TestFiles.Start;
         readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         readonly TranslateManager _tm = new TranslateManager();
 
         public void Dispose() { _tm.Dispose(); Directory.Delete(_dir, true); }
 
-        static byte[] Bytes<T>(T value) where T : struct
-        {
-            var bytes = new byte[Marshal.SizeOf<T>()];
-            var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            Marshal.StructureToPtr(value, handle.AddrOfPinnedObject(), false);
-            handle.Free();
-            return bytes;
-        }
+        string LdBin(string name, params byte[][] records) => TestFiles.LdBin(_dir, name, 0, records);
 
-        static T Blank<T>() where T : struct => LDConvert.ByteArrayToStruct<T>(new byte[Marshal.SizeOf<T>()]);
-
-        static byte[] Block(BlockTag tag, int records, params byte[][] payload) =>
-            Bytes(new BlockHeader_t { tag = (uint)tag, length = (uint)(Marshal.SizeOf<BlockHeader_t>() + payload.Sum(p => p.Length)), records = (uint)records, ver = 3 })
-                .Concat(payload.SelectMany(p => p)).ToArray();
-
-        // One record of an 831 in C weighting, linear integration: 3600 s at LCeq 80 dB (LAeq 70) with
-        // its system, preferences, measurement, overall (LTm5 after it), noise floor, two
-        // measurement-history intervals and a start/stop session log; extra blocks go last.
-        static byte[] Record(string serial, params byte[][] extra)
-        {
-            var sys = Blank<SystemSettings_t>();
-            sys.XducerSensitivity.data = 50f;
-            var pref = Blank<UserPreferences_t>();
-            pref.Language.data = (int)Language.French;
-            var meas = Blank<MeasControls_t>();
-            meas.SlmFrequencyWeighting.data = (int)WeightingNdx.C;
-            meas.OverallTitle.data = "Site A";
-            var overall = Blank<slm2>();
-            overall.c.linear.level = 1e8f;
-            overall.a.linear.level = 1e7f;
-            overall.count = 36000;
-            overall.starttime = Start;
-            var nf = Blank<NoiseFloor_t>();
-            nf.noiseFloor[1] = 1e2f;
-            var log = new SessionLog_t { flags = (uint)ActionCause.Start, timestamp = Start, count = 1 };
-            var header = new DataFileHeader_t { version = "2.5", serialnum = serial, model = "831", longname = "run", began = Start, ended = Start + 3600, runtime = 3600, nummsmt = 2 };
-            header.size = Marshal.SizeOf(header);
-            var blocks = new[]
-            {
-                Bytes(header),
-                Block(BlockTag.System, 1, Bytes(sys)),
-                Block(BlockTag.Preferences, 1, Bytes(pref)),
-                Block(BlockTag.Meas_Props, 1, Bytes(meas), Encoding.ASCII.GetBytes("Setup1".PadRight(16, '\0'))),
-                Block(BlockTag.Overall, 1, Bytes(overall), BitConverter.GetBytes(1e9f)),
-                Block(BlockTag.NoiseFloor, 1, Bytes(nf)),
-                Block(BlockTag.Interval, 2, Bytes(overall), Bytes(Blank<slm2>())),
-                Block(BlockTag.SessionLog, 2, Bytes(log), Bytes(new SessionLog_t { flags = (uint)ActionCause.Stop, timestamp = Start + 3600 }))
-            };
-            return blocks.Concat(extra).SelectMany(b => b).ToArray();
-        }
-
-        // The .ldbin container: tag, device, version, record count, each record's length, records.
-        string LdBin(string name, params byte[][] records) => LdBin(name, 0, records);
-
-        string LdBin(string name, int lengthExcess, params byte[][] records)
-        {
-            var ints = new[] { (int)srmdatatype_e.SRMDATATYPE_Default, (int)DeviceId.FireFly, 1, records.Length }.Concat(records.Select(r => r.Length + lengthExcess));
-            var path = Path.Combine(_dir, name);
-            File.WriteAllBytes(path, ints.SelectMany(BitConverter.GetBytes).Concat(records.SelectMany(r => r)).ToArray());
-            return path;
-        }
+        string LdBin(string name, int lengthExcess, params byte[][] records) => TestFiles.LdBin(_dir, name, lengthExcess, records);
 
         static SlmRecord Single(Tuple<ServiceReply, System.Collections.Generic.IList<BrireTo.SDK.LorvaDex.Interface.ILDRecord>> r) => (SlmRecord)r.Item2.Single();
 

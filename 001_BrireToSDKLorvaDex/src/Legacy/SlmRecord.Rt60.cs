@@ -20,7 +20,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             return i >= 0 && i < Rt60PeriodSeconds.Length ? Rt60PeriodSeconds[i] : Rt60PeriodSeconds[0];
         }
 
-        public string GetRT60SamplePeriodAsString() => $"{GetRT60SamplePeriod() * 1000:0} ms";
+        // In ms; the workbook sets the number and its units in two cells.
+        public string GetRT60SamplePeriodAsString() => $"{GetRT60SamplePeriod() * 1000:0}";
 
         /// <summary>
         /// Fits straight lines to a band's Schroeder curve (dB by sample) by least squares: from
