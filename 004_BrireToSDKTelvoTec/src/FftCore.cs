@@ -63,8 +63,8 @@ namespace BrireTo.SDK.TelvoTec
                     CritBandEnd = Math.Min(db.Length - 1, (int)Math.Round((f1 + bcrit) / df))
                 };
                 // Least squares of the noise lines (dB on frequency) around the tone.
-                var noise = Enumerable.Range(0, db.Length)
-                    .Where(n => (n < lo || n > hi) && Math.Abs(n * df - fc) <= range * bcrit && SlmLegacy.IsValid(db[n])).ToList();
+                int first = Math.Max(0, (int)Math.Ceiling((fc - range * bcrit) / df)), last = Math.Min(db.Length - 1, (int)((fc + range * bcrit) / df));
+                var noise = Enumerable.Range(first, Math.Max(0, last - first + 1)).Where(n => (n < lo || n > hi) && SlmLegacy.IsValid(db[n])).ToList();
                 t.GoodRegLine = noise.Count >= 2;
                 if (t.GoodRegLine)
                 {

@@ -8,7 +8,6 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.TalmeDexStd;
 using BrireTo.SDK.TelvoTec;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BrireTo.Tests
