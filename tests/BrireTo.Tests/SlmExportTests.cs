@@ -7,7 +7,7 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
 using ClosedXML.Excel;
 using Xunit;
-using static BrireTo.Tests.SlmTranslatorTests;
+using static BrireTo.Tests.TestFiles;
 
 namespace BrireTo.Tests
 {
