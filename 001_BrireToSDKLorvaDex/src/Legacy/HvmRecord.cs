@@ -103,6 +103,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         public DateTime MeasStartTime { get; set; }
 
+        public override uint StartTimeSeconds => MeasStartTime > LDConstants.Epoch ? (uint)(MeasStartTime - LDConstants.Epoch).TotalSeconds : 0;
+
         /// <summary>Run length in whole seconds; negative when the finish time comes before the
         /// start.</summary>
         public int Duration { get; set; }
