@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using BrireTo.SDK.LorvaDex.Interface;
@@ -9,27 +8,15 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 {
     /// <summary>
     /// The metadata of a Spartan record (notes, edit bands, markers, charts), kept at the end of
-    /// its data file in the layout the SLM translator reads: after the meter data, one block per
-    /// metadata block, each a header of five 32-bit words (tag, length with the header, records,
-    /// version, this_prev) followed by the block as UTF-8 JSON; then the manifest block the same
-    /// way (this_prev = ManifestToken) listing where the others are; then the 8-byte trailer:
-    /// ManifestToken and the manifest's offset from the end of the file (negative).
+    /// its data file in the layout the SLM translator reads (MetaDataRecord.AppendMetaBlocks):
+    /// after the meter data, one block per metadata block, each a block header followed by the
+    /// block as UTF-8 JSON; then the manifest block listing where the others are; then the 8-byte
+    /// trailer: the manifest token and the manifest's offset from the end of the file (negative).
     /// </summary>
-    public class SpartanMetaRecord : IMetaDataRecord
+    public class SpartanMetaRecord : MetaDataRecord
     {
-        public const int ManifestToken = 0x54464E4D; // "MNFT"
         private const int HeaderSize = 20;
         private const int TrailerSize = 8;
-
-        public IGeneralMetaBlock GeneralBlock { get; set; } = new GeneralMetaBlock();
-        public IEditBandMetaBlock EditBandBlock { get; set; } = new EditBandMetaBlock();
-        public IChartMetaBlock ChartBlock { get; set; } = new ChartMetaBlock();
-        public ICommentMetaBlock MarkersBlock { get; set; } = new CommentMetaBlock();
-        public ManifestMetaBlock ManifestBlock { get; set; } = new ManifestMetaBlock();
-        public string FileName { get; set; }
-        public bool IsModified { get; set; }
-        public bool IsReadOnlyFile { get; set; }
-        public string UniqueFileId { get; set; }
 
         public SpartanMetaRecord()
         {
@@ -101,24 +88,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             {
                 var end = ManifestBlock.EndOfMeterDataPos > 0 ? ManifestBlock.EndOfMeterDataPos
                     : ReadManifest(fs)?.EndOfMeterDataPos ?? fs.Length;
-                fs.SetLength(end);
-                fs.Seek(end, SeekOrigin.Begin);
-                ManifestBlock.EndOfMeterDataPos = end;
-                ManifestBlock.BlockList = new List<MetaBlockInfo>();
-                foreach (IMetaBlock block in new IMetaBlock[] { GeneralBlock, EditBandBlock, MarkersBlock, ChartBlock })
-                {
-                    var start = fs.Position;
-                    var length = WriteBlock(fs, block.BlockTag, JsonConvert.SerializeObject(block), 0);
-                    ManifestBlock.BlockList.Add(new MetaBlockInfo(block.BlockTag) { Offset = start, Length = length });
-                }
-
-                var manifestStart = ManifestBlock.NextMetaBlockPos = fs.Position;
-                WriteBlock(fs, BlockTag.Manifest, JsonConvert.SerializeObject(ManifestBlock), ManifestToken);
-                var fromEnd = (int)(manifestStart - (fs.Position + TrailerSize));
-                var writer = new BinaryWriter(fs);
-                writer.Write(ManifestToken);
-                writer.Write(fromEnd);
-                writer.Flush();
+                ManifestBlock.EndOfMeterDataPos = ManifestBlock.NextMetaBlockPos = end;
+                AppendMetaBlocks(fs);
             }
 
             IsModified = false;
@@ -134,14 +105,14 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
             var reader = new BinaryReader(fs);
             fs.Seek(-TrailerSize, SeekOrigin.End);
-            if (reader.ReadInt32() != ManifestToken)
+            if (reader.ReadInt32() != (int)BlockToken.Manifest)
             {
                 return null;
             }
 
             var start = fs.Length + reader.ReadInt32();
             var json = ReadBlock(fs, start, out var tag, out var thisPrev);
-            return json != null && tag == BlockTag.Manifest && thisPrev == ManifestToken
+            return json != null && tag == BlockTag.Manifest && thisPrev == (uint)BlockToken.Manifest
                 ? JsonConvert.DeserializeObject<ManifestMetaBlock>(json) : null;
         }
 
@@ -163,20 +134,6 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             thisPrev = reader.ReadUInt32();
             return length < HeaderSize || start + length > fs.Length ? null
                 : Encoding.UTF8.GetString(reader.ReadBytes((int)length - HeaderSize));
-        }
-
-        private static long WriteBlock(FileStream fs, BlockTag tag, string json, uint thisPrev)
-        {
-            var data = Encoding.UTF8.GetBytes(json);
-            var writer = new BinaryWriter(fs);
-            writer.Write((uint)tag);
-            writer.Write((uint)(HeaderSize + data.Length));
-            writer.Write(1u);
-            writer.Write(1u);
-            writer.Write(thisPrev);
-            writer.Write(data);
-            writer.Flush();
-            return HeaderSize + data.Length;
         }
     }
 }
