@@ -142,7 +142,10 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         #region ILDRecord
 
-        public override bool TmsEnabled => false;
+        /// <summary>
+        /// Sub-second time-history samples carry millisecond stamps.
+        /// </summary>
+        public override bool TmsEnabled => GetTimeHistorySamplePeriod() is > 0f and < 1f;
 
         /// <summary>
         /// The time of a time-history entry: its own stamp, or for an entry not read the start
