@@ -83,6 +83,8 @@ namespace BrireTo.SDK.TelvoTec
                 // The interval's Ln percentiles are the record's settings.
                 LnPercents = (float[])rec.LnValues.Clone()
             };
+            // The exposure level of the interval's Leq over its run time, as the LpE column shows it.
+            info.SEL = rec.GetSEL(info.Leq, info.RunTime);
 
             var full = info.FullOctaveSpectra;
             var third = info.ThirdOctaveSpectra;

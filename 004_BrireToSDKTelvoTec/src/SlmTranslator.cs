@@ -304,6 +304,8 @@ namespace BrireTo.SDK.TelvoTec
                   }
                 }
 
+                // Each record's blocks are looked for afresh, not taken as read by the record before.
+                GotMeasProps = GotUserProps = GotSysProps = GotOverallProps = GotSessionLog = GotEventTriggerProps = false;
                 (pr, notes) = ParseRecord(fs, rec, propsOnly, overallOnly);
 
                 // One-third-octave spectrum records also get RT60 data computed.

@@ -124,7 +124,8 @@ namespace BrireTo.SelmeVex.TalmeDex
             row[col++] = ei.ObaOverLoad ? "Yes" : "No";
             
             v = rec.GetSEL(ei.Leq, ei.Duration);
-            float v1 = rec.GetSE(0, ei.Leq, ei.Duration);
+            // GetSE gives Pa²h of the seconds it is given; the column is Pa²s, hence 3600 times them.
+            float v1 = rec.GetSE(0, ei.Leq, ei.Duration * LDConstants.SecondsPerHour);
 
             row[col++] = v;
             row[col++] = v1;

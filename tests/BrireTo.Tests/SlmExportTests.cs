@@ -74,7 +74,15 @@ namespace BrireTo.Tests
 
                 var mh = wb.Worksheet("Measurement History");
                 Assert.Equal((80.0, 70.0, 60.0), (mh.Cell(2, 7).GetDouble(), mh.Cell(2, 33).GetDouble(), mh.Cell(2, 42).GetDouble()));
-                Assert.Equal(new[] { 88.0, 93 }, Values(wb.Worksheet("Event History"), 2, 5, 2));
+                // The interval's LCE is its LCeq 80 dB plus 10·log10(3600 s).
+                Assert.Equal("LCE", Text(mh.Cell(1, 8)));
+                Assert.Equal(80 + 10 * Math.Log10(3600), mh.Cell(2, 8).GetDouble(), 3);
+                var eh = wb.Worksheet("Event History");
+                Assert.Equal(new[] { 88.0, 93 }, Values(eh, 2, 5, 2));
+                // The event's 88 dB over 5 s: LCE 88 + 10·log10(5) and EC = 10^8.8 · (20 µPa)² · 5 s in Pa²s.
+                Assert.Equal(("LCE", "EC (Pa²s)"), (Text(eh.Cell(1, 12)), Text(eh.Cell(1, 13))));
+                Assert.Equal(88 + 10 * Math.Log10(5), eh.Cell(2, 12).GetDouble(), 3);
+                Assert.Equal(Math.Pow(10, 8.8) * 4e-10 * 5, eh.Cell(2, 13).GetDouble(), 4);
 
                 // The streamed rows: levels, and the date in the style the SAX writer names.
                 var th = wb.Worksheet("Time History");

@@ -47,11 +47,20 @@ namespace BrireTo.Tests
         [Fact]
         public void TwoRecordFileIsSplitIntoTwoFiles()
         {
-            var result = _tm.TranslateBinaryData(TranslateType.Slm, LdBin("two.ldbin", Record("1111111"), Record("2222222")));
+            var meas = Meas();
+            (meas.OverallTitle.data, meas.SlmDetector.data) = ("Site B", (int)DetectorNdx.Slow);
+            var result = _tm.TranslateBinaryData(TranslateType.Slm, LdBin("two.ldbin", Record("1111111"), Record("2222222", meas)));
 
             Assert.Equal(ServiceResponse.Processed, result.Item1.Response);
-            Assert.Equal(new[] { (1111111, "two_1.ldbin"), (2222222, "two_2.ldbin") }, result.Item2.Cast<SlmRecord>().Select(r => (r.SerialNum, r.LdbinFileName)));
+            var recs = result.Item2.Cast<SlmRecord>().ToArray();
+            Assert.Equal(new[] { (1111111, "two_1.ldbin", "Site A", DetectorId.Fast), (2222222, "two_2.ldbin", "Site B", DetectorId.Slow) },
+                recs.Select(r => (r.SerialNum, r.LdbinFileName, r.OverallTitle, r.Detector)));
             Assert.True(File.Exists(Path.Combine(_dir, "two_2.ldbin")));
+            // Each record is read whole, the second as well as the first: its setup, overall levels,
+            // measurement history and session log.
+            Assert.All(recs, r => Assert.Equal(("Setup1", 50f, (int)Language.French, 80f, 70f, 3600f, 80f),
+                (r.SetupName, r.XducerSensitivity, r.Language, r.Leq, r.LAeq, r.RunTime, r.Intervals[0].Leq)));
+            Assert.All(recs, r => Assert.Equal(new[] { ActionCause.Start, ActionCause.Stop }, r.SessionLog.RunRecords.Select(l => l.Type)));
         }
 
         [Fact]
