@@ -76,7 +76,7 @@ namespace BrireTo.SDK.TelvoTec
         public override Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName, bool autoMerge)
         {
             ServiceReply reply = new ServiceReply(ServiceResponse.Initializing, "");
-            IDataFileInfo dataFileInfo = null;
+            IDataFileInfo dataFileInfo = new DataFileInfo();
             bool success = true;
             bool footerTranslated = false;
             bool footerFound = false;
@@ -94,8 +94,6 @@ namespace BrireTo.SDK.TelvoTec
             {
                 if (success)
                 {
-                    dataFileInfo = new DataFileInfo();
-
                     HvmRecord record = new HvmRecord { DeviceType = HvmType.Hvm200, FileName = Path.GetFileName(fileName), NumberOfTimeSlots = 0 };
                     IDataRecordInfo recordInfo = new DataRecordInfo(record);
                     ReadMetaData(record, fileName);
@@ -175,10 +173,9 @@ namespace BrireTo.SDK.TelvoTec
                                     fileLocation += line0.Length;
 
                                     // line_history is never assigned here, so it stays empty and
-                                    // the loop ends only on the closing marker or on failure. If
-                                    // the file ends without the marker, ReadLine keeps returning
-                                    // null and the loop never exits.
-                                    while ((String.IsNullOrEmpty(line_history)) && (success) && footerFound == false)
+                                    // the loop ends on the closing marker, at the end of the file
+                                    // (a null line) or on failure.
+                                    while ((String.IsNullOrEmpty(line_history)) && (success) && footerFound == false && line != null)
                                     {
                                         block.Clear();
                                         bool TH_FirstLine = true;
@@ -188,7 +185,7 @@ namespace BrireTo.SDK.TelvoTec
                                         block.Append("{" + line0);
 
                                         blockLines = 0;
-                                        while ((blockLines < TH_BLOCK_SIZE) && (String.IsNullOrEmpty(line_history)) && success && footerFound == false)
+                                        while ((blockLines < TH_BLOCK_SIZE) && (String.IsNullOrEmpty(line_history)) && success && footerFound == false && line != null)
                                         {
                                             line = sr.ReadLine();
                                             if (line != null)
@@ -226,6 +223,13 @@ namespace BrireTo.SDK.TelvoTec
                                                 }
                                                 blockLines++;
                                             }
+                                            else
+                                            {
+                                                // The file ends inside the time history. The rows
+                                                // read so far are kept and no footer is read.
+                                                reply.Response = ServiceResponse.FileFormatError;
+                                                reply.Message = "THIS FILE HAS MISSING OR INVALID TIME HISTORY DATA!!";
+                                            }
                                         }
                                         block.Append("]}");
                                         // Non-finite values written as inf or nan are not JSON.
@@ -261,7 +265,10 @@ namespace BrireTo.SDK.TelvoTec
                                         // still leaves the record in the result, while the reply
                                         // reports a failure.
                                         dataFileInfo.RecordList.Add(recordInfo);
-
+                                    }
+                                    // A file cut inside the time history has no footer to parse.
+                                    if (success == true && line != null)
+                                    {
                                         block.Clear();
                                         // The footer is everything after the time history. It is
                                         // wrapped in a brace so it parses as one object holding

@@ -168,6 +168,7 @@ namespace BrireTo.SDK.TelvoTec
 
         /// <summary>
         /// A8 is the largest per-axis value of k * Aeq * sqrt(T / 8 h), with A8RunTime in seconds.
+        /// The Aeq values are already in the record's units, and so is the result.
         /// For example, x Aeq 0.5 over 7200 s gives 1.4 * 0.5 * 0.5 = 0.35.
         /// </summary>
         protected float GetA8ForWholeBody(HvmRecord record, int A8RunTime)
@@ -187,9 +188,7 @@ namespace BrireTo.SDK.TelvoTec
                     retVal = a8ForAxis;
                 }
             }
-            // No timestamp is passed, so an overflowing result is returned as is and no overload
-            // is logged.
-            return ConvertUnitsFromMps2((float)retVal, record);
+            return (float)retVal;
         }
 
         private double GetIndexedAeq(HvmRecord record, object index)

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
@@ -24,7 +25,8 @@ namespace BrireTo.Tests
         [Fact]
         public void Hvm2FileTranslatesIntoOneRecord()
         {
-            var (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, WriteHvm2(true));
+            string file = WriteHvm2(true);
+            var (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, file);
             Assert.Equal(ServiceResponse.Successful, reply.Response);
             var rec = (HvmRecord)recs.Single();
             Assert.Equal(("HVM200", "2001", HvmType.Hvm200), (rec.Model, rec.SerialNumber, rec.DeviceType));
@@ -39,6 +41,14 @@ namespace BrireTo.Tests
             Assert.Equal((10, 10, 7f), (rec.Duration, rec.RunTimeSeconds, rec.PE_Sum));
             Assert.Equal("overall", rec.OverallNote.noteText);
             Assert.Equal("bump", rec.MeterNotesList.Single().noteText);
+
+            // Whole-body A(8) from AeqX 0.5 m/s² over 10 s, in the file's units: cm/s², then g.
+            double a8 = 1.4 * 0.5 * Math.Sqrt(10 / 28800.0);
+            Assert.Equal(a8 * 100, rec.WholeBodyA8, 4);
+            File.WriteAllText(file, File.ReadAllText(file).Replace("\"TAG_DISPLAY_UNIT_31\":1", "\"TAG_DISPLAY_UNIT_31\":4"));
+            rec = (HvmRecord)new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, file).Item2.Single();
+            Assert.Equal(HvmUnits.SelectUnitsG, rec.SelectedUnits);
+            Assert.Equal(a8, rec.WholeBodyA8 * 9.80665, 6);
         }
 
         [Fact]
@@ -52,8 +62,12 @@ namespace BrireTo.Tests
         }
 
         [Fact]
-        public void FileWithoutSummaryIsReported()
+        public async Task MissingOrIncompleteFileIsReported()
         {
+            var (missing, none) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, Path.Combine(_dir, "none.hvm2"));
+            Assert.Equal(ServiceResponse.FileNotFound, missing.Response);
+            Assert.Empty(none);
+
             string file = WriteHvm2(false);
             var (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, file);
             Assert.Equal((ServiceResponse.NotImplemented, "No Summary data exists in the file"), (reply.Response, reply.Message));
@@ -63,6 +77,16 @@ namespace BrireTo.Tests
             (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, file, overallOnly: true);
             Assert.Equal(ServiceResponse.Successful, reply.Response);
             Assert.Equal("2001", recs.Single().SerialNumber);
+
+            // Cut after the rows: no closing marker, no footer. It ends with the rows read.
+            File.WriteAllLines(file, File.ReadAllLines(file).Take(6));
+            var run = Task.Run(() => new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, file));
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(30))));
+            (reply, recs) = await run;
+            Assert.Equal((ServiceResponse.FileFormatError, "THIS FILE HAS MISSING OR INVALID TIME HISTORY DATA!!"), (reply.Response, reply.Message));
+            var cut = (HvmRecord)recs.Single();
+            Assert.Equal((2, 2), (cut.HVMSampleData.Count, cut.NumberOfTimeSlots));
+            Assert.Equal(20f, cut.HVMSampleData[1].RmsY, 3);
         }
 
         // The project's HVM100 layout constants.
