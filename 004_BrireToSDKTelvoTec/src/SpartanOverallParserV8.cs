@@ -131,7 +131,7 @@ namespace BrireTo.SDK.TelvoTec
             if (m_overallFile.rangeDataHeader.starttag == BlockHeaderTagSpartan.STRngData &&
                 m_overallFile.rangeDataHeader.ver >= SpartanConstants.RangeDataVersion &&
                 m_overallFile.rangeDataHeader.length > 0 &&
-                m_overallFile.profileDataHeader.length <= overallBytes.Length)
+                m_overallFile.rangeDataHeader.length <= overallBytes.Length)
             {
                 // Each range item is a 2-byte index, then a 2-byte type, then a payload that
                 // depends on the type. For example, an Over item takes 2 + 2 + 4 = 8 bytes, and an
@@ -212,12 +212,11 @@ namespace BrireTo.SDK.TelvoTec
 
                 // The CRC must be taken before the footer read, because that read overwrites the
                 // start of overallBytes.
-                UInt16 crc = Crc.Crc16(0, overallBytes, 0, m_overallFile.profileDataHeader.length);
-                source.Read(overallBytes, 0, Marshal.SizeOf(m_overallFile.profileDataFooter));
-                m_overallFile.profileDataFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-                if (crc == m_overallFile.profileDataFooter.crc && m_overallFile.profileDataFooter.endtag == BlockFooterTagSpartan.ETBlock)
+                UInt16 crc = Crc.Crc16(0, overallBytes, 0, m_overallFile.rangeDataHeader.length);
+                source.Read(overallBytes, 0, Marshal.SizeOf(m_overallFile.rangeDataFooter));
+                m_overallFile.rangeDataFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
+                if (crc == m_overallFile.rangeDataFooter.crc && m_overallFile.rangeDataFooter.endtag == BlockFooterTagSpartan.ETBlock)
                 {
-                    dataRec.ProfileData = m_overallFile.profileData;
                     ++parseSuccesses;
                 }
 

@@ -79,6 +79,8 @@ namespace BrireTo.SDK.TelvoTec
 
                 if (pr != ParseResult.BadFileHeader)
                 {
+                    rec.Options = rec.DeviceInfo.Options?.ToList() ?? rec.Options;
+                    rec.SetLnPercentiles();
                     rec.SetFileHadMetaRecordProp(rec.MetaRec.ReadFromFile());
                     rec.MetaRec.IsModified = false;
                     rec.MetaRec.IsReadOnlyFile = new FileInfo(fileName).IsReadOnly;

@@ -226,6 +226,14 @@ namespace BrireTo.Tests
             Assert.Equal("85.0 dB", (string)data["overallData"]["LASmax"]);
             Assert.Equal("00:00:02.00", (string)data["overallData"]["RunTime"]);
             Assert.Equal(2, rec.FindIndexOfTimeHistEntry(Start * 1000L + 2000));
+
+            // Dose channel 2 alone: its LEX runs over its own TWA time.
+            ms.Dos1Enable = PropOnOff_t.PROP_OFF;
+            ms.Dos2Enable = PropOnOff_t.PROP_ON;
+            ms.Dos2CriterionTime = 8;
+            rec.MeasSettings = ms;
+            rec.RecalculateModifiedSectionFromTimes(0, 0);
+            Assert.Equal("35.8 dB", (string)rec.GetModifiedDataJson()["OverallFile"]["dose"]["Dose2LEPd_LEX"]);
         }
 
         [Fact]

@@ -29,7 +29,7 @@ namespace BrireTo.SDK.LorvaDex.Core
     /// </summary>
     public enum ExchangeRateId_t
     {
-        offset,
+        offset = 3,
         dose_ex_rate_4dB,
         dose_ex_rate_5dB,
         dose_ex_rate_6dB

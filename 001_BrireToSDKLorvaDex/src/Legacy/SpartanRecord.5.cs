@@ -76,7 +76,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                         dose["Dose2Lavg"] = FormatValue(level2, 1, 999) + " dB";
                         dose["Dose2TWA"] = calcTwaX(level2, time2Twa, time2, lr2);
                         dose["Dose2PTWA"] = calcProjTwa(level2, lr2, time2, proj);
-                        dose["Dose2LEPd_LEX"] = calcAndFormatLepd((ModOverallData.overallData.detectors[(int)MeasSettings.Dos2FrequencyWeighting].linear.level / ModOverallData.runtime).ToDecibels(false), ModOverallData.overallData.twa[0].time, time2);
+                        dose["Dose2LEPd_LEX"] = calcAndFormatLepd((ModOverallData.overallData.detectors[(int)MeasSettings.Dos2FrequencyWeighting].linear.level / ModOverallData.runtime).ToDecibels(false), time2Twa, time2);
                         dose["Dose2PLEPd_PLEX"] = calcAndFormatLepd((ModOverallData.overallData.detectors[(int)MeasSettings.Dos2FrequencyWeighting].linear.level / ModOverallData.runtime).ToDecibels(false), proj, time2);
                         dose["Dose2DOSE"] = calcDose(level2, time2Twa, time2, lr2, thresh2);
                         dose["Dose2PDOSE"] = calcProjDose(level2, lr2, thresh2, time2, proj);

@@ -228,7 +228,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                     var level = eq[(int)weighting];
                     if (enable == PropOnOff_t.PROP_ON && !float.IsNaN(level))
                     {
-                        addTwaSampleAccum(level, ref od.twa[n], threshold, 3 + (int)rate, period);
+                        addTwaSampleAccum(level, ref od.twa[n], threshold, (int)rate, period);
                     }
                 }
             }
