@@ -21,7 +21,6 @@ namespace BrireTo.SDK.LorvaDex.Archive
     {
         Load = 0,
         Store = 1,
-        LOAD = Load,
-        STORE = Store
+        LOAD = Load
     }
 }

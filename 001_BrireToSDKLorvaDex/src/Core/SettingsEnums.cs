@@ -55,9 +55,6 @@ namespace BrireTo.SDK.LorvaDex.Core
 
     public enum DateFormatSpartan_t
     {
-        YYYYMMDD,
-        MMDDYYYY,
-        DDMMYYYY
     }
 
     public enum ContModeInterval_t
@@ -107,25 +104,14 @@ namespace BrireTo.SDK.LorvaDex.Core
     /// </summary>
     public enum DoseConfig
     {
-        OSHA_HC,
-        OSHA_PEL,
-        MSHA,
-        ACGIH,
-        DOD,
-        CUSTOM
     }
 
     public enum ColorScheme
     {
-        Light,
-        Dark
     }
 
     public enum MicModel
     {
-        None,
-        Standard,
-        Custom
     }
 
     /// <summary>
@@ -133,8 +119,5 @@ namespace BrireTo.SDK.LorvaDex.Core
     /// </summary>
     public enum MeterCategory
     {
-        None,
-        Usb,
-        Serial
     }
 }

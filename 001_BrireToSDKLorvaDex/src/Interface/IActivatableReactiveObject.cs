@@ -8,7 +8,6 @@ namespace BrireTo.SDK.LorvaDex.Interface
     /// </summary>
     public interface IActivatableReactiveObject : IReactiveObject, IActivatableViewModel, IDisposable
     {
-        void Cleanup();
     }
 
     /// <summary>

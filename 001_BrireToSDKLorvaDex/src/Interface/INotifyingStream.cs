@@ -5,12 +5,7 @@ namespace BrireTo.SDK.LorvaDex.Interface
     /// </summary>
     public interface INotifyingStream
     {
-        event FileReadEventHandler NotifyRead;
-        event FileWriteEventHandler NotifyWrite;
-        event FileEventHandler NotifyClose;
-        bool IsClosed { get; }
         string Name { get; }
-        void Failed(FileEventCause cause = FileEventCause.Failure, string message = "");
     }
 
     public enum FileEventCause
@@ -28,6 +23,5 @@ namespace BrireTo.SDK.LorvaDex.Interface
 
     public interface IChartInfo
     {
-        Newtonsoft.Json.Linq.JObject ChartData { get; set; }
     }
 }

@@ -34,8 +34,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
     public enum PropertyType
     {
         Sys,
-        Meas,
-        Connection
+        Meas
     }
 
     /// <summary>

@@ -14,9 +14,6 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
     public interface IPDFBridge
     {
-        Task<string> SavePDF2(string body, string name, bool silent);
-        void OpenPDF(string name);
-        Task SavePDF(string body, string name);
     }
 
     /// <summary>
