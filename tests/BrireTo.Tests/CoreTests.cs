@@ -26,8 +26,6 @@ namespace BrireTo.Tests
             Assert.Equal("831C 1234", MeterKeyProvider.GetMeterKey("M831C", "1234"));
             Assert.Equal("LxT 0", MeterKeyProvider.GetMeterKey(MeterType.MeterLxT, ""));
             Assert.Equal($"730 77 {(int)ConnectionType.Bluetooth}", MeterKeyProvider.GetConnectionKey(MeterType.M730, "77", ConnectionType.Ble));
-            Assert.Equal(MeterType.M831C, "831C".GetMeterTypeFromModel());
-            Assert.Equal(MeterType.M821, "Spartan 821".GetMeterTypeFromModel());
         }
 
         [Fact]

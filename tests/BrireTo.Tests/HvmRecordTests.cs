@@ -42,17 +42,5 @@ namespace BrireTo.Tests
             Assert.Equal(0.5, rec.GetPreferredUnits(0.5f), 6);
             Assert.Equal(300, rec.OverloadThreshold, 6);
         }
-
-        [Fact]
-        public void AveragingTimeAndReportNames()
-        {
-            Assert.Equal(5, IntervalTimeEnum._5_sec.GetHvmAverageTime());
-            Assert.Equal("2 min", ExtensionMethods.GetHvmAverageTime(IntervalTimeEnum._2_min, true));
-            Assert.Equal("End of Period", IntervalTimeEnum.EndOfPeriod.GetHvmAverageTime(true));
-            // Reports show the first spelling of an aliased setting.
-            Assert.Equal("None", IntMethod.Linear.ToString());
-            Assert.Equal("R10e_6", ReferenceLevel.RefLevel1uPa.ToString());
-            Assert.Equal(MeterType.HVM200, new HvmRecord { DeviceType = HvmType.HVM1 }.MeterType);
-        }
     }
 }

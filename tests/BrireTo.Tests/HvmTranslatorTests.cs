@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
@@ -96,23 +95,14 @@ namespace BrireTo.Tests
             {
                 var b = new byte[RecordLength];
                 var setup = new Hvm100Setup_t { intervalTime = 5, startTime = start, version = 12, serialNumber = 1234, sumX = 140, fileName = Encoding.ASCII.GetBytes($"RUN{register:00000}.DAT") };
-                Bytes(setup).CopyTo(b, 0);
+                TestFiles.Bytes(setup).CopyTo(b, 0);
                 for (int i = 0; i < samples.Length; i++)
                     BitConverter.GetBytes(samples[i]).CopyTo(b, SetupSize + i * BytesPerSample);
                 Encoding.ASCII.GetBytes(runTime).CopyTo(b, RunTimeOffset);
                 BitConverter.GetBytes(register).CopyTo(b, FileRegisterOffset);
                 var sum = LDConvert.ByteArrayToStruct<Hvm100Summary_t>(new byte[LastSectionLength], 0);
                 sum.aeq[0] = sum.amax[0] = aeq;
-                Bytes(sum).CopyTo(b, RecordLength - LastSectionLength);
-                return b;
-            }
-
-            private static byte[] Bytes<T>(T s) where T : struct
-            {
-                var b = new byte[Marshal.SizeOf<T>()];
-                var h = GCHandle.Alloc(b, GCHandleType.Pinned);
-                Marshal.StructureToPtr(s, h.AddrOfPinnedObject(), false);
-                h.Free();
+                TestFiles.Bytes(sum).CopyTo(b, RecordLength - LastSectionLength);
                 return b;
             }
         }

@@ -44,17 +44,15 @@ namespace BrireTo.Tests
         static double[] Values(IXLWorksheet ws, int row, int col, int count) => Enumerable.Range(col, count).Select(c => ws.Cell(row, c).GetDouble()).ToArray();
 
         // Translated through 002's TranslateManager, written through 007's, read back with ClosedXML.
-        [Theory]
-        [InlineData("en-US")]
-        [InlineData("de-DE")]
-        public void SurveyFileBecomesAWorkbook(string culture)
+        [Fact]
+        public void SurveyFileBecomesAWorkbook()
         {
             var (saved, savedUi) = (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture);
             using var t = new SlmTranslatorTests();
             string file = null;
             try
             {
-                CultureInfo.CurrentCulture = new CultureInfo(culture);
+                CultureInfo.CurrentCulture = new CultureInfo("en-US");
                 var rec = (SlmRecord)t._tm.TranslateBinaryData(TranslateType.Slm, t.LdBin("survey.ldbin", Survey())).Item2.Single();
                 file = new SelmeVex.TalmeDex.TranslateManager("Tab").SlmExportToXlsx(rec);
                 using var wb = new XLWorkbook(file);

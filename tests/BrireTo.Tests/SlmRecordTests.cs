@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using BrireTo.SDK.LorvaDex.Archive;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Core.ReportGen;
 using BrireTo.SDK.LorvaDex.Legacy;
@@ -158,40 +157,6 @@ namespace BrireTo.Tests
             Assert.Equal(10.0, rec.GetFrequencyFromLine(4), 6);
         }
 
-        [Fact]
-        public void SerializeReadsALegacyArchiveRecord()
-        {
-            var ms = new MemoryStream();
-            var bw = new BinaryWriter(ms);
-            void Str(string s)
-            {
-                if (s.Length < 255) bw.Write((byte)s.Length);
-                else { bw.Write((byte)0xFF); bw.Write((ushort)s.Length); }
-                bw.Write(Encoding.Latin1.GetBytes(s));
-            }
-            bw.Write(7); bw.Write(8); bw.Write(1);
-            foreach (var s in new[] { "831", "0001234", "2.3", "831_Data.001", "user", "site", "job", new string('n', 300) }) Str(s);
-            bw.Write(1000000u); bw.Write(1000600u); bw.Write(600f); bw.Write(0u);
-            bw.Write(new byte[] { (byte)WeightingNdx.A, (byte)WeightingNdx.C, (byte)DetectorNdx.Impulse, (byte)IntegrationMethod.Linear });
-            foreach (var f in new[] { 71f, 71f, 75f, 90f, 40f, 110f }) bw.Write(f);
-            bw.Write(1000100u); bw.Write(1000200u); bw.Write(1000300u);
-            bw.Write(2); bw.Write(10f); bw.Write(90f);
-            bw.Write(4); bw.Write(4); foreach (var c in new[] { 0, 0, 2, 2 }) bw.Write(c);
-            ms.Position = 0;
-
-            var ar = new MfcArchive(ms, ArchiveOp.Load);
-            int head = 0, mkr = 0, cnt = 0;
-            ar.Read(ref head); ar.Read(ref mkr); ar.Read(ref cnt);
-            var rec = new SlmRecord();
-            rec.Serialize(ar);
-            Assert.Equal((7, 8, 1), (head, mkr, cnt));
-            Assert.Equal((MeterType.M831, "0001234", 300, 600u), (rec.MeterType, rec.SerialNumber, rec.Note.Length, rec.RunTimeSeconds));
-            Assert.Equal((DetectorId.Impulse, PeakWeightId.C, 110f, 1000300u), (rec.Detector, rec.PeakWeighting, rec.Peak, rec.PeakMaxTime));
-            // L10 of a table whose 4 samples sit at 0.2 and 0.3 dB.
-            Assert.Equal(0.3f, rec.GetLn(0), 3);
-            Assert.Equal(ms.Length, ms.Position);
-        }
-    
         [Fact]
         public void MetadataIsAppendedAfterTheMeterDataWithAManifestTrailer()
         {

@@ -116,21 +116,38 @@ namespace BrireTo.Tests
         {
             var ms = new MemoryStream();
             var bw = new BinaryWriter(ms);
-            bw.Write(1); bw.Write(2); bw.Write(2);
-            foreach (var serial in new[] { "0000001", "0000002" })
+            void Str(string s)
             {
-                foreach (var s in new[] { "831", serial, "2.3", "a.001", "", "", "", "" }) { bw.Write((byte)s.Length); bw.Write(Encoding.Latin1.GetBytes(s)); }
-                bw.Write(Start); bw.Write(Start + 60); bw.Write(60f); bw.Write(0u);
-                bw.Write(new byte[4]);
-                foreach (var f in new[] { 71f, 71f, 75f, 90f, 40f, 110f }) bw.Write(f);
-                bw.Write(new byte[3 * 4 + 4 + 4 + 4]);
+                if (s.Length < 255) bw.Write((byte)s.Length);
+                else { bw.Write((byte)0xFF); bw.Write((ushort)s.Length); }
+                bw.Write(Encoding.Latin1.GetBytes(s));
             }
+            bw.Write(1); bw.Write(2); bw.Write(2);
+            foreach (var s in new[] { "831", "0000001", "2.3", "a.001", "", "", "", "" }) Str(s);
+            bw.Write(Start); bw.Write(Start + 60); bw.Write(60f); bw.Write(0u);
+            bw.Write(new byte[4]);
+            foreach (var f in new[] { 71f, 71f, 75f, 90f, 40f, 110f }) bw.Write(f);
+            bw.Write(new byte[3 * 4 + 4 + 4 + 4]);
+            // The second record: a note too long for a one-byte length, its weightings, the peak
+            // times, two percentiles and an Ln table.
+            foreach (var s in new[] { "831", "0000002", "2.3", "831_Data.001", "user", "site", "job", new string('n', 300) }) Str(s);
+            bw.Write(Start); bw.Write(Start + 600); bw.Write(600f); bw.Write(0u);
+            bw.Write(new byte[] { (byte)WeightingNdx.A, (byte)WeightingNdx.C, (byte)DetectorNdx.Impulse, (byte)IntegrationMethod.Linear });
+            foreach (var f in new[] { 72f, 72f, 75f, 90f, 40f, 110f }) bw.Write(f);
+            bw.Write(Start + 100); bw.Write(Start + 200); bw.Write(Start + 300);
+            bw.Write(2); bw.Write(10f); bw.Write(90f);
+            bw.Write(4); bw.Write(4); foreach (var c in new[] { 0, 0, 2, 2 }) bw.Write(c);
             var slmdl = Path.Combine(_dir, "old.slmdl");
             File.WriteAllBytes(slmdl, ms.ToArray());
 
             var result = _tm.TranslateBinaryData(TranslateType.SlmXdr, slmdl);
             Assert.Equal(ServiceResponse.Success, result.Item1.Response);
-            Assert.Equal(new[] { ("0000001", 71f), ("0000002", 71f) }, result.Item2.Cast<SlmRecord>().Select(r => (r.SerialNumber, r.Leq)));
+            Assert.Equal(new[] { ("0000001", 71f), ("0000002", 72f) }, result.Item2.Cast<SlmRecord>().Select(r => (r.SerialNumber, r.Leq)));
+            var rec = (SlmRecord)result.Item2[1];
+            Assert.Equal((MeterType.M831, 300, 600u), (rec.MeterType, rec.Note.Length, rec.RunTimeSeconds));
+            Assert.Equal((DetectorId.Impulse, PeakWeightId.C, 110f, Start + 300), (rec.Detector, rec.PeakWeighting, rec.Peak, rec.PeakMaxTime));
+            // L10 of a table whose 4 samples sit at 0.2 and 0.3 dB.
+            Assert.Equal(0.3f, rec.GetLn(0), 3);
 
             // An .slmdl holding an .ldbin goes to the binary translator.
             var file = LdBin("new.slmdl", Record("1234567"));

@@ -20,15 +20,6 @@ namespace BrireTo.Tests
 
         public void Dispose() => Directory.Delete(_dir, true);
 
-        static byte[] Bytes<T>(T value) where T : struct
-        {
-            var bytes = new byte[Marshal.SizeOf<T>()];
-            var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            Marshal.StructureToPtr(value, handle.AddrOfPinnedObject(), false);
-            handle.Free();
-            return bytes;
-        }
-
         static byte[] Zero<T>() where T : struct => new byte[Marshal.SizeOf<T>()];
 
         static DetectorTs_t Det(float leq) => new DetectorTs_t { linear = new LevelTs_t { level = leq.ToLinearSquared() * 100 } };
@@ -38,12 +29,12 @@ namespace BrireTo.Tests
         {
             var endTag = kind == FileTagSpartan.ProfileData || kind == FileTagSpartan.RangeData ? BlockFooterTagSpartan.ETBlock : BlockFooterTagSpartan.ETBlock + (int)kind;
             var crc = Crc.Crc16(0, payload, 0, payload.Length) + (kind == badKind ? 1 : 0);
-            return Bytes(new BlockHeaderSpartan_t { starttag = BlockHeaderTagSpartan.STSect + (int)kind, ver = 8, length = payload.Length })
-                .Concat(payload).Concat(Bytes(new BlockFooterSpartan_t { crc = crc, endtag = endTag })).ToArray();
+            return TestFiles.Bytes(new BlockHeaderSpartan_t { starttag = BlockHeaderTagSpartan.STSect + (int)kind, ver = 8, length = payload.Length })
+                .Concat(payload).Concat(TestFiles.Bytes(new BlockFooterSpartan_t { crc = crc, endtag = endTag })).ToArray();
         }
 
         static byte[] Section(FileTagSpartan kind, int ver, params byte[][] blocks) =>
-            Bytes(new FileInfoHeaderSpartan_t { name = "run1", tag = BlockHeaderTagSpartan.STSect + (int)kind, ver = ver })
+            TestFiles.Bytes(new FileInfoHeaderSpartan_t { name = "run1", tag = BlockHeaderTagSpartan.STSect + (int)kind, ver = ver })
                 .Concat(blocks.SelectMany(b => b)).ToArray();
 
         // A manifest section, an overall section (version 8, the 11 blocks of an 821 with the
@@ -56,25 +47,25 @@ namespace BrireTo.Tests
             BitConverter.GetBytes((ushort)1).CopyTo(range, 2);
             BitConverter.GetBytes(140f).CopyTo(range, 4);
             var overall = Section(FileTagSpartan.OverallData, 8,
-                Block(FileTagSpartan.DeviceInfo, Bytes(new DeviceInfoSpartan_t
+                Block(FileTagSpartan.DeviceInfo, TestFiles.Bytes(new DeviceInfoSpartan_t
                 {
                     Model = "Spartan 821", SerialNumber = "A1234", FWVersion = "1.300B00", Options = new[] { (uint)OptionsBank0Flags.COMMUNITY, 0u, 0u, 0u, 0u, 0u, 0u, 0u },
                 }), badKind),
                 Block(FileTagSpartan.SystemSettings, Zero<SysSettingsSpartan_t>(), badKind),
-                Block(FileTagSpartan.MeasurementSettings, Bytes(new MeasSettingsSpartan_t
+                Block(FileTagSpartan.MeasurementSettings, TestFiles.Bytes(new MeasSettingsSpartan_t
                 {
                     LNEnable = PropOnOff_t.PROP_ON, LNPerc1 = 10, LNPerc2 = 50, LNPerc3 = 90, Dos1ExchangeRate = ExchangeRateId_t.offset,
                     DayTime = 25200, EveningTime = 68400, NightTime = 79200, EveningPenalty = 5, NightPenalty = 10,
                 }), badKind),
-                Block(FileTagSpartan.OverallData, Bytes(new OverallDataSpartan_t
+                Block(FileTagSpartan.OverallData, TestFiles.Bytes(new OverallDataSpartan_t
                 {
                     detectors = new[] { Det(80), Det(90), Det(95) }, twa = new Twa_t[4], startTime = Start, stopTime = Start + 100, overallCount = 100,
                 }), badKind),
                 Block(FileTagSpartan.ObaData, Zero<ObaData48Bins_t>(), badKind),
                 Block(FileTagSpartan.ExceedanceData, Zero<ExcdDataSpartan_t>(), badKind),
-                Block(FileTagSpartan.LnData, Bytes(new LnDataSpartan_t { lnData = new[] { 75.3f, 70.2f, 65.1f, 0, 0, 0 } }), badKind),
+                Block(FileTagSpartan.LnData, TestFiles.Bytes(new LnDataSpartan_t { lnData = new[] { 75.3f, 70.2f, 65.1f, 0, 0, 0 } }), badKind),
                 // Day 60 dB for 15 h, evening 55 dB for 3 h, night 50 dB for 9 h (Ldn) or 6 h (Lden).
-                Block(FileTagSpartan.DailyData, Bytes(new DailyNoise_t
+                Block(FileTagSpartan.DailyData, TestFiles.Bytes(new DailyNoise_t
                 {
                     Ldn_Day = 60f.ToLinearSquared() * 54000, T_Ldn_Day = 54000, Ldn_Night = 50f.ToLinearSquared() * 32400, T_Ldn_Night = 32400,
                     Lden_Day = 60f.ToLinearSquared() * 43200, T_Lden_Day = 43200, Lden_Eve = 55f.ToLinearSquared() * 10800, T_Lden_Eve = 10800,
@@ -89,7 +80,7 @@ namespace BrireTo.Tests
             entries[0] = new ManifestEntrySpartan_t { tag = (int)FileTagSpartan.OverallData, startOffset = manifestLength, length = overall.Length };
             entries[1] = new ManifestEntrySpartan_t { tag = (int)FileTagSpartan.MeasurementHistory, startOffset = manifestLength + overall.Length, length = measHist.Length };
             var manifest = Section(FileTagSpartan.Manifest, 1,
-                Block(FileTagSpartan.Manifest, Bytes(new ManifestBlockSpartan_t { numEntries = 2, entries = entries }), badKind));
+                Block(FileTagSpartan.Manifest, TestFiles.Bytes(new ManifestBlockSpartan_t { numEntries = 2, entries = entries }), badKind));
 
             var path = Path.Combine(_dir, "run1.bin");
             File.WriteAllBytes(path, manifest.Concat(overall).Concat(measHist).ToArray());
