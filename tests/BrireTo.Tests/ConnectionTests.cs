@@ -187,6 +187,12 @@ namespace BrireTo.Tests
             var folder = await cache.PrepResourceCacheIfNeeded($"http://127.0.0.1:{_meter.Port}", MeterType.HLDS, "5.0.1");
             Assert.Equal(Path.Combine(HttpLDMeter.Root, "cache", "5.01"), folder);
             Assert.Equal("var page = 1;", File.ReadAllText(Path.Combine(folder, "app.js")));
+
+            // The thresholds are short forms: "4.10" for HLDS, "2.40" for AUD.
+            var root = RemoteResourceCache.ResourceRoot;
+            Assert.Equal(Path.Combine(root, "4.32"), await cache.PrepResourceCacheIfNeeded($"http://127.0.0.1:{_meter.Port}", MeterType.HLDS, "4.3.2"));
+            Assert.Equal(Path.Combine(root, "legacy"), await cache.PrepResourceCacheIfNeeded($"http://127.0.0.1:{_meter.Port}", MeterType.HLDS, "4.0.5"));
+            Assert.Equal(root, await cache.PrepResourceCacheIfNeeded($"http://127.0.0.1:{_meter.Port}", MeterType.AUD, "2.4.0"));
         }
 
         [Fact]

@@ -423,14 +423,15 @@ namespace BrireTo.Tests
             }
             (await peers.Next()).Dispose();
 
+            // Text outside ASCII crosses both ways.
             using var client = new JsonTcpClient("127.0.0.1", port, null, listening: true);
             client.Received += (o, msg) => Task.FromResult(new JObject { ["heard"] = msg["notice"] });
-            var reply = await client.Send(new JObject { ["cmd"] = "hello" });
-            Assert.Equal(("hello", 0u), ((string)reply["echo"], (uint)reply["__msgResId__"]));
-            Assert.Equal("hello", (string)(await seen.Next(m => (string)m["cmd"] == "hello"))["cmd"]);
+            var reply = await client.Send(new JObject { ["cmd"] = "Brücke Süd" });
+            Assert.Equal(("Brücke Süd", 0u), ((string)reply["echo"], (uint)reply["__msgResId__"]));
+            Assert.Equal("Brücke Süd", (string)(await seen.Next(m => ((string)m["cmd"]).StartsWith("Br")))["cmd"]);
             var peer = await peers.Next();
-            var answer = await peer.Send(new JObject { ["notice"] = "added" });
-            Assert.Equal("added", (string)answer["heard"]);
+            var answer = await peer.Send(new JObject { ["notice"] = "Süd added" });
+            Assert.Equal("Süd added", (string)answer["heard"]);
             Assert.Equal(1u, (uint)(await seen.Next(m => (string)m["cmd"] == "ping"))["__msgId__"]);
             peer.Dispose();
             server.Stop();

@@ -54,11 +54,14 @@ namespace BrireTo.Tests
             public async Task<string> Echo(string text) { await Task.Yield(); return text + "!"; }
             [KoObservable(TwoWay = true)]
             public int Level { get; set; }
+            [JsonFloatConversion]
+            public float[] Levels { get; set; } = { 1.5f, -99.9f, 40f };
         }
 
         private class Bridge : JavascriptBridgeBase
         {
-            protected override Task EvaluateScript(string script) => Task.CompletedTask;
+            public readonly TaskCompletionSource<string> Evaluated = new TaskCompletionSource<string>();
+            protected override Task EvaluateScript(string script) { Evaluated.TrySetResult(script); return Task.CompletedTask; }
         }
 
         [Fact]
@@ -72,6 +75,11 @@ namespace BrireTo.Tests
             first.Set("Options/Metrics", "X21", 3);
             first.Set("Options", "Delete", true);
             first.DeleteSubkeyValue("Options", "delete");
+            // A missing key on the way finds nothing, neither its parent's value nor its section.
+            first.Set("Display", "Decimals", 3);
+            Assert.Equal(-1, first.Get("Display/Missing", "Decimals", -1));
+            first.DeleteAllSubkeys("Display/Missing");
+            Assert.Equal(3, first.Get("Display", "Decimals", -1));
             var changed = new TaskCompletionSource<OptionChangeType>();
             first.OptionsChanged += (s, e) => { if (e.HasFlag(OptionChangeType.ConfigFolder)) changed.TrySetResult(e); };
 
@@ -139,6 +147,10 @@ namespace BrireTo.Tests
             Assert.Equal(7, gauge.Level);
             var failure = (JObject)await bridge.Invoke(JObject.Parse("{__key:'Reset', __target:'gauge'}"));
             Assert.Equal("Failure", (string)failure["Result"]);
+
+            // A float array goes to the page with the invalid marker as null.
+            await bridge.Invoke(JObject.Parse("{__key:'_SetPropFilter', __target:'gauge', __filters:['Levels']}"));
+            Assert.Equal("gauge.Levels([1.5,null,40.0]);", await bridge.Evaluated.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         }
 
         [Fact]

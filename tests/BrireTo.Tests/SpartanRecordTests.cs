@@ -184,6 +184,12 @@ namespace BrireTo.Tests
             Assert.Equal("79.5", (string)row[headers.IndexOf("L<sub>ASmax</sub>")]);
             Assert.Equal("65.00", (string)row[headers.IndexOf("L<sub>AS</sub> <sub>50.0</sub>")]);
             Assert.Equal(2, (int)row[row.Count - 2]);
+
+            // Ln history comes with firmware "1.200" (1.2.0) and later.
+            rec.FwVersion = "1.2.0.1";
+            Assert.True(rec.IsMeasHistLnAvailable());
+            rec.FwVersion = "1.1.0.5";
+            Assert.False(rec.IsMeasHistLnAvailable());
         }
 
         [Fact]

@@ -69,7 +69,7 @@ namespace BrireTo.SDK.LorvaDex.Core
     }
 
     /// <summary>
-    /// Writes a number equal to the invalid marker as null.
+    /// Writes a number equal to the invalid marker, at float precision, as null.
     /// </summary>
     public class InvalidValueToNullConverter : JsonConverter
     {
@@ -87,7 +87,7 @@ namespace BrireTo.SDK.LorvaDex.Core
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             var d = Convert.ToDouble(value);
-            if (Math.Abs(d - _invalid) < 1e-6)
+            if ((float)d == (float)_invalid)
                 writer.WriteNull();
             else
                 writer.WriteValue(value);

@@ -90,8 +90,17 @@ namespace BrireTo.SDK.LorvaDex.Extension
 
         public static bool VersionGreaterOrEqualTo(this string version, string other)
         {
-            var o = other.SplitVersionString();
-            return version.VersionGreaterOrEqualTo((int)o[0], (int)o[1], (int)o[2], (int)o[3]);
+            var o = ExpandShortVersion(other).SplitVersionString();
+            return ExpandShortVersion(version).VersionGreaterOrEqualTo((int)o[0], (int)o[1], (int)o[2], (int)o[3]);
+        }
+
+        /// <summary>
+        /// A short form "major.minorphase", as "4.32" for 4.3.2 or "1.200" for 1.2.0, in full form.
+        /// </summary>
+        private static string ExpandShortVersion(string version)
+        {
+            var parts = (version ?? "").Trim().Split('.');
+            return parts.Length == 2 && parts[1].Length > 1 ? $"{parts[0]}.{parts[1][0]}.{parts[1].Substring(1)}" : version;
         }
 
         public static bool VersionGreaterOrEqualTo(this string version, int major, int minor, int phase, int patch)

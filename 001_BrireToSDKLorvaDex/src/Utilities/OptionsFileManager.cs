@@ -366,6 +366,10 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                             ret[keys[i]] = new JObject();
                             ret = ret[keys[i]] as JObject;
                         }
+                        else
+                        {
+                            ret = null;
+                        }
                     }
                 }
             }

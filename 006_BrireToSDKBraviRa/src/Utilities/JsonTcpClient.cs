@@ -217,7 +217,7 @@ namespace BrireTo.SDK.BraviRa.Utilities
             _rtxBuffer.RemoveRange(0, ending + 1); // ReceviedBuffer is updated here
 
             // Turn message into string
-            var msg = Encoding.ASCII.GetString(messageArr);
+            var msg = Encoding.UTF8.GetString(messageArr);
             msgStr = msg;
 
             LogFileStd.WriteLog(() => "Got: " + msg, Logging);
