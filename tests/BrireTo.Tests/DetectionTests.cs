@@ -224,6 +224,39 @@ namespace BrireTo.Tests
             Assert.Equal(new[] { "1 North True 1001", "3  False 1003" }, reader.Items.Select(i => $"{i.Id} {i.Nickname} {i.Hidden} {i.SerialNumber}"));
         }
 
+        [Fact]
+        public async Task KnownMeterEditsInABurstAllStand()
+        {
+            string Rows(System.Collections.Generic.IEnumerable<KnownMeterEntry> items) => string.Join("; ", items.Select(i => $"{i.Id} {i.Nickname} {i.Hidden} {i.ActiveHost}:{i.ActivePort}"));
+            string Saved() => Rows(JsonConvert.DeserializeObject<KnownMeterEntry[]>(File.ReadAllText(MiscFile("knownmeterlist.json"))));
+            using var km = new KnownMeterManager(_options, _dsp, _logs);
+            using var reader = new KnownMeterReader(_options, _dsp, _logs);
+
+            for (var n = 1; n <= 30; n++) km.MonitorItem($"127.0.0.{n}", 8080, false);
+            km.NicknameItem(1, "North");
+            km.NicknameItem(2, "South");
+            km.HideItem(3);
+            km.ForgetItem(4);
+            for (ushort port = 8001; port <= 8040; port++) km.UpdateTcpItem(5, "127.0.1.5", port, false, false);
+            var expected = string.Join("; ", Enumerable.Range(1, 30).Where(n => n != 4).Select(n => n switch
+            {
+                1 => "1 North False 127.0.0.1:8080", 2 => "2 South False 127.0.0.2:8080", 3 => "3  True 127.0.0.3:8080", 5 => "5  False 127.0.1.5:8040",
+                _ => $"{n}  False 127.0.0.{n}:8080",
+            }));
+
+            // Waits for the second reader to follow the file, then for any late reload of the burst.
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (Rows(reader.Items) != expected && DateTime.UtcNow < until) await Task.Delay(50);
+            await Task.Delay(500);
+            Assert.Equal(expected, Rows(reader.Items));
+            // No reload read a half-written file: none left a recovery copy.
+            Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(MiscFile("x")), "*.recovery"));
+            Assert.Equal(expected, Rows(km.Items));
+            Assert.Equal(expected, Saved());
+            km.Dispose();
+            Assert.Equal(expected, Saved());
+        }
+
         [Theory]
         [InlineData("{\"Id\":2,\"SerialNumber\":\"12\"}", "1 2")]
         [InlineData("{\"Id\":2,\"SerialNumber\":\"12\",", "1 2")]

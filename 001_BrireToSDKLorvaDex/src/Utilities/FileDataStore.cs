@@ -7,8 +7,9 @@ using BrireTo.SDK.LorvaDex.Interface;
 namespace BrireTo.SDK.LorvaDex.Utilities
 {
     /// <summary>
-    /// One file as an IDataStore. A missing file reads as ""; MonitorFile watches the file's folder
-    /// and raises Changed when the file is written, created, or renamed into place.
+    /// One file as an IDataStore. A missing file reads as ""; Write replaces the file whole, so a
+    /// reader never sees it half written. MonitorFile watches the file's folder and raises Changed
+    /// when the file is written, created, or renamed into place.
     /// </summary>
     public class FileDataStore : IDataStore
     {
@@ -32,7 +33,9 @@ namespace BrireTo.SDK.LorvaDex.Utilities
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FullPath));
-                File.WriteAllText(FullPath, content);
+                var beside = $"{FullPath}.{Guid.NewGuid():N}.tmp";
+                File.WriteAllText(beside, content);
+                File.Move(beside, FullPath, true);
                 return true;
             }
             catch

@@ -28,6 +28,7 @@ namespace BrireTo.SDK.BraviRa.Utilities
         private IDataStore _dataSource;
         private List<KnownMeterEntry> _items;
         private HashSet<int> _excluded = new HashSet<int>();
+        private readonly object _fileLock = new object();
 
         private readonly string[] _keysThatMustMatch = new[]
         {
@@ -115,9 +116,17 @@ namespace BrireTo.SDK.BraviRa.Utilities
             InitializeItems();
         }
 
+        /// <summary>
+        /// Reloads one at a time and never while a save is under way, so the file read is the one
+        /// last saved here unless another writer changed it, and a list just written here is not
+        /// read back over later edits.
+        /// </summary>
         private System.Threading.Tasks.Task Watcher_Changed(IDataStore store)
         {
-            InitializeItems();
+            lock (_fileLock)
+            {
+                InitializeItems();
+            }
             return System.Threading.Tasks.Task.CompletedTask;
         }
 
@@ -282,10 +291,11 @@ namespace BrireTo.SDK.BraviRa.Utilities
 
         public virtual void SerializeItems(bool force = false)
         {
-            // FromObject runs before the lock is taken, so it reads Items unguarded.
-            var newJson = JArray.FromObject(Items);
-            lock (Items)
+            lock (_fileLock)
             {
+                // Taken inside the lock, so a save that waited never writes an older list over a
+                // newer one.
+                var newJson = JArray.FromObject(Items);
                 // A write happens when forced, when vital fields differ from the last parsed or
                 // saved JSON, or when the file needed repair on load.
                 if (force || !VitalsMatch(newJson, _json) ||
