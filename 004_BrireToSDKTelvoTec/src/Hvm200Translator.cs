@@ -23,6 +23,7 @@ namespace BrireTo.SDK.TelvoTec
         #region Private members
         private const int TH_BLOCK_SIZE = 1000;
         private const int MIN_VALID_LINE_LENGTH = 30;
+        private const string TH_INVALID_NOTE = "THIS FILE HAS MISSING OR INVALID TIME HISTORY DATA!!";
 
         private DateTime? _lastUpdate;
 
@@ -228,7 +229,7 @@ namespace BrireTo.SDK.TelvoTec
                                                 // The file ends inside the time history. The rows
                                                 // read so far are kept and no footer is read.
                                                 reply.Response = ServiceResponse.FileFormatError;
-                                                reply.Message = "THIS FILE HAS MISSING OR INVALID TIME HISTORY DATA!!";
+                                                reply.Message = TH_INVALID_NOTE;
                                             }
                                         }
                                         block.Append("]}");
@@ -255,7 +256,7 @@ namespace BrireTo.SDK.TelvoTec
                                             {
                                                 rec.Note = rec.Note + Environment.NewLine;
                                             }
-                                            rec.Note = rec.Note + "THIS FILE HAS MISSING OR INVALID TIME HISTORY DATA!!";
+                                            rec.Note = rec.Note + TH_INVALID_NOTE;
                                         }
                                     }
                                     if (success == true)
