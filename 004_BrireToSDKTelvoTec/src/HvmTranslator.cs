@@ -168,7 +168,7 @@ namespace BrireTo.SDK.TelvoTec
 
         /// <summary>
         /// A8 is the largest per-axis value of k * Aeq * sqrt(T / 8 h), with A8RunTime in seconds.
-        /// The Aeq values are already in the record's units, and so is the result.
+        /// It is taken in m/s2 and returned in the record's units.
         /// For example, x Aeq 0.5 over 7200 s gives 1.4 * 0.5 * 0.5 = 0.35.
         /// </summary>
         protected float GetA8ForWholeBody(HvmRecord record, int A8RunTime)
@@ -179,7 +179,7 @@ namespace BrireTo.SDK.TelvoTec
             {
                 // X and Y are weighted by 1.4 and Z by 1.
                 var k = index == 2 ? 1 : 1.4;
-                var indexAeq = GetIndexedAeq(record, index);
+                var indexAeq = ConvertToMpss((float)GetIndexedAeq(record, index), record.dBReference, record.SelectedUnits);
                 // The double cast keeps the run-time ratio from being truncated by integer
                 // division.
                 var a8ForAxis = k * indexAeq * Math.Sqrt(A8RunTime / (double)LDConvert.ConvertHoursToSeconds(8));
@@ -188,7 +188,9 @@ namespace BrireTo.SDK.TelvoTec
                     retVal = a8ForAxis;
                 }
             }
-            return (float)retVal;
+            // No timestamp is passed, so an overflowing result is returned as is and no overload
+            // is logged.
+            return ConvertUnitsFromMps2((float)retVal, record);
         }
 
         private double GetIndexedAeq(HvmRecord record, object index)

@@ -107,9 +107,10 @@ namespace BrireTo.SDK.TelvoTec
                 }
             }
             // The result depends only on how many blocks passed their checks, not on which ones.
-            // Exactly 11 gives Success, 4 to 10 gives ParseError, and 0 to 3 gives CriticalError.
+            // All 11 blocks, or 12 when the section carries a range block, give Success; 4 up to
+            // one short of that gives ParseError, and 0 to 3 gives CriticalError.
             // A block that appears twice and passes both times counts twice.
-            if( parseSuccesses == 11 )
+            if( parseSuccesses == (m_overallFile.rangeDataHeader.starttag == BlockHeaderTagSpartan.STRngData ? 12 : 11) )
             {
                 dataState = ParseResult.Success;
             }

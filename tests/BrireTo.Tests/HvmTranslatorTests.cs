@@ -41,13 +41,16 @@ namespace BrireTo.Tests
             Assert.Equal("overall", rec.OverallNote.noteText);
             Assert.Equal("bump", rec.MeterNotesList.Single().noteText);
 
-            // Whole-body A(8) from AeqX 0.5 m/s² over 10 s, in the file's units: cm/s², then g.
+            // Whole-body A(8) from AeqX 0.5 m/s² over 10 s, in the file's units: cm/s², g, then dB re 1e-6 m/s².
             double a8 = 1.4 * 0.5 * Math.Sqrt(10 / 28800.0);
             Assert.Equal(a8 * 100, rec.WholeBodyA8, 4);
             File.WriteAllText(file, File.ReadAllText(file).Replace("\"TAG_DISPLAY_UNIT_31\":1", "\"TAG_DISPLAY_UNIT_31\":4"));
             rec = (HvmRecord)new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, file).Item2.Single();
             Assert.Equal(HvmUnits.SelectUnitsG, rec.SelectedUnits);
             Assert.Equal(a8, rec.WholeBodyA8 * 9.80665, 6);
+            File.WriteAllText(file, File.ReadAllText(file).Replace("\"TAG_DISPLAY_UNIT_31\":4", "\"TAG_DISPLAY_UNIT_31\":5"));
+            rec = (HvmRecord)new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, file).Item2.Single();
+            Assert.Equal(20 * Math.Log10(a8 / 1e-6), rec.WholeBodyA8, 3);
         }
 
         [Fact]

@@ -39,9 +39,11 @@ namespace BrireTo.Tests
 
         // A manifest section, an overall section (version 8, the 11 blocks of an 821 with the
         // community option, run for 100 s at LAeq 80 with Ln 10/50/90 of LAF and a day of community
-        // noise) and a measurement history section (version 2), then the metadata.
-        string WriteFile(FileTagSpartan badKind = FileTagSpartan.FileInfo)
+        // noise, and a range block) and a measurement history section (version 2), then the metadata.
+        string WriteFile(FileTagSpartan badKind = FileTagSpartan.FileInfo, bool withRange = true)
         {
+            var profile = new byte[SpartanConstants.ProfileGraphPoints * 4];
+            BitConverter.GetBytes(70f).CopyTo(profile, 0);
             // The range block's one item: an overload level (index, type 1, value).
             var range = new byte[SpartanConstants.RangeDataSize * 4];
             BitConverter.GetBytes((ushort)1).CopyTo(range, 2);
@@ -71,7 +73,8 @@ namespace BrireTo.Tests
                     Lden_Day = 60f.ToLinearSquared() * 43200, T_Lden_Day = 43200, Lden_Eve = 55f.ToLinearSquared() * 10800, T_Lden_Eve = 10800,
                     Lden_Night = 50f.ToLinearSquared() * 32400, T_Lden_Night = 32400,
                 }), badKind),
-                Block(FileTagSpartan.RangeData, range, badKind),
+                Block(FileTagSpartan.ProfileData, profile, badKind),
+                withRange ? Block(FileTagSpartan.RangeData, range, badKind) : new byte[0],
                 Block(FileTagSpartan.PreCalData, Zero<PrePostCalSpartan_v2_t>(), badKind),
                 Block(FileTagSpartan.PostCalData, Zero<PrePostCalSpartan_v2_t>(), badKind));
             var measHist = Section(FileTagSpartan.MeasurementHistory, 2);
@@ -112,7 +115,9 @@ namespace BrireTo.Tests
             Assert.Equal("3 dB", (string)file["settings"]["meas"]["Dos1ExchangeRate"]);
             // The range block passed its own check (Success above) and left the profile alone.
             Assert.Equal(140f, rec.NFOverload);
-            Assert.Null(rec.ProfileData);
+            Assert.Equal(70f, rec.ProfileData[0]);
+            // Without a range block, the 11 others are the whole section.
+            Assert.Equal(ServiceResponse.Success, new TranslateManager().TranslateBinaryData(TranslateType.Spartan, WriteFile(withRange: false)).Item1.Response);
         }
 
         [Fact]
