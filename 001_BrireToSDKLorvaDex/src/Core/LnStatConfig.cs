@@ -196,7 +196,7 @@ namespace BrireTo.SDK.LorvaDex.Core
                 resultTuple.Item1 = bin >= UnderBin && bin <= OverBin && bin >= 0 && bin < lnTable.table.Length;
                 if (resultTuple.Item1)
                 {
-                    lnTable.samples++;
+                    resultTuple.Item2.samples++;
                     lnTable.table[bin]++;
                 }
             }
