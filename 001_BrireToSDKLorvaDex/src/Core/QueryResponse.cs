@@ -62,6 +62,6 @@ namespace BrireTo.SDK.LorvaDex.Core
         public static readonly Regex WhitespacePadding = new Regex(@"(\s*:\s*)\+?", RegexOptions.Compiled);
 
         // replace nan and inf with error state for Cd3(not sure why we don't use the string method here ...it's used in sever places)
-        public static readonly Regex InvalidTokens = new Regex(@"(---)|(\b(nan)|(-?inf)\b)", RegexOptions.Compiled);
+        public static readonly Regex InvalidTokens = new Regex(@"(---)|(\b(nan)\b|(-?inf)\b)", RegexOptions.Compiled);
     }
 }
