@@ -182,6 +182,7 @@ namespace BrireTo.Tests
             Assert.Equal(" 00:01:05.0", (string)row[3]);
             Assert.Equal("68.2", (string)row[headers.IndexOf("L<sub>Aeq</sub>")]);
             Assert.Equal("79.5", (string)row[headers.IndexOf("L<sub>ASmax</sub>")]);
+            Assert.Contains("L<sub>Ceq</sub>", headers);
             Assert.Equal("65.00", (string)row[headers.IndexOf("L<sub>AS</sub> <sub>50.0</sub>")]);
             Assert.Equal(2, (int)row[row.Count - 2]);
 

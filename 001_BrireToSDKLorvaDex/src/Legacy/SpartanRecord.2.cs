@@ -237,6 +237,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                         string intervalString, formatString = "L<sub>{0}{1}</sub>";
                         for (iWt = 0; iWt < SpartanConstants.NumWeightings; iWt++)
                         {
+                            iMode = -1;
                             detector = "eq";
                             intervalString = SlmLegacy.MakeLWeightDetectorString(iWt, iMode, detector, formatString);
                             _intervalHeaders.Add(intervalString);
