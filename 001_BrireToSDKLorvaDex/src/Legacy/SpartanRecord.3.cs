@@ -36,7 +36,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 var is730 = MeterType.Is730();
 
                 // The cache is assigned before any section is filled. If a later step throws, the
-                // catch below still returns this partly filled object, and later calls reuse it.
+                // catch below still returns this partly filled object, but clears the cache first.
                 _overallFileJson = new JObject();
                 var overallFile = new JObject();
                 _overallFileJson["OverallFile"] = overallFile;
@@ -885,8 +885,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             catch (Exception ex)
             {
                 // The full exception text is built but not kept. The method then returns the
-                // cached object, whatever it holds at that point.
+                // partly filled object, without keeping it cached, so a later call builds it again.
                 ex.ToFullExceptionString();
+                var partial = _overallFileJson;
+                _overallFileJson = null;
+                return partial;
             }
             return _overallFileJson;
         }
