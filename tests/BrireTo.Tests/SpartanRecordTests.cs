@@ -154,9 +154,11 @@ namespace BrireTo.Tests
 
             // Without a column map the headers come from the flagged metrics.
             var flagged = new SpartanRecord { TimeHistoryMetricFlags = TimeHistoryMetricFlags.LAeq | TimeHistoryMetricFlags.Cpk };
+            flagged.TimeHistory.Add(new TimeHistoryEntry_t { Timestamp = Start });
             var headers = flagged.GetTimeHistoryRecords();
             Assert.Equal(new[] { "timestamp", "flags", "LAeq", "LCpk" }, headers["Metrics"].Select(t => (string)t));
             Assert.True((bool)headers["Adjustable"]["LCpk"]);
+            Assert.Equal(new[] { Start * 1000L }, headers["Data"].Select(r => (long)r[0]));
         }
 
         [Fact]
@@ -205,6 +207,7 @@ namespace BrireTo.Tests
             Assert.Equal(Start + 100, (uint)log[1]["timestamp"]);
             Assert.Equal((int)SpartanSLogType.Stop, (int)log[1]["type"]);
             Assert.Null(rec.GetSessonLogRecords(-1)["SessionLog"]);
+            Assert.Equal(new[] { Start + 100 }, rec.GetSessonLogRecords(1, 1)["SessionLog"].Select(e => (uint)e["timestamp"]));
         }
 
         [Fact]

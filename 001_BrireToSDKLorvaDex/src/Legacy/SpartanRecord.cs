@@ -129,15 +129,15 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public JObject GetSessonLogRecords(int startRecord = 0, int numRecords = -1)
         {
             JObject items = new JObject();
-            // Only the start index is validated. numRecords is computed but not applied, so the
-            // whole session log is always returned whenever startRecord is non-negative.
+            // Only the start index is validated. A numRecords of -1 returns every entry from
+            // startRecord onwards.
             if (startRecord >= 0)
             {
                 if (numRecords == -1)
                 {
                     numRecords = SessionLog.Count - startRecord;
                 }
-                JArray slEntries = JArray.FromObject(SessionLog);
+                JArray slEntries = JArray.FromObject(SessionLog.Skip(startRecord).Take(numRecords));
                 items["SessionLog"] = slEntries;
             }
             return items;
@@ -425,12 +425,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                         skipCount = 1;
                     }
 
-                    // This dereferences MetricMetaMapping without a null check. The header branch
-                    // above allows it to be null, but here a null mapping throws once any record
-                    // is emitted.
-                    var fullMeasHistTimesItem = MetricMetaMapping.FirstOrDefault(m => m.Id == MetricId.Tms);
+                    // MetricMetaMapping may be null for legacy files, as the header branch above
+                    // allows. Records are then emitted with timestamp and flags only.
+                    var fullMeasHistTimesItem = MetricMetaMapping?.FirstOrDefault(m => m.Id == MetricId.Tms);
 
-                    var orderedListOfMetrics = MetricMetaMapping.Where(m => m.IsMetric && m.IsLinear).OrderBy(m => m.Column).ToList();
+                    var orderedListOfMetrics = MetricMetaMapping?.Where(m => m.IsMetric && m.IsLinear).OrderBy(m => m.Column).ToList() ?? new List<X21MetricMeta>();
 
                     // We need to fix the timestamps here when its too close or zero to the previous timestamp. This is
                     // an artifact of the FW rounding down tenths of seconds. Probably won't affect most 1/15 sec modes,
