@@ -312,6 +312,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
             if (!string.IsNullOrEmpty(propName) && _propFilter[name].Contains(propName))
             {
                 var oldCulture = CultureInfo.CurrentCulture;
+                var oldUICulture = CultureInfo.CurrentUICulture;
                 CultureInfo.CurrentCulture = _usCult;
                 CultureInfo.CurrentUICulture = _usCult;
                 var propInfo = sender.GetType().GetProperty(propName);
@@ -325,7 +326,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 }
 
                 CultureInfo.CurrentCulture = oldCulture;
-                CultureInfo.CurrentUICulture = oldCulture;
+                CultureInfo.CurrentUICulture = oldUICulture;
             }
         }
 
@@ -352,7 +353,8 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                     }
                     break;
                 case string valStr:
-                    val = "'" + valStr.Replace("'", "`") + "'";
+                    val = "'" + valStr.Replace("\\", "\\\\").Replace("'", "`").Replace("\r", "\\r").Replace("\n", "\\n")
+                        .Replace("\u2028", "\\u2028").Replace("\u2029", "\\u2029").Replace("</", "<\\/") + "'";
                     break;
                 case null:
                     val = "undefined";
