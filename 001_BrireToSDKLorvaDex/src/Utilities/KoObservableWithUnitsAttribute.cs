@@ -14,9 +14,9 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         public override string GetString(string value, string target){
             var script = $"{value}:ko.observable(0).extend({{ precision: {precision}";
             if(!float.IsInfinity(greaterThan)){
-                // Uses the current culture. In cultures with a decimal comma, 0.5 becomes "0,5"
-                // and breaks the script.
-                script += string.Format(", greaterThan: {0}",greaterThan);
+                // Uses the invariant culture, so 0.5 is always written as "0.5"
+                // whatever the current culture.
+                script += string.Format(System.Globalization.CultureInfo.InvariantCulture, ", greaterThan: {0}",greaterThan);
             }
             if(!String.IsNullOrEmpty(units)){
                 script+=", units: '" + units + "'";
