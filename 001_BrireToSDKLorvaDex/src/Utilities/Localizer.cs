@@ -60,22 +60,25 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         {
             // Unknown languages fall back to en-US, so an en-US locale file must be loaded or the
             // lookups below throw.
-            if (!_languageMap.ContainsKey(lang))
-            {
-                lang = "en-US";
-            }
-
             MemoryStream ms = new MemoryStream();
-            LocalizingStreamWriter sw = new LocalizingStreamWriter(
-                    ms,
-                    _languageMap[lang].Translations,
-                    _languageMap["en-US"].Translations,
-                    _languageMap["en-US"].Longest
-                );
-
             string r = source.ReadToEnd();
-            sw.Write(r);
-            sw.Flush();
+            lock (_languageMap)
+            {
+                if (!_languageMap.ContainsKey(lang))
+                {
+                    lang = "en-US";
+                }
+
+                LocalizingStreamWriter sw = new LocalizingStreamWriter(
+                        ms,
+                        _languageMap[lang].Translations,
+                        _languageMap["en-US"].Translations,
+                        _languageMap["en-US"].Longest
+                    );
+
+                sw.Write(r);
+                sw.Flush();
+            }
 
             // The stream is returned positioned at its end; callers must rewind before reading.
             return ms;
