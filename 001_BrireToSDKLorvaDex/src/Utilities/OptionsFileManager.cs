@@ -53,6 +53,10 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 			if (other is OptionsFileManager optMgr)
 			{
 				_dataStore = dataStoreProvider.CreateDataStore(optMgr._dataStore.FullPath);
+				_data = (JObject)optMgr._data?.DeepClone() ?? new JObject
+				{
+					["Version"] = ldEnvironment?.BuildConstants?.Version // Add version
+				};
 			}
 			else
 			{
@@ -114,7 +118,11 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 			}
 			catch
 			{
-				// Do nothing - just file not present
+				// File not present - start with an empty option set
+				_data = new JObject
+				{
+					["Version"] = _ldEnvironment?.BuildConstants?.Version // Add version
+				};
 			}
 
 			SetupFileSystemWatcher();
@@ -218,6 +226,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 						catch
 						{
 							cnt += 1; // File probably locked
+							data = "";
 							continue;
 						}
 
