@@ -217,7 +217,7 @@ namespace BrireTo.SDK.TalmeDexStd
             bool isBinaryFile = false;
             // The stream has to be closed before the binary path reopens the same file, so that
             // call happens after the using block.
-            using (FileStream fs = new FileStream(fileName, FileMode.Open))
+            using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 Int32 head = 0, mkr = 0, cnt = 0;
 
