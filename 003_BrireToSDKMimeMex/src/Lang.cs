@@ -1,6 +1,7 @@
 using BrireTo.SDK.MimeMex.Properties;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -147,7 +148,7 @@ namespace BrireTo.SDK.MimeMex
         {
             // Escaped "\n" sequences in resource text become real line breaks; a missing token
             // makes GetString return null and Replace throw.
-            return Properties.Resources.ResourceManager.GetString(token).Replace("\\n", Environment.NewLine);
+            return Properties.Resources.ResourceManager.GetString(token, CultureInfo.GetCultureInfo(Language)).Replace("\\n", Environment.NewLine);
         }
 
         public static string Get(string token, params object[] args)
