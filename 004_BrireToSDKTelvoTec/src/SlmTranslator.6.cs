@@ -251,7 +251,7 @@ namespace BrireTo.SDK.TelvoTec
                                 {
                                     if (rec.Rt60TriggerMethod == Rt60Method.Backward)
                                     {
-                                        float sum = rt60ByTime.freq[f].sample[lims.stopPoint];
+                                        float sum = 0.0f;
                                         while (n >= 0)
                                         {
                                             sum += rt60ByTime.freq[f].sample[n];

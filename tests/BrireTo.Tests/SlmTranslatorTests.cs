@@ -64,6 +64,25 @@ namespace BrireTo.Tests
         }
 
         [Fact]
+        public void Rt60DecaySchroederSumCountsEachSampleOnce()
+        {
+            // A 125 Hz decay of three samples, by time; its sum backward from the stop point starts
+            // at the last sample's level alone.
+            var meas = Meas();
+            meas.InstrumentMode.data = (int)InstrumentMode.OneThirdOctaveSpectrum;
+            (meas.ObaBandwidth.data, meas.RT60_Bandwidth.data, meas.ExceedanceSpectralTimeHistoryEnable.data) = ((int)ObaBandwidth.Full, (int)Rt60Bandwidth.FullOctave, 1);
+            meas.LowestFrequency.data = meas.HighestFrequency.data = (int)Frequency.BAND_125;
+            var decay = Blank<Rt60_SampleT2WithLimits_t>();
+            decay.idxPts[4] = new Rt60DataLimits_t { startPoint = 1, twentydBPoint = 2, thirtydBPoint = 2, stopPoint = 2 };
+            var eth = new[] { 1e3f, 1e2f, 1e1f }.SelectMany(v => new[] { 1f }.Concat(Enumerable.Range(0, SlmConstants.FullOctaveBins).Select(b => b == 4 ? v : 0f))).SelectMany(BitConverter.GetBytes).ToArray();
+            var file = LdBin("rt60.ldbin", Record("1234567", meas,
+                Block(BlockTag.RaRT60, 1, Bytes(new Exceedance_t { ExTHcount = 3 }), Bytes(decay)), Block(BlockTag.EventTimeHist, 1, eth)));
+
+            var ev = Single(_tm.TranslateBinaryData(TranslateType.Slm, file)).Events.Single();
+            Assert.Equal(20f, ev.T2.Rt60CalcLines.schroederByFreq[4].sample[2], 3);
+        }
+
+        [Fact]
         public void PropertiesOnlyStopsAfterTheSetupBlocks()
         {
             var result = _tm.ExtractProperties(TranslateType.Slm, LdBin("props.ldbin", Record("1234567")));
