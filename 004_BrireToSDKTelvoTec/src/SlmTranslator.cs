@@ -141,6 +141,11 @@ namespace BrireTo.SDK.TelvoTec
 
       if (gotFileReadAccess && validHeader)
       {
+        if (pathNames.Count == 0)
+        {
+          rpy.Response = ServiceResponse.TransferError;
+          rpy.Message = "Error: Unable to write record files for: [" + fileName + "].";
+        }
         foreach (var path in pathNames)
         {
           var s2 = TranslateFile(path, propsOnly, overallOnly, getOptionsFromUser);

@@ -61,6 +61,12 @@ namespace BrireTo.Tests
             Assert.All(recs, r => Assert.Equal(("Setup1", 50f, (int)Language.French, 80f, 70f, 3600f, 80f),
                 (r.SetupName, r.XducerSensitivity, r.Language, r.Leq, r.LAeq, r.RunTime, r.Intervals[0].Leq)));
             Assert.All(recs, r => Assert.Equal(new[] { ActionCause.Start, ActionCause.Stop }, r.SessionLog.RunRecords.Select(l => l.Type)));
+
+            // A split file that cannot be written (a folder holds its name) is reported.
+            Directory.CreateDirectory(Path.Combine(_dir, "stuck_1.ldbin"));
+            result = _tm.TranslateBinaryData(TranslateType.Slm, LdBin("stuck.ldbin", Record("1111111"), Record("2222222")));
+            Assert.Equal(ServiceResponse.TransferError, result.Item1.Response);
+            Assert.Contains("stuck.ldbin", result.Item1.Message);
         }
 
         [Fact]
