@@ -99,9 +99,19 @@ namespace BrireTo.Tests
 
                 Assert.True((await conn.GetJsonAsync("/sdk?func=setproperty&tag=US00&type=string&index=2", Encoding.ASCII.GetBytes("North"))).Success);
                 Assert.Equal("North", (string)(await conn.GetJsonAsync("/sdk?func=getproperty&tag=US00&type=string&index=2")).Json["value"]);
+                // Text in a reply's strings is read as sent.
+                Assert.Equal("Banana", (string)(await conn.GetJsonAsync("/sdk?func=setproperty&tag=US00&type=string&index=3", Encoding.ASCII.GetBytes("Banana"))).Json["value"]);
+                Assert.Equal("Banana", (string)conn.GetJson("/sdk?func=getproperty&tag=US00&type=string&index=3").Json["value"]);
                 // The stand-in ends only a session it issued, so this shows the cookie went back.
                 Assert.True((await conn.ConnectAsync("/sdk?func=disconnect")).Success);
             }
+        }
+
+        [Fact]
+        public async Task APlainConnectionOnTheSecureDefaultPortKeepsItInItsUrl()
+        {
+            using (var conn = await Connection.FactoryCreateAsync(new ConnectionParams { connectionType = ConnectionType.TCP, host = "127.0.0.1", port = 443, meterType = MeterType.M831C }))
+                Assert.Equal("http://127.0.0.1:443", conn.BaseUrl);
         }
 
         [Fact]

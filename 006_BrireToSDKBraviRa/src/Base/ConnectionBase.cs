@@ -10,6 +10,7 @@ namespace BrireTo.SDK.BraviRa.Base
 	using System.Reactive.Linq;
 	using System.Runtime.Serialization;
 	using System.Text;
+	using System.Text.RegularExpressions;
 	using System.Threading;
 	using System.Threading.Tasks;
 	using BrireTo.SDK.LorvaDex.Core;
@@ -797,9 +798,9 @@ namespace BrireTo.SDK.BraviRa.Base
 				if (result?.Success == true)
 				{
 					// Placeholder text is turned into a number so it parses as JSON. For example,
-					// {"v":nan} becomes {"v":-99.9} and {"v":---} becomes {"v":-99.9}. The
-					// replacement is plain text, so it also hits these sequences inside strings.
-					string rawStr = Encoding.UTF8.GetString(result.Data).Replace("---", "-99.9").Replace("nan", "-99.9");
+					// {"v":nan} becomes {"v":-99.9} and {"v":---} becomes {"v":-99.9}. Text
+					// inside JSON strings is left as it is.
+					string rawStr = ReplacePlaceholders(Encoding.UTF8.GetString(result.Data));
 					result.Json = JObject.Parse(rawStr);
 				}
 			}
@@ -835,7 +836,7 @@ namespace BrireTo.SDK.BraviRa.Base
 				if (result?.Success == true)
 				{
 					// This uses the same placeholder replacement as GetJson.
-					string rawStr = Encoding.UTF8.GetString(result.Data).Replace("---", "-99.9").Replace("nan", "-99.9");
+					string rawStr = ReplacePlaceholders(Encoding.UTF8.GetString(result.Data));
 					result.Json = JObject.Parse(rawStr);
 				}
 			}
@@ -849,6 +850,10 @@ namespace BrireTo.SDK.BraviRa.Base
 
 			return result;
 		}
+
+		// A string literal is matched whole and kept, so only placeholders outside strings are replaced.
+		private static string ReplacePlaceholders(string raw) =>
+			Regex.Replace(raw, @"""(?:[^""\\]|\\.)*""|---|nan", m => m.Value[0] == '"' ? m.Value : "-99.9");
 
 		public virtual string AppendQuery(string query)
 		{
@@ -908,7 +913,7 @@ namespace BrireTo.SDK.BraviRa.Base
 
 		public Task RefreshBaseUrl()
 		{
-			string portStr = (LDConstants.DefaultNonSecurePort == this.Port || LDConstants.DefaultSecurePort == this.Port)
+			string portStr = ((string.Equals(this.Protocol, "https", StringComparison.OrdinalIgnoreCase) ? LDConstants.DefaultSecurePort : LDConstants.DefaultNonSecurePort) == this.Port)
 				? string.Empty
 				: $":{this.Port}";
 			this.BaseUrl = this.Protocol + "://" + this.Host + portStr;
