@@ -114,6 +114,22 @@ namespace BrireTo.Tests
                 Assert.Equal("http://127.0.0.1:443", conn.BaseUrl);
         }
 
+        private class CountingHandler : DelegatingHandler
+        {
+            public int Sent;
+            public CountingHandler() : base(new HttpClientHandler { UseCookies = false }) { }
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken ct) { Sent++; return base.SendAsync(request, ct); }
+        }
+
+        [Fact]
+        public async Task ACallersDelegatingHandlerCarriesTheRequests()
+        {
+            var handler = new CountingHandler();
+            using (var conn = await Connection.FactoryCreateAsync(new ConnectionParams { connectionType = ConnectionType.TCP, host = "127.0.0.1", port = _meter.Port, meterType = MeterType.M831C }, handler))
+                Assert.True((await conn.ConnectAsync()).Success);
+            Assert.NotEqual(0, handler.Sent);
+        }
+
         [Fact]
         public async Task ErrorAndNonJsonRepliesAreFailures()
         {

@@ -149,8 +149,8 @@ namespace BrireTo.SDK.BraviRa.Models
             {
                 bool disposeHandler = false;
                 // A handler created here is owned by the client and disposed with it; a
-                // caller-supplied HttpClientHandler is not disposed by the client.
-                if(!(handler is HttpClientHandler))
+                // caller-supplied handler is not disposed by the client.
+                if(handler is null)
                 {
                     handler = await GetHandler(null);
                     disposeHandler = true;
