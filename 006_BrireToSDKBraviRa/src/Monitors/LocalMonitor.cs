@@ -113,7 +113,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
             // The id is queued before the connection work starts. A detach that arrives before a
             // connection exists only removes it from here, so the later attach work sees the id
             // gone and creates nothing.
-            _toProcess.Add(e.Entry.Id);
+            lock (_toProcess) { _toProcess.Add(e.Entry.Id); }
             // Not awaited, so the detector's event thread is not held up by the five-second
             // boot-mode wait or by connecting. Exceptions thrown after the first await are not
             // observed.
@@ -193,11 +193,13 @@ namespace BrireTo.SDK.BraviRa.Monitors
                                 // Only the first attach that is still queued for this id creates a
                                 // connection. The id is removed before the await so that another
                                 // attach cannot create a duplicate.
-                                if (_toProcess.Contains(id))
+                                bool queued;
+                                lock (_toProcess) { queued = _toProcess.Contains(id); }
+                                if (queued)
                                 {
                                     var deviceType = LDConvert.GetDeviceTypeFromMeterType(entry.Type);
 
-                                    _toProcess.Remove(id);
+                                    lock (_toProcess) { _toProcess.Remove(id); }
                                     conn = await CreateConnection(entry.Type, entry.SerialNumber, id, deviceType, authRequired);
                                 }
                             }
@@ -291,8 +293,10 @@ namespace BrireTo.SDK.BraviRa.Monitors
             // for its id. If it was lost or replaced, the loop ends with connected set to false.
             while (triesLeft > 0 && connected == null && ShuttingDown == false && conn != null && conn.IsDisposed == false)
             {
-                // The lock is held across ConnectAsync and the five-second delay, so
-                // CreateConnection for other meters waits behind each attempt.
+                // The lock is held across ConnectAsync, so CreateConnection for other meters
+                // waits behind each attempt. The restart and the five-second delay run after it is
+                // released: a restart that gives up reports the loss, which takes the lock.
+                bool retryDelay = false, restart = false;
                 using (await _lock.LockAsync())
                 {
                     if (_foundDevices.TryGetValue(conn.Id, out var c) && c == conn)
@@ -316,9 +320,11 @@ namespace BrireTo.SDK.BraviRa.Monitors
                                     var s = ex.ToFullExceptionString();
                                     Console.WriteLine("LocalMonitor: AttemptConnection(" + conn?.ModelKey + " on " + conn?.BaseUrl + "): Exception: " + s ?? "");
                                     // When the status is parsed or the handler throws, the attempt
-                                    // is retried without using up a try. A handler that always
-                                    // throws therefore loops until shutdown or disposal.
-                                    continue;
+                                    // is retried and uses up a try.
+                                    if (--triesLeft == 0)
+                                        connected = false;
+                                    else if (ShuttingDown == false)
+                                        retryDelay = true;
                                 }
                             }
                             else
@@ -334,9 +340,8 @@ namespace BrireTo.SDK.BraviRa.Monitors
                                 else if (ShuttingDown == false)
                                 {
 
-                                    if (triesLeft % 10 == 0)
-                                        conn.Restart();
-                                    await Task.Delay(5000);
+                                    restart = triesLeft % 10 == 0;
+                                    retryDelay = true;
                                 }
                             }
                         }
@@ -347,6 +352,10 @@ namespace BrireTo.SDK.BraviRa.Monitors
                         connected = false;
                     }
                 }
+                if (restart)
+                    conn.Restart();
+                if (retryDelay)
+                    await Task.Delay(5000);
             }
             // If the loop ends because of shutdown or disposal, connected is still null, so no
             // close and no failure message are sent.
@@ -371,11 +380,17 @@ namespace BrireTo.SDK.BraviRa.Monitors
 
         private void LostDevice(KnownMeterEntry entry)
         {
-            // This is not under _lock, so it can race with CreateConnection and AttemptConnection
-            // over _foundDevices.
-            if (_foundDevices.TryGetValue(entry.Id, out var conn))
+            // The lookup and removal are under _lock, as in CreateConnection and AttemptConnection.
+            IDaemonConnection conn;
+            bool found;
+            using (_lock.Lock())
             {
-                _foundDevices.Remove(entry.Id);
+                found = _foundDevices.TryGetValue(entry.Id, out conn);
+                if (found)
+                    _foundDevices.Remove(entry.Id);
+            }
+            if (found)
+            {
 
                 var port = conn.Port;
                 // Only connections whose helper process was started here give their port back to
@@ -395,7 +410,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
             {
                 // The device is lost before it was connected, so it is taken out of the queue and
                 // any attach still pending will skip it.
-                _toProcess.Remove(entry.Id);
+                lock (_toProcess) { _toProcess.Remove(entry.Id); }
             }
         }
 
