@@ -227,6 +227,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
             {
                 if (disposing)
                 {
+                    _options.OptionsChanged -= _options_OptionsChanged;
                     // Stopping the timer is asynchronous, so Dispose returns before the timer is
                     // fully released.
                     TaskExtensions.SafeFireAndForget(StopAlarmClock());
