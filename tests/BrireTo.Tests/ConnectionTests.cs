@@ -202,6 +202,15 @@ namespace BrireTo.Tests
             Assert.True(process.WaitForExit(5000));
             Assert.False(daemon.IsConnected);
             daemon.Dispose();
+
+            // The synchronous Create registers its daemon too.
+            p.port = 0;
+            p.daemonArgs = args;
+            using (var second = factory.Create(p))
+            {
+                Assert.Equal(second.Daemon.Handle, jobs.Added.Last());
+                await second.Close(waitForClose: true, force: true);
+            }
         }
 
         [Fact]

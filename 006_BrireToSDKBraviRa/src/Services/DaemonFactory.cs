@@ -40,6 +40,7 @@ namespace BrireTo.SDK.BraviRa.Services
                     options.daemonArgs = options.daemonArgs.Replace("-p 0 -d", $"-p {options.port} -d");
                 }
                 daemon = new DaemonConnection(options, isDebug, showHLD);
+                _jobManager.AddProcess(daemon.Daemon.Handle);
             }
             catch
             {
