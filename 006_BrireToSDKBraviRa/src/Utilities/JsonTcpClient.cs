@@ -261,14 +261,22 @@ namespace BrireTo.SDK.BraviRa.Utilities
         {
             var responseId = (uint)message["__msgResId__"];
 
-            if (_awaitingResponse.TryGetValue(responseId, out TaskCompletionSource<JObject> tcs))
-            {
-                tcs.SetResult(message);
+            TaskCompletionSource<JObject> tcs;
+            bool found;
 
-                lock (_awaitingResponse)
+            lock (_awaitingResponse)
+            {
+                found = _awaitingResponse.TryGetValue(responseId, out tcs);
+
+                if (found)
                 {
                     _awaitingResponse.Remove(responseId);
                 }
+            }
+
+            if (found)
+            {
+                tcs.SetResult(message);
             }
         }
 
