@@ -471,6 +471,25 @@ namespace BrireTo.Tests
         }
 
         [Fact]
+        public async Task ServerAcceptsOnAfterAConnectionSubscriberThrows()
+        {
+            var port = DetectionHost.FreePort();
+            using var server = new JsonTcpServer(port);
+            var peers = new BlockingCollection<ILDMessageChannel<JObject>>();
+            var n = 0;
+            server.NewConnection += (s, ch) => { peers.Add(ch); if (++n == 1) throw new InvalidOperationException("first"); };
+            server.Start();
+            using var first = new TcpClient();
+            await first.ConnectAsync(IPAddress.Loopback, port);
+            var peer = await peers.Next();
+            using var second = new TcpClient();
+            await second.ConnectAsync(IPAddress.Loopback, port);
+            (await peers.Next()).Dispose();
+            peer.Dispose();
+            server.Stop();
+        }
+
+        [Fact]
         public async Task ConnectionServiceTracksAMeterThroughTheConnectionServer()
         {
             var args = LDEnvironmentLegacy.CommandLineArgs;

@@ -34,9 +34,9 @@ namespace BrireTo.SDK.BraviRa.Utilities
             LogFileStd.WriteLog("Server is now active and accepting connections.", LogType.Console, LogLevel.Info, LogOutputType.Immediate);
 
             // Keep running until disposed
-            try
+            while (Active)
             {
-                while (Active)
+                try
                 {
                     LogFileStd.WriteLog("Waiting to accept G4 connection", LogType.Console);
 
@@ -48,9 +48,11 @@ namespace BrireTo.SDK.BraviRa.Utilities
 
                     NewConnection?.Invoke(this, new JsonTcpClient(client, LogType.Debug));
                 }
-            }
-            catch
-            {
+                catch (Exception ex)
+                {
+                    if (Active)
+                        LogFileStd.WriteLog(() => "Error accepting connection: " + ex.Message, LogType.Console, LogLevel.Info, LogOutputType.Immediate);
+                }
             }
         }
 
