@@ -210,6 +210,7 @@ namespace BrireTo.SDK.BraviRa.Utilities
                 }
                 catch (Exception e)
                 {
+                    _log.Error(e);
                     e.ToFullExceptionString();
                 }
             }
