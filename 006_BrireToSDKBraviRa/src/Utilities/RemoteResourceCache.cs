@@ -217,6 +217,23 @@ namespace BrireTo.SDK.BraviRa.Utilities
 			}
 		}
 
+		private static bool TryAddVersionPath(string key, out Task<string> result, out TaskCompletionSource<string> tcs)
+		{
+			lock (_versionPathMap)
+			{
+				tcs = null;
+				if (_versionPathMap.TryGetValue(key, out result))
+				{
+					return false;
+				}
+
+				tcs = new TaskCompletionSource<string>();
+				result = tcs.Task;
+				_versionPathMap.Add(key, result);
+				return true;
+			}
+		}
+
 		#region -- BrireTo.SDK.BraviRa.Interface.IRemoteResourceCache implementation ----
 
 		string IRemoteResourceCache.LocalVersion { get => LocalVersion; set => LocalVersion = value; }
@@ -265,16 +282,12 @@ namespace BrireTo.SDK.BraviRa.Utilities
 			// Cache key combines type and version, e.g. "HLDS-4.12", so every host on the same
 			// type and version shares one preparation task.
 			var key = $"{type}-{version}";
-			if (!_versionPathMap.TryGetValue(key, out Task<string> result))
+			// The task is registered before any awaiting, so a second caller with the same
+			// key awaits this task and does not start another download.
+			if (TryAddVersionPath(key, out Task<string> result, out TaskCompletionSource<string> tcs))
 			{
-				var tcs = new TaskCompletionSource<string>();
-				result = tcs.Task;
-
 				try
 				{
-					// The task is registered before any awaiting, so a second caller with the same
-					// key awaits this task and does not start another download.
-					_versionPathMap.Add(key, tcs.Task);
 					string legacyTag;
 					if (!_legacyThresholds.TryGetValue(type, out legacyTag))
 					{
@@ -303,18 +316,23 @@ namespace BrireTo.SDK.BraviRa.Utilities
 						if (!Directory.Exists(fullPath))
 						{
 							// the appversion exceptional case doesn't have to deal with
-							// being in the default resource directory.
+							// being in the default resource directory. The zip is extracted
+							// beside the folder and moved in only when complete, as another
+							// version may share the folder.
+							var partPath = fullPath + "." + Guid.NewGuid().ToString("N");
 							try
 							{
 								using (var stream = await GetResources(baseUrl))
 								{
-									new ZipArchive(stream).ExtractToDirectory(fullPath);
+									new ZipArchive(stream).ExtractToDirectory(partPath);
 								}
+								Directory.Move(partPath, fullPath);
 							}
 							catch (Exception e)
 							{
 								var message = e.ToFullExceptionString();
 								// oops, fallback to local resources to avoid failing
+								RecursiveDelete(new DirectoryInfo(partPath));
 								fullPath = ResourceRoot;
 							}
 						}
@@ -331,7 +349,7 @@ namespace BrireTo.SDK.BraviRa.Utilities
 					var message = e.ToFullExceptionString();
 					// On failure the key stays in the map holding a canceled task, so later calls
 					// with this key also get a canceled task.
-					_versionPathMap.TryGetValue(key, out result);
+					lock (_versionPathMap) _versionPathMap.TryGetValue(key, out result);
 					tcs.SetCanceled();
 				}
 			}
