@@ -77,7 +77,7 @@ namespace BrireTo.SelmeVex.TalmeDex {
 
         public virtual string CreateSummaryExport(SlmRecord rec) {
             string temp = SlmCore.GetTempFileName(".xlsx");
-            using (XLWorkbook wb = new XLWorkbook(temp, XLEventTracking.Disabled)) {
+            using (XLWorkbook wb = new XLWorkbook(XLEventTracking.Disabled)) {
                 CreateSummaryExport(rec, wb);
                 wb.SaveAs(temp);
             }

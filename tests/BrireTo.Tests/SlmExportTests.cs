@@ -94,5 +94,20 @@ namespace BrireTo.Tests
                 if (file != null) File.Delete(file);
             }
         }
+
+        // The summary sheet on its own, through the one-record export.
+        [Fact]
+        public void SummaryExportsAlone()
+        {
+            using var t = new SlmTranslatorTests();
+            var rec = (SlmRecord)t._tm.TranslateBinaryData(TranslateType.Slm, t.LdBin("run.ldbin", Record("1234567"))).Item2.Single();
+            var file = new SelmeVex.TalmeDex.SlmExportXlsx("Tab").CreateSummaryExport(rec);
+            try
+            {
+                using var wb = new XLWorkbook(file);
+                Assert.Equal(1234567.0, Row(wb.Worksheet("Summary"), "Serial Number").Cell(2).GetDouble());
+            }
+            finally { File.Delete(file); }
+        }
     }
 }
