@@ -889,12 +889,12 @@ namespace BrireTo.SelmeVex.TalmeDex
                 r++;
 
                 str = "# FFT Overloads";
-                val = rec.OverLoads.count;
+                val = rec.GetFftOverloadCount();
                 AddSummaryRow(ws, r, c, str, val, null, null, fmt);
                 r++;
 
                 str = "FFT Overloads Duration";
-                val = rec.OverLoads.duration;
+                val = rec.GetFftOverloadDuration();
                 uom = "s";
                 AddSummaryRow(ws, r, c, str, val, uom, null, null);
                 r++;

@@ -91,9 +91,9 @@ namespace BrireTo.Tests
             Near(40, series.Cell(3, 4));
         }
 
-        // An FFT block: its head, then the averages and the maxima of each line.
+        // An FFT block: its head (two FFT overloads), then the averages and the maxima of each line.
         static byte[] Fft(uint start, float duration, float leq, float[] avg) =>
-            Bytes(new FftInfo_t { arrSize = (uint)avg.Length, startTime = start, duration = duration, count = 3, leq = leq, lpeak = leq * 10 })
+            Bytes(new FftInfo_t { arrSize = (uint)avg.Length, startTime = start, duration = duration, count = 3, leq = leq, lpeak = leq * 10, overloadCount = 2 })
                 .Concat(avg.Concat(avg.Select(v => v * 2)).SelectMany(BitConverter.GetBytes)).ToArray();
 
         [Fact]
@@ -122,6 +122,7 @@ namespace BrireTo.Tests
             Near(70, Find(overall, "Broadband").Cell(2));
             Near(60, Find(overall, "800").Cell(2));
             Near(60 + 10 * Math.Log10(2), Find(overall, "800").Cell(3));
+            Assert.Equal(2, Find(overall, "# FFT Overloads").Cell(2).GetDouble());
             // Record 1's Leq then, from column J, its lines: the tone at line 80.
             var history = wb.Worksheet("FFT Measurement History (Avg)");
             Near(60, Find(history, "1").Cell(8));
