@@ -978,8 +978,8 @@ namespace BrireTo.SelmeVex.TalmeDex
 
             // Break the time history up into tabs of at most the maximum number of Excel rows
             int maxSlots = SlmConstants.MaxExcelRows;
-            // Also used as the last row of each conditional-format range. Every split sheet
-            // therefore gets ranges sized for the whole record, not its own share of rows.
+            // Slot count for the whole record. Each sheet's conditional-format ranges are sized
+            // to its own share of rows.
             int remainingRecords = rec.NumberOfTimeSlots;
             int numSlots = remainingRecords;
             int numberOfTabs = (int)Math.Ceiling((double)rec.NumberOfTimeSlots / maxSlots);
@@ -1025,11 +1025,10 @@ namespace BrireTo.SelmeVex.TalmeDex
                 var ws = wb.Worksheets.Add(sheetName);
 
                 // Configure row of column labels
+                headings.Clear();
                 if (obaHeadings == null)
                 {
-                    // Headings are added to the same list on every pass, so a split tab inserts
-                    // the headings of earlier sheets again. This list is never cleared between
-                    // sheets.
+                    // The list is cleared for each sheet, so every tab gets a single heading row.
                     headings.Add(dt.Columns.Cast<DataColumn>().Select(x => x.ColumnName).ToArray());
                 }
                 else
@@ -1039,7 +1038,7 @@ namespace BrireTo.SelmeVex.TalmeDex
 
                 // The main time history has one header row, so its headings go in row 1. OBA
                 // headings go in row 2, below the metric title row.
-                if (sheetName == HvmConstants.TabNames[0])
+                if (baseSheetName == HvmConstants.TabNames[0])
                 {
                     ws.Cell(1, 1).InsertData(headings);
                 }
@@ -1050,7 +1049,7 @@ namespace BrireTo.SelmeVex.TalmeDex
 
                 ws.Columns().AdjustToContents(1, 1);
 
-                if (ws.Name == HvmConstants.TabNames[0])
+                if (baseSheetName == HvmConstants.TabNames[0])
                 {                 
                     // Format the colors on the Time History header row
                     string range = "";
@@ -1149,30 +1148,30 @@ namespace BrireTo.SelmeVex.TalmeDex
 
                 // Add the ranges and conditions
                 string criteria = string.Format(criteriaOver, "X");
-                string overRangeX = (rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "C2:C" : "C2:C") + (remainingRecords + 1).ToString();
+                string overRangeX = (rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "C2:C" : "C2:C") + (tabSlots + 1).ToString();
                 ws.Range(overRangeX).AddConditionalFormat().WhenIsTrue(criteria).Fill.SetBackgroundColor(XLColor.DarkRed).Font.SetFontColor(XLColor.White).NumberFormat.Format = SlmCore.GetExcelFormatString(FormatType.g5, false);
 
                 criteria = string.Format(criteriaOver, "Y");
-                string overRangeY = (rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "F2:F" : "E2:E") + (remainingRecords + 1).ToString();
+                string overRangeY = (rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "F2:F" : "E2:E") + (tabSlots + 1).ToString();
                 ws.Range(overRangeY).AddConditionalFormat().WhenIsTrue(criteria).Fill.SetBackgroundColor(XLColor.DarkRed).Font.SetFontColor(XLColor.White).NumberFormat.Format = SlmCore.GetExcelFormatString(FormatType.g5, false);
 
                 criteria = string.Format(criteriaOver, "Z");
-                string overRangeZ = (rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "I2:I" : "G2:G") + (remainingRecords + 1).ToString();
+                string overRangeZ = (rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "I2:I" : "G2:G") + (tabSlots + 1).ToString();
                 ws.Range(overRangeZ).AddConditionalFormat().WhenIsTrue(criteria).Fill.SetBackgroundColor(XLColor.DarkRed).Font.SetFontColor(XLColor.White).NumberFormat.Format = SlmCore.GetExcelFormatString(FormatType.g5, false);
 
-                string overRangeSum = (rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "L2:L" : "I2:I") + (remainingRecords + 1).ToString();
+                string overRangeSum = (rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "L2:L" : "I2:I") + (tabSlots + 1).ToString();
                 // The Sum column is highlighted when any axis overloaded.
                 ws.Range(overRangeSum).AddConditionalFormat().WhenIsTrue(criteriaAnyOver).Fill.SetBackgroundColor(XLColor.DarkRed).Font.SetFontColor(XLColor.White).NumberFormat.Format = SlmCore.GetExcelFormatString(FormatType.g5, false);
 
                 // Add Underrange criteria - gray out an underrange cell below x, y, z
                 criteria = string.Format(criteriaGray, "X");
-                ws.Range((rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "C2:C" : "C2:C") + (remainingRecords + 1).ToString()).AddConditionalFormat().WhenIsTrue(criteria).Fill.SetBackgroundColor(XLColor.LightGray).Font.SetFontColor(XLColor.Black).NumberFormat.Format = SlmCore.GetExcelFormatString(FormatType.g5, false);
+                ws.Range((rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "C2:C" : "C2:C") + (tabSlots + 1).ToString()).AddConditionalFormat().WhenIsTrue(criteria).Fill.SetBackgroundColor(XLColor.LightGray).Font.SetFontColor(XLColor.Black).NumberFormat.Format = SlmCore.GetExcelFormatString(FormatType.g5, false);
 
                 criteria = string.Format(criteriaGray, "Y");
-                ws.Range((rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "F2:F" : "E2:E") + (remainingRecords + 1).ToString()).AddConditionalFormat().WhenIsTrue(criteria).Fill.SetBackgroundColor(XLColor.LightGray).Font.SetFontColor(XLColor.Black).NumberFormat.Format = SlmCore.GetExcelFormatString(FormatType.g5, false);
+                ws.Range((rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "F2:F" : "E2:E") + (tabSlots + 1).ToString()).AddConditionalFormat().WhenIsTrue(criteria).Fill.SetBackgroundColor(XLColor.LightGray).Font.SetFontColor(XLColor.Black).NumberFormat.Format = SlmCore.GetExcelFormatString(FormatType.g5, false);
 
                 criteria = string.Format(criteriaGray, "Z");
-                ws.Range((rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "I2:I" : "G2:G") + (remainingRecords + 1).ToString()).AddConditionalFormat().WhenIsTrue(criteria).Fill.SetBackgroundColor(XLColor.LightGray).Font.SetFontColor(XLColor.Black).NumberFormat.Format = SlmCore.GetExcelFormatString(FormatType.g5, false);
+                ws.Range((rec.Mode == OperatingMode.Accumulative && rec.DeviceType == HvmType.HVM1 ? "I2:I" : "G2:G") + (tabSlots + 1).ToString()).AddConditionalFormat().WhenIsTrue(criteria).Fill.SetBackgroundColor(XLColor.LightGray).Font.SetFontColor(XLColor.Black).NumberFormat.Format = SlmCore.GetExcelFormatString(FormatType.g5, false);
 
                 // Header row formatting
                 ws.Row(1).Style.NumberFormat.Format = "General";
@@ -1181,14 +1180,14 @@ namespace BrireTo.SelmeVex.TalmeDex
 
                 // Change the font color for whole invalid data sets
                 
-                ws.Range(1, 1, rec.HVMSampleData.Count, 14).AddConditionalFormat()
+                ws.Range(1, 1, tabSlots + 2, 14).AddConditionalFormat()
                                                                 .WhenEqualOrLessThan(SlmConstants.InvalidVal + 2e-05)
                                                                     .Font.SetFontColor(XLColor.LightGray);
 
                 // Measured after the headings are in place, so the widths below cover every
                 // heading column.
                 int colCount = ws.RangeUsed().LastColumn().ColumnNumber();
-                if (ws.Name == HvmConstants.TabNames[0])
+                if (baseSheetName == HvmConstants.TabNames[0])
                 {
                     // TIME HISTORY
                     ws.SheetView.FreezeRows(1);
@@ -1677,7 +1676,7 @@ namespace BrireTo.SelmeVex.TalmeDex
             int numSlots = remainingRecords;
             // The tab count must match the split made in CreateTimeHistoryExport, or the numbered
             // sheet names looked up below will not be found. For example, 2,500,000 slots with a
-            // 1,048,576-row limit gives ceiling(2.38) = 3 tabs.
+            // 1,048,000-row limit gives ceiling(2.39) = 3 tabs.
             int numberOfTabs = (int)Math.Ceiling((double)rec.NumberOfTimeSlots / maxSlots);
             // totalRecs runs across all tabs, so each split tab continues from where the previous
             // one stopped in the record arrays.
@@ -1686,7 +1685,7 @@ namespace BrireTo.SelmeVex.TalmeDex
             for (int i = 0; i < numberOfTabs; i++)
             {
                 // Only the last tab gets a partial slot count. In the example above, the tabs get
-                // 1,048,576, 1,048,576 and 402,848 slots.
+                // 1,048,000, 1,048,000 and 404,000 slots.
                 int tabSlots = Math.Min(numSlots, maxSlots);
                 numSlots -= tabSlots;
 
