@@ -252,6 +252,7 @@ namespace BrireTo.SelmeVex.TalmeDex
                 //
                 // Populate Columns.
                 //
+                columns.Clear();
                 columns.Add(dt.Columns.Cast<DataColumn>().Select(x => x.ColumnName).ToArray());
                 IXLRange range = ws.Cell(1, 1).InsertData(columns);
 
@@ -558,6 +559,7 @@ namespace BrireTo.SelmeVex.TalmeDex
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
