@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using ClosedXML.Excel;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
@@ -451,7 +452,7 @@ namespace BrireTo.SelmeVex.TalmeDex
 				// Only the first event's version decides whether the Tms columns exist; this check
 				// is applied to the whole table, and an empty or null event list gives no Tms
 				// column.
-				if (rec.Events?[0].EventRecordVersion is > 3)
+				if (rec.Events?.Any() == true && rec.Events[0].EventRecordVersion is > 3)
 				{
 					_eventTms = true;
 					tmpStr = "Tms";
@@ -482,7 +483,7 @@ namespace BrireTo.SelmeVex.TalmeDex
 
 			if (rec is not null)
 			{
-				if (rec.Events?[0].EventRecordVersion is > 3)
+				if (rec.Events?.Any() == true && rec.Events[0].EventRecordVersion is > 3)
 				{
 					tmpStr = $"{tmpstr1} Tms";
 					dt.Columns.Add(tmpStr, typeof(int));
@@ -497,7 +498,7 @@ namespace BrireTo.SelmeVex.TalmeDex
 			var sameAsRms = false;
 			AddBroadbandConditionalFormat(rec, dt.Columns.Count, peakNdx, sameAsRms);
 
-			if (rec?.Events?[0].EventRecordVersion is > 3)
+			if (rec?.Events?.Any() == true && rec.Events[0].EventRecordVersion is > 3)
 			{
 				// add A, C or Z weighted columns if different from RMS or Peak
 				rmsNdx = 0;
@@ -617,8 +618,9 @@ namespace BrireTo.SelmeVex.TalmeDex
 			dt.Columns.Add(tmpStr, typeof(string));
 			ObaOverloadColumn = dt.Columns.Count;
 
-			// rmsNdx here is whatever value is current at this point: 2 when the per-weighting
-			// block ran, otherwise the record's RMS weighting.
+			// rmsNdx is set back to the record's RMS weighting, since the per-weighting block
+			// may have changed it.
+			rmsNdx = (int)rec.RmsWeightIndex;
 			tmpstr1 = SlmLegacy.MakeLWeightDetectorString(rmsNdx, detNdx, "E");
 			tmpStr = tmpstr1;
 			dt.Columns.Add(tmpStr, typeof(float));

@@ -1,7 +1,9 @@
 using System;
+using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
@@ -108,6 +110,19 @@ namespace BrireTo.Tests
                 Assert.Equal(1234567.0, Row(wb.Worksheet("Summary"), "Serial Number").Cell(2).GetDouble());
             }
             finally { File.Delete(file); }
+        }
+
+        // A version 4 event adds columns of every weighting; the exposure columns still name the
+        // record's own (C).
+        [Fact]
+        public void EventExposureTakesTheRecordsWeighting()
+        {
+            using var t = new SlmTranslatorTests();
+            var ev = Block(BlockTag.EventRecord, 1, Bytes(Blank<EventRecord_t>()));
+            ev[(int)Marshal.OffsetOf<BlockHeader_t>(nameof(BlockHeader_t.ver))] = 4;
+            var rec = (SlmRecord)t._tm.TranslateBinaryData(TranslateType.Slm, t.LdBin("v4.ldbin", Record("1234567", ev))).Item2.Single();
+            var names = new SelmeVex.TalmeDex.SlmExportXlsx("Tab").BuildEventHistoryDataTable(rec).Columns.Cast<DataColumn>().Select(c => c.ColumnName);
+            Assert.Equal(new[] { "LCE", "EC (Pa²s)" }, names.TakeLast(2));
         }
     }
 }
