@@ -389,7 +389,7 @@ namespace BrireTo.SelmeVex.TalmeDex
 
                     case THOptionId.WEATHER_WIND_SPEED:
                     case THOptionId.GLOB_LMAX_WIND:
-                        colNameUnits = " (" + rec.GetPreferredUnits(UnitType.Temperature) + ")";
+                        colNameUnits = " (" + rec.GetPreferredUnits(UnitType.Wind) + ")";
                         colName = thItem.label + colNameUnits;
                         break;
 
@@ -436,9 +436,9 @@ namespace BrireTo.SelmeVex.TalmeDex
                                 case THOptionId.DM_WX_HIGH_EXT_TEMPERATURE:
                                 case THOptionId.DM_WX_LOW_EXT_TEMPERATURE:
                                     colLabel = thItem.id.ToString();
-                                    // Takes the last three characters of the enum name as the
-                                    // label prefix.
-                                    colLabel = colLabel.Substring(colLabel.Length - 3);
+                                    // Takes the word after the DM_WX_ prefix of the enum name as
+                                    // the label prefix.
+                                    colLabel = colLabel.Split('_')[2];
                                     colNameProperty = " Temp";
                                     colNameUnits = " (" + rec.GetPreferredUnits(UnitType.Temperature) + ")";
                                     break;
@@ -446,7 +446,7 @@ namespace BrireTo.SelmeVex.TalmeDex
                                 case THOptionId.DM_WX_HIGH_EXT_RH:
                                 case THOptionId.DM_WX_LOW_EXT_RH:
                                     colLabel = thItem.id.ToString();
-                                    colLabel = colLabel.Substring(colLabel.Length - 3);
+                                    colLabel = colLabel.Split('_')[2];
                                     colNameProperty = " Humidity";
                                     colNameUnits = " (" + rec.GetPreferredUnits(UnitType.Humidity) + ")";
                                     break;
@@ -454,8 +454,8 @@ namespace BrireTo.SelmeVex.TalmeDex
                                 case THOptionId.DM_WX_MAX_PRESSURE:
                                 case THOptionId.DM_WX_LOW_PRESSURE:
                                     colLabel = thItem.id.ToString();
-                                    colLabel = colLabel.Substring(colLabel.Length - 3);
-                                    colNameProperty = " Pressure";
+                                    colLabel = thItem.id == THOptionId.DM_WX_PRESSURE ? string.Empty : colLabel.Split('_')[2] + " ";
+                                    colNameProperty = "Pressure";
                                     colNameUnits = " (" + rec.GetPreferredUnits(UnitType.Pressure) + ")";
                                     break;
                             }
@@ -706,7 +706,7 @@ namespace BrireTo.SelmeVex.TalmeDex
                     }
                     else if (THOptionId.GLOB_LMAX_WIND == id || THOptionId.WEATHER_WIND_SPEED == id)
                     {
-                        val = SlmConvert.ConvertToPreferredUnits(rec.Units, UnitType.Temperature, val);
+                        val = SlmConvert.ConvertToPreferredUnits(rec.Units, UnitType.Wind, val);
                     }
                     else if (WeatherEnable.Indoor == rec.WeatherOption)
                     {
@@ -722,6 +722,12 @@ namespace BrireTo.SelmeVex.TalmeDex
                             case THOptionId.DM_WX_HIGH_EXT_RH:
                             case THOptionId.DM_WX_LOW_EXT_RH:
                                 val = SlmConvert.ConvertToPreferredUnits(rec.Units, UnitType.Humidity, val);
+                                break;
+
+                            case THOptionId.DM_WX_PRESSURE:
+                            case THOptionId.DM_WX_MAX_PRESSURE:
+                            case THOptionId.DM_WX_LOW_PRESSURE:
+                                val = SlmConvert.ConvertToPreferredUnits(rec.Units, UnitType.Pressure, val);
                                 break;
 
                             case THOptionId.DM_WX_WIND_SPEED:

@@ -124,5 +124,32 @@ namespace BrireTo.Tests
             var names = new SelmeVex.TalmeDex.SlmExportXlsx("Tab").BuildEventHistoryDataTable(rec).Columns.Cast<DataColumn>().Select(c => c.ColumnName);
             Assert.Equal(new[] { "LCE", "EC (Pa²s)" }, names.TakeLast(2));
         }
+
+        // A logged wind speed of 10 m/s, shown in English units: 22.37 mph.
+        [Fact]
+        public void WindSpeedTakesWindUnits()
+        {
+            using var t = new SlmTranslatorTests();
+            var th = Block(BlockTag.TimeHistory, 1, Bytes(new TimeHistory_t { timestamp = Start, level = Sq(70) }), BitConverter.GetBytes(10f));
+            var rec = (SlmRecord)t._tm.TranslateBinaryData(TranslateType.Slm, t.LdBin("wind.ldbin", Record("1234567", s =>
+            {
+                s.Header.options = (uint)PurchasedOption.Log;
+                s.Meas.TimeHistoryEnable.data = 1;
+                s.Meas.TimeHistoryOptions1.data = 1u << (int)THOptionId.LAEQ_ID;
+                s.Meas.TimeHistoryOptions2.data = 1u << ((int)THOptionId.WEATHER_WIND_SPEED - 32);
+                s.Meas.Percentiles.data = new float[] { 5, 10, 50, 90, 95, 99 };
+            }, th))).Item2.Single();
+            rec.Units = UnitConversion.English;
+            var file = new SelmeVex.TalmeDex.TranslateManager("Tab").SlmExportToXlsx(rec);
+            try
+            {
+                using var wb = new XLWorkbook(file);
+                var ws = wb.Worksheet("Time History");
+                var head = ws.Row(1).CellsUsed().Single(c => c.GetString().StartsWith("WEATHER_WIND_SPEED"));
+                Assert.Equal("WEATHER_WIND_SPEED (mph)", head.GetString());
+                Assert.Equal(22.369, ws.Cell(2, head.Address.ColumnNumber).GetDouble(), 3);
+            }
+            finally { File.Delete(file); }
+        }
     }
 }
