@@ -359,9 +359,10 @@ namespace BrireTo.SelmeVex.TalmeDex
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
-                // Because the counters advance after the catch, a row that throws leaves a gap in
-                // the sheet instead of shifting later rows.
+                // The counters advance once per written row, keeping the data index and sheet row
+                // in step.
                 count++;
                 rowCount++;
             }
