@@ -2002,9 +2002,10 @@ namespace BrireTo.SelmeVex.TalmeDex
             }
             catch (Exception e)
             {
-                // A failure here is only logged. The rest of that chunk is then missing from the
-                // sheet, and the open Row element may be left unbalanced.
+                // A failure is logged and passed on, so the export stops instead of leaving a
+                // half-written Row element in the sheet.
                 Console.WriteLine("WriteRowsBySAX() generated an exception: " + e.Message);
+                throw;
             }
         }
         /// <summary>
