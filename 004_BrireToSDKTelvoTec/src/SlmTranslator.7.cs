@@ -233,7 +233,7 @@ namespace BrireTo.SDK.TelvoTec
                             int j = sp;
                             if (r.Rt60TriggerMethod == Rt60Method.OverallLevel)
                             {
-                                float total = bt.freq[iBin].sample[sp];
+                                float total = 0.0f;
 
                                 while (j >= 0 && j <= sp)
                                 {
