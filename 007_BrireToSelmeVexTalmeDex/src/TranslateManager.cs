@@ -87,7 +87,7 @@ namespace BrireTo.SelmeVex.TalmeDex
 
             // The file is opened for reading and its first three ints are peeked to tell a binary
             // file apart from a serialized record list.
-            using (var stream = new FileStream(fileName, FileMode.Open))
+            using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 MfcArchive ar = new MfcArchive(stream, ArchiveOp.LOAD);
 
