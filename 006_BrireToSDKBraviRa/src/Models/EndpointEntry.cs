@@ -51,9 +51,8 @@ namespace BrireTo.SDK.BraviRa.Models
 
         public override string ToString()
         {
-            // The port is omitted only when it equals the default non-secure port, even for secure
-            // entries.
-            return Host + (Port != LDConstants.DefaultNonSecurePort ? ":" + Port : "");
+            // The port is omitted only for a non-secure entry on the default non-secure port.
+            return Host + (Port != LDConstants.DefaultNonSecurePort || Secure ? ":" + Port : "");
         }
 
         public override int GetHashCode()
