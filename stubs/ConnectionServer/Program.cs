@@ -1,4 +1,4 @@
-// Stand-in for the connection server program "MelmeRenerver" that part 006 starts through
+// Stand-in for the connection server program "MelmeRenerver" that BrireTo.SDK.BraviRa starts through
 // LDProcessService.LaunchConnectionServer and talks to through ConnectionService. It is a plain
 // stand-in: it does not run the project's monitors and never talks to a meter; it keeps the hosts
 // it is given in memory and answers from that state.
@@ -46,7 +46,7 @@ namespace BrireTo.Stubs.ConnectionServer
 
         public bool Shown => !Hidden && !Excluded;
 
-        /// <summary>The [DataMember] names of 006's Connection; the rest keep Connection's defaults.</summary>
+        /// <summary>The [DataMember] names of BrireTo.SDK.BraviRa's Connection; the rest keep Connection's defaults.</summary>
         public JObject ToConnectionJson()
         {
             bool secure = Secure == true;

@@ -1,10 +1,10 @@
-// Stand-in for the per-meter daemon program "HttpLD.exe" (HLD) that part 006 starts through
+// Stand-in for the per-meter daemon program "HttpLD.exe" (HLD) that BrireTo.SDK.BraviRa starts through
 // StartProcess.LaunchLDDaemon (DaemonConnection, LocalMonitor), and for a network meter serving the
 // same JSON API that Connection, TcpMonitor, ScheduleMonitor and DeviceInfoQueryService reach. It
 // talks to no device: it answers the "/sdk?func=..." calls from its own in-memory state, built
 // from its command line.
 //
-// Started as the daemon (what 006 passes):
+// Started as the daemon (what BrireTo.SDK.BraviRa passes):
 //   HttpLD.exe -p <port> -d <deviceType int> -c <ConnType>;S<serial>M<model>;<timeout> -r <resources dir>
 // or as a network meter:
 //   HttpLD.exe -p <port> [-serial <sn>] [-model <model>]

@@ -45,7 +45,7 @@ namespace BrireTo.Tests
         static IXLRow Row(IXLWorksheet ws, string label) => ws.RowsUsed().First(r => Text(r.Cell(1)) == label);
         static double[] Values(IXLWorksheet ws, int row, int col, int count) => Enumerable.Range(col, count).Select(c => ws.Cell(row, c).GetDouble()).ToArray();
 
-        // Translated through 002's TranslateManager, written through 007's, read back with ClosedXML.
+        // Translated through BrireTo.SDK.TalmeDexStd's TranslateManager, written through BrireTo.SelmeVex.TalmeDex's, read back with ClosedXML.
         [Fact]
         public void SurveyFileBecomesAWorkbook()
         {
