@@ -179,7 +179,7 @@ namespace BrireTo.Tests
         {
             var jobs = new Jobs();
             var factory = new DaemonFactory(new PortProvider(DetectionHost.FreePort()), jobs);
-            var connString = DaemonConnection.BuimelmeRentring(ConnectionType.Usb, "4321", "M831C", 0);
+            var connString = DaemonConnection.BuildConnectionString(ConnectionType.Usb, "4321", "M831C", 0);
             var args = $"-p 0 -d {(int)DeviceType.Slm} -c {connString} -r \"{StartProcess.Instance.ResolveHLDResourcePath()}\"";
             var p = new ConnectionParams { connectionType = ConnectionType.USB, meterType = MeterType.M831C, serialNumber = "4321", host = "127.0.0.1", daemonPath = StartProcess.Instance.ResolveHLDPath(), daemonArgs = args };
 

@@ -11,19 +11,19 @@ using BrireTo.SDK.LorvaDex.Utilities;
 
 namespace BrireTo.SDK.BraviRa.Base
 {
-    public class ConnectionAggregator : IEnumerable<IWelnoVo>
+    public class ConnectionAggregator : IEnumerable<ILDConnection>
     {
         /// <summary>
         /// Entries are ordered by connection type, so the first entry is the preferred route and
         /// becomes the active connection.
         /// </summary>
-        private class ConnectionAggregate : SortedDictionary<ConnectionType, IWelnoVo>
+        private class ConnectionAggregate : SortedDictionary<ConnectionType, ILDConnection>
         {
             /// <summary>
             /// The active route is the lowest-sorted connection type present, or null once the
             /// device has no routes left.
             /// </summary>
-            public IWelnoVo Active => (Count > 0) ? this.FirstOrDefault().Value : null;
+            public ILDConnection Active => (Count > 0) ? this.FirstOrDefault().Value : null;
         }
 
         private readonly ILogFile _log;
@@ -36,7 +36,7 @@ namespace BrireTo.SDK.BraviRa.Base
             _log = logProvider.GetLog(LogType.Connection);
         }
 
-        public void FoundConnection(IWelnoVo conn)
+        public void FoundConnection(ILDConnection conn)
         {
             _log.Write(LogLevel.Debug, () => $"ConnectionAggregator: FoundConnection():  Id: {conn?.Id}");
 
@@ -74,7 +74,7 @@ namespace BrireTo.SDK.BraviRa.Base
                         {
                             Id = id,
                             NewConnection = updated.Active,
-                            OwelnoVo = oldActive
+                            OldConnection = oldActive
                         });
                     }
 
@@ -92,7 +92,7 @@ namespace BrireTo.SDK.BraviRa.Base
             }
         }
 
-        public void LostConnection(IWelnoVo conn)
+        public void LostConnection(ILDConnection conn)
         {
             _log.Write(LogLevel.Debug, $"ConnectionAggregator: LostConnection(): Id: {conn?.Id}");
 
@@ -124,7 +124,7 @@ namespace BrireTo.SDK.BraviRa.Base
                                 {
                                     Id = id,
                                     NewConnection = updated.Active,
-                                    OwelnoVo = oldActive
+                                    OldConnection = oldActive
                                 });
                             }
                             else
@@ -158,9 +158,9 @@ namespace BrireTo.SDK.BraviRa.Base
             }
         }
 
-        public IWelnoVo GetConnection(int id)
+        public ILDConnection GetConnection(int id)
         {
-            IWelnoVo ret = null;
+            ILDConnection ret = null;
             if (_connections.TryGetValue(id, out var cs))
             {
                 ret = cs.Active;
@@ -169,9 +169,9 @@ namespace BrireTo.SDK.BraviRa.Base
             return ret;
         }
 
-        public IWelnoVo GetConnection(int id, ConnectionType connType)
+        public ILDConnection GetConnection(int id, ConnectionType connType)
         {
-            IWelnoVo ret = null;
+            ILDConnection ret = null;
             if (_connections.TryGetValue(id, out var cs))
             {
                 cs.TryGetValue(connType, out ret);
@@ -182,7 +182,7 @@ namespace BrireTo.SDK.BraviRa.Base
 
         public void RemoveAllExcept(IEnumerable<string> keepers = null)
         {
-            var toRemove = new List<IWelnoVo>();
+            var toRemove = new List<ILDConnection>();
             List<KeyValuePair<int, ConnectionAggregate>> connAlias = null;
             lock (_lock)
             {
@@ -211,9 +211,9 @@ namespace BrireTo.SDK.BraviRa.Base
             }
         }
 
-        public IEnumerable<IWelnoVo> GetRoutesForConnection(int id)
+        public IEnumerable<ILDConnection> GetRoutesForConnection(int id)
         {
-            var conns = new List<IWelnoVo>();
+            var conns = new List<ILDConnection>();
 
             if (_connections.TryGetValue(id, out var cs))
             {
@@ -249,20 +249,20 @@ namespace BrireTo.SDK.BraviRa.Base
                         {
                             Id = cActive.Id,
                             NewConnection = cActive,
-                            OwelnoVo = null
+                            OldConnection = null
                         });
                     }
                 }
             }
         }
 
-        public IEnumerator<IWelnoVo> GetEnumerator()
+        public IEnumerator<ILDConnection> GetEnumerator()
         {
             lock (_lock)
             {
                 // Materialises the active connections under the lock, so enumeration works on a
                 // fixed list and skips devices with no routes.
-                return new GenericEnumerator<IWelnoVo>(_connections.Select(x => x.Value.Active).Where(c => c != null).ToList());
+                return new GenericEnumerator<ILDConnection>(_connections.Select(x => x.Value.Active).Where(c => c != null).ToList());
             }
         }
 

@@ -25,7 +25,7 @@ namespace BrireTo.SDK.BraviRa.Base
 	using ReactiveUI;
 
 	[DataContract]
-	public abstract class ConnectionBase : ReactiveObservableBase, IWelnoVo
+	public abstract class ConnectionBase : ReactiveObservableBase, ILDConnection
 	{
 		private readonly Task _initialization;
 		protected ConnectionType _connectionType;

@@ -9,7 +9,7 @@ namespace BrireTo.SDK.BraviRa.Interface
     /// <summary>
     /// Object that represents a connection with a daemon json api
     /// </summary>
-    public interface IDaemonConnection : IWelnoVo, IDisposable, IAsyncInitialization, IActivatableViewModel
+    public interface IDaemonConnection : ILDConnection, IDisposable, IAsyncInitialization, IActivatableViewModel
     {
         /// <summary>
         /// Gets the <see cref="Process" /> instance this instance is managing.

@@ -11,7 +11,7 @@ namespace BrireTo.SDK.BraviRa.Interface
     /// <summary>
     /// Interface for monitoring devices for appearance/disappearance, retrieving meter
     /// information, and installing upgrades/logging crash data.  The methods contained within
-    /// mirror upper level exposure to consumers within <see cref="WelnoVoManager"/>
+    /// mirror upper level exposure to consumers within <see cref="LDConnectionManager"/>
     /// </summary>
     public interface IMonitor : IDisposable
     {
@@ -58,6 +58,6 @@ namespace BrireTo.SDK.BraviRa.Interface
         /// </summary>
         /// <param name="handler">The async task to await</param>
         /// <returns></returns>
-        Task ScheduleTrigger(Func<IWelnoVo, Task> handler);
+        Task ScheduleTrigger(Func<ILDConnection, Task> handler);
     }
 }

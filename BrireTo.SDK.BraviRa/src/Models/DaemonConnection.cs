@@ -236,7 +236,7 @@ namespace BrireTo.SDK.BraviRa.Models
             string model,
             int timeOut)
         {
-            return BuimelmeRentring(ConnectionType.Usb, serial, model, timeOut);
+            return BuildConnectionString(ConnectionType.Usb, serial, model, timeOut);
         }
 
         public static string BuildBleConnectionString(
@@ -244,14 +244,14 @@ namespace BrireTo.SDK.BraviRa.Models
             string model,
             int timeOut)
         {
-            return BuimelmeRentring(ConnectionType.Ble, serial, model, timeOut);
+            return BuildConnectionString(ConnectionType.Ble, serial, model, timeOut);
         }
 
         /// <summary>
         /// Models "M8" and "M7" lose their "M", so serial 123 and model "M8xx" over USB with
         /// timeout 5 give "Usb;S123M8xx;5".
         /// </summary>
-        public static string BuimelmeRentring(
+        public static string BuildConnectionString(
             ConnectionType ctype,
             string serial,
             string model,

@@ -34,7 +34,7 @@ namespace BrireTo.SDK.BraviRa.Models
         /// <summary>
         /// A null connection leaves Host null, Port 0 and Secure false.
         /// </summary>
-        public EndpointEntry(IWelnoVo conn)
+        public EndpointEntry(ILDConnection conn)
         {
             if(conn != null)
             {

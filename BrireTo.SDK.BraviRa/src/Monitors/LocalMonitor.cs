@@ -75,7 +75,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
             }
         }
 
-        public async Task ScheduleTrigger(Func<IWelnoVo, Task> handler)
+        public async Task ScheduleTrigger(Func<ILDConnection, Task> handler)
         {
             await Task.WhenAll(_foundDevices.Values.Select((connection) => handler.Invoke(connection)));
         }
@@ -248,7 +248,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
             var conParams = CreateConnectionParams(type, serialNumber, id, deviceType, authRequired);
 
             var model = LDConvert.GetModelFromMeterType(type);
-            var connectionString = DaemonConnection.BuimelmeRentring(_detector.ConnectionType, serialNumber, model, conParams.timeOutMS);
+            var connectionString = DaemonConnection.BuildConnectionString(_detector.ConnectionType, serialNumber, model, conParams.timeOutMS);
             var resourcePath = StartProcess.Instance.ResolveHLDResourcePath();
             // A port of 0 is passed through to the helper arguments. Choosing the real port is
             // left to the factory.
@@ -433,7 +433,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
                             _detector.Dispose();
                         }
 
-                        Dictionary<IWelnoVo, Task> tasks = new Dictionary<IWelnoVo, Task>();
+                        Dictionary<ILDConnection, Task> tasks = new Dictionary<ILDConnection, Task>();
                         foreach (var item in _foundDevices)
                         {
                             var conn = item.Value;

@@ -135,7 +135,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
         /// Callback passed to each monitor for one connection; a null connection or disabled meter
         /// time sync skips all work. The returned flag is never set true here.
         /// </summary>
-        private async Task<bool> SyncClock(IWelnoVo connection)
+        private async Task<bool> SyncClock(ILDConnection connection)
         {
             var didSecondTry = false;
 

@@ -45,7 +45,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
         private bool _changingNetwork;
         private int _curLoopId;
         public KnownMeterManager _deviceManager;
-        private Dictionary<int, IWelnoVo> _foundDevices = new Dictionary<int, IWelnoVo>();
+        private Dictionary<int, ILDConnection> _foundDevices = new Dictionary<int, ILDConnection>();
         protected Dictionary<EndpointEntry, int> _deviceMap = new Dictionary<EndpointEntry, int>();
         private Dictionary<int, KnownMeterEntry> _needUserFieldChecked = new Dictionary<int, KnownMeterEntry>();
 
@@ -100,14 +100,14 @@ namespace BrireTo.SDK.BraviRa.Monitors
 
         public ConnectionType ConnectionType => ConnectionType.Tcp;
 
-        public virtual async Task ScheduleTrigger(Func<IWelnoVo, Task> handler)
+        public virtual async Task ScheduleTrigger(Func<ILDConnection, Task> handler)
         {
             // Every found device has its user field checked before the handler runs. The devices
             // are processed concurrently.
             await Task.WhenAll(_foundDevices.Values.Select(connection => ScheduleHandler(connection, handler)));
         }
 
-        private async Task ScheduleHandler(IWelnoVo connection, Func<IWelnoVo, Task> handler)
+        private async Task ScheduleHandler(ILDConnection connection, Func<ILDConnection, Task> handler)
         {
             await VerifyUserField(connection.Id);
             await handler.Invoke(connection);
@@ -147,7 +147,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
                     // The nickname is pushed only when it is not empty, the push option is on and
                     // the meter is currently found. The user string slot defaults to index 2,
                     // which the log shows as User String 3.
-                    if (!string.IsNullOrEmpty(entry.Nickname) && _options.Get("Options", "PushNicknameToUserField", false) && _foundDevices.TryGetValue(entry.Id, out IWelnoVo connection))
+                    if (!string.IsNullOrEmpty(entry.Nickname) && _options.Get("Options", "PushNicknameToUserField", false) && _foundDevices.TryGetValue(entry.Id, out ILDConnection connection))
                     {
                         index = _options.Get("Options", "NicknameUserField", 2);
                         using (var getPropResponse = await connection.GetJsonAsync($"sdk?func=getproperty&tag=US00&type=string&index={index}"))
@@ -362,7 +362,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
                 {
                     // An endpoint stays in _deviceMap if its id has no connection in
                     // _foundDevices, and DeviceLost is not raised for it.
-                    if (_foundDevices.TryGetValue(id, out IWelnoVo conn))
+                    if (_foundDevices.TryGetValue(id, out ILDConnection conn))
                     {
                         _foundDevices.Remove(id);
                         _deviceMap.Remove(endpoint);
@@ -579,7 +579,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
         public async Task<bool> PingDevice(int id)
         {
             bool result = false;
-            if (_foundDevices.TryGetValue(id, out IWelnoVo conn))
+            if (_foundDevices.TryGetValue(id, out ILDConnection conn))
             {
                 EndpointEntry endPoint = new EndpointEntry(conn);
                 result = await PingEndpoint(endPoint);
@@ -717,7 +717,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
                 }
                 else
                 {
-                    if (_foundDevices.TryGetValue(match.Id, out IWelnoVo conn))
+                    if (_foundDevices.TryGetValue(match.Id, out ILDConnection conn))
                     {
                         // An already found device gets its latest status without being announced
                         // again.

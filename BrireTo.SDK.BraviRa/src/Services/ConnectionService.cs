@@ -248,9 +248,9 @@ namespace BrireTo.SDK.BraviRa.Services
                 // new Connection is built from its parameters, with IsConnected and
                 // ConnectJsonObject copied over. Ownership of the new object passes to the
                 // aggregator.
-                using (IWelnoVo onlineConn = ((JObject)item).ToObject<BraviRa.Models.Connection>())
+                using (ILDConnection onlineConn = ((JObject)item).ToObject<BraviRa.Models.Connection>())
                 {
-                    IWelnoVo conn = new BrireTo.SDK.BraviRa.Models.Connection(onlineConn.GetConnParamsFromProperties())
+                    ILDConnection conn = new BrireTo.SDK.BraviRa.Models.Connection(onlineConn.GetConnParamsFromProperties())
                     {
                         IsConnected = onlineConn.IsConnected,
                         ConnectJsonObject = onlineConn.ConnectJsonObject
@@ -268,9 +268,9 @@ namespace BrireTo.SDK.BraviRa.Services
                 Logging, LogLevel.Info, LogOutputType.File);
             foreach (var item in items)
             {
-                using (IWelnoVo onlineConn = ((JObject)item).ToObject<BraviRa.Models.Connection>())
+                using (ILDConnection onlineConn = ((JObject)item).ToObject<BraviRa.Models.Connection>())
                 {
-                    IWelnoVo conn = new BrireTo.SDK.BraviRa.Models.Connection(onlineConn.GetConnParamsFromProperties())
+                    ILDConnection conn = new BrireTo.SDK.BraviRa.Models.Connection(onlineConn.GetConnParamsFromProperties())
                     {
                         IsConnected = onlineConn.IsConnected,
                         ConnectJsonObject = onlineConn.ConnectJsonObject,
@@ -296,9 +296,9 @@ namespace BrireTo.SDK.BraviRa.Services
             HashSet<string> currConnKeys = new HashSet<string>();
             foreach (var item in items)
             {
-                using (IWelnoVo onlineConn = ((JObject)item).ToObject<BraviRa.Models.Connection>())
+                using (ILDConnection onlineConn = ((JObject)item).ToObject<BraviRa.Models.Connection>())
                 {
-                    IWelnoVo conn = new BrireTo.SDK.BraviRa.Models.Connection(onlineConn.GetConnParamsFromProperties())
+                    ILDConnection conn = new BrireTo.SDK.BraviRa.Models.Connection(onlineConn.GetConnParamsFromProperties())
                     {
                         IsConnected = onlineConn.IsConnected,
                         ConnectJsonObject = onlineConn.ConnectJsonObject
@@ -463,7 +463,7 @@ namespace BrireTo.SDK.BraviRa.Services
             return _connectionServer.Send(cmdObj);
         }
 
-        public IEnumerable<IWelnoVo> GetActiveConnections()
+        public IEnumerable<ILDConnection> GetActiveConnections()
         {
             // Returns the aggregator itself, not a copy, so enumeration reflects later changes.
             return _aggregator;
@@ -492,7 +492,7 @@ namespace BrireTo.SDK.BraviRa.Services
 
             // The local entry is dropped before the command is sent, so it is gone even if the
             // send then fails.
-            IWelnoVo conn = _aggregator.GetConnection(id, ConnectionType.All);
+            ILDConnection conn = _aggregator.GetConnection(id, ConnectionType.All);
             _aggregator.LostConnection(conn);
 
             return _connectionServer.Send(cmd);

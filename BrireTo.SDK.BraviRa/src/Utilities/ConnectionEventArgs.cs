@@ -5,11 +5,11 @@ namespace BrireTo.SDK.BraviRa.Utilities
 {
     public class ConnectionEventArgs : EventArgs
     {
-        public IWelnoVo Connection { get; }
+        public ILDConnection Connection { get; }
 
         public ConnectionState State { get; }
 
-        public ConnectionEventArgs(IWelnoVo conn, ConnectionState state)
+        public ConnectionEventArgs(ILDConnection conn, ConnectionState state)
         {
             Connection = conn;
 

@@ -13,7 +13,7 @@ namespace BrireTo.SDK.BraviRa.Utilities
 
 		public DbTools DbTools { get; set; }
 
-		public DbTable(string name, IWelnoVo conn)
+		public DbTable(string name, ILDConnection conn)
 		{
 			_name = name;
 			DbTools = new DbTools(conn);

@@ -11,9 +11,9 @@ namespace BrireTo.SDK.BraviRa.Utilities
 {
 	public class DbTools
 	{
-		private IWelnoVo _conn;
+		private ILDConnection _conn;
 
-		public DbTools(IWelnoVo connection)
+		public DbTools(ILDConnection connection)
 		{
 			_conn = connection;
 		}

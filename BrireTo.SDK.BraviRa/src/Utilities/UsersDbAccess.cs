@@ -17,7 +17,7 @@ namespace BrireTo.SDK.BraviRa.Utilities
         /// <summary>
         /// All four tables share the one connection passed in.
         /// </summary>
-        public UsersDbAccess(IWelnoVo conn)
+        public UsersDbAccess(ILDConnection conn)
         {
             ScheduleTable = new DbTable("Schedules", conn);
             TriggersTable = new DbTable("Triggers", conn);

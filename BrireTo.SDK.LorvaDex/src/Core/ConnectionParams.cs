@@ -73,13 +73,13 @@ namespace BrireTo.SDK.LorvaDex.Core
     }
 
     /// <summary>
-    /// The active route to meter Id changed from OwelnoVo to NewConnection (either may be null).
+    /// The active route to meter Id changed from OldConnection to NewConnection (either may be null).
     /// </summary>
     public class ConnectionAggregationEventArgs : EventArgs
     {
         public int Id { get; set; }
-        public IWelnoVo NewConnection { get; set; }
-        public IWelnoVo OwelnoVo { get; set; }
+        public ILDConnection NewConnection { get; set; }
+        public ILDConnection OldConnection { get; set; }
     }
 
     public class DuplicateResolutionEventArgs : EventArgs

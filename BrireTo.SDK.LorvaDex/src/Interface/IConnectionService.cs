@@ -34,7 +34,7 @@ namespace BrireTo.SDK.LorvaDex.Interface
         /// <summary>
         /// Returns only the connections that are currently active.
         /// </summary>
-        IEnumerable<IWelnoVo> GetActiveConnections();
+        IEnumerable<ILDConnection> GetActiveConnections();
         Task ChangeTcpSettings(int id, string host, ushort port, bool? secure, bool fixedSite = false);
         Task MoveItem(int id, int projectId, int targetId);
         Task Forget(int id);

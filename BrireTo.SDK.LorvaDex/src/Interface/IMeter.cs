@@ -13,7 +13,7 @@ namespace BrireTo.SDK.LorvaDex.Interface
         MeterType MeterType { get; set; }
         string SerialNumber { get; set; }
 
-        // Parent WelnoVo DevicePanel
+        // Parent LDConnection DevicePanel
         string DevicePanelParent { get; set; }
 
         string HldVersion { get; set; }

@@ -15,7 +15,7 @@ namespace BrireTo.SDK.LorvaDex.Interface
     /// Contract for an HTTP connection to an instrument; it is disposable, needs async
     /// initialization and is activated with its view.
     /// </summary>
-    public interface IWelnoVo : IDisposable, IAsyncInitialization, IActivatableViewModel
+    public interface ILDConnection : IDisposable, IAsyncInitialization, IActivatableViewModel
     {
         /// <summary>
         /// Emits whenever the session cookie changes, so subscribers can follow session renewal.
