@@ -107,7 +107,7 @@ namespace BrireTo.SDK.TelvoTec
          {
             // 44 bytes are RIFF header
             // 2 bytes per data point (16 bit)
-            var dataSize = 44 + 2 * bi.numRecords;
+            var dataSize = WaveAudio.HeaderSize + 2 * bi.numRecords;
 
             var br = new BinaryReader(fs);
 
@@ -125,7 +125,7 @@ namespace BrireTo.SDK.TelvoTec
                SampleRate = sampleRate,
                Channels = 1,
                DataOffset = fs.Position,
-               DataSize = dataSize - 44,
+               DataSize = dataSize - WaveAudio.HeaderSize,
                Gain = 5.0f,
                Id = -1,
                NumBitsPerSample = 16,
@@ -141,7 +141,7 @@ namespace BrireTo.SDK.TelvoTec
             dataStream.Add(WaveAudio.CreateHeader(sampleRate: soundRecord.SampleRate, numChannels: soundRecord.Channels,  numBitsPerSample: soundRecord.NumBitsPerSample, dataSize: soundRecord.DataSize));
 
             // add subclip to file
-            dataStream.Add(new SubStream(fs, offset: fs.Position, length: dataSize - 44));
+            dataStream.Add(new SubStream(fs, offset: fs.Position, length: dataSize - WaveAudio.HeaderSize));
 
             soundRecord.DataStream = dataStream;
             slm.SessionLog.VoiceData.Add(soundRecord);
@@ -234,9 +234,9 @@ namespace BrireTo.SDK.TelvoTec
                   soundRecord.Gain = 1f;
 
                   // Set the seek to take into account the wav header.
-                  _ = fs.Seek(offset: (long) tmp + datLen + 44, SeekOrigin.Begin);
+                  _ = fs.Seek(offset: tmp + datLen + WaveAudio.HeaderSize, SeekOrigin.Begin);
 
-                  soundRecord.DataStream = new SubStream(innerStream: fs, offset: tmp, length: datLen + 44);
+                  soundRecord.DataStream = new SubStream(innerStream: fs, offset: tmp, length: datLen + WaveAudio.HeaderSize);
                }
                // // -------------------------------------- RAW
                else
@@ -277,7 +277,7 @@ namespace BrireTo.SDK.TelvoTec
                   var samplesStreamLength = preLength + contentLength;
                   soundRecord.DataSize = samplesStreamLength;
 
-                  var dataEnd = samplesStreamLength + 44;
+                  var dataEnd = samplesStreamLength + WaveAudio.HeaderSize;
 
                   if (dataEnd < bi.dataLen)
                   {

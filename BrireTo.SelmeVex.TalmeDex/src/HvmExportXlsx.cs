@@ -766,7 +766,7 @@ namespace BrireTo.SelmeVex.TalmeDex
                     // At 86,400 seconds or more, whole days are shown separately, because the
                     // hours part of a TimeSpan wraps at 24. For example, 93,600 s is shown as "1
                     // Day(s)  02:00:00".
-                    if (rec.RunTimeSeconds >= 86400)
+                    if (rec.RunTimeSeconds >= LDConstants.SecondsPerDay)
                     {
                         //Display HH > 24 e.g. "4 Day(s)  20:29:24"
                         value = string.Format("{0:D1} Day(s)  {1:D2}:{2:D2}:{3:D2}", runTime.Days, runTime.Hours, runTime.Minutes, runTime.Seconds);

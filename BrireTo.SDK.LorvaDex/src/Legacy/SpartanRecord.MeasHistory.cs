@@ -104,8 +104,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
             totalNight = (float)Math.Pow(10, MeasSettings.NightPenalty / 10.0f);
             totalEve = (float)Math.Pow(10, MeasSettings.EveningPenalty / 10.0f);
-            // 86400 is the same value as LDConstants.SecondsPerDay, which the wrap below uses.
-            nightT = 86400 - (MeasSettings.NightTime - MeasSettings.DayTime);
+            nightT = LDConstants.SecondsPerDay - (MeasSettings.NightTime - MeasSettings.DayTime);
             eveT = MeasSettings.NightTime - MeasSettings.EveningTime;
             if (nightT < 0)
             {
