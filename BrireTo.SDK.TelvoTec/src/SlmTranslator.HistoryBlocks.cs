@@ -31,7 +31,7 @@ namespace BrireTo.SDK.TelvoTec
                 {
                     if ((rec.ObaBandWidth == ObaBandwidth.FullOctave) || (rec.ObaBandWidth == ObaBandwidth.Both))
                     {
-                        exCmpSize += (FloatSize * 2 * (int)SlmConstants.FullOctaveBins);
+                        exCmpSize += (FloatSize * 2 * SlmConstants.FullOctaveBins);
                     }
                 }
                 if ((rec.PurOptions & (uint)(PurOptions.ThirdOctaveBinary)) > 0)
@@ -120,16 +120,16 @@ namespace BrireTo.SDK.TelvoTec
                     {
                         if ((rec.ObaBandWidth == ObaBandwidth.FullOctave) || (rec.ObaBandWidth == ObaBandwidth.Both))
                         {
-                            emInfo.FullOctaveLeq = new float[(int)SlmConstants.FullOctaveBins];
-                            emInfo.FullOctaveLMax = new float[(int)SlmConstants.FullOctaveBins];
+                            emInfo.FullOctaveLeq = new float[SlmConstants.FullOctaveBins];
+                            emInfo.FullOctaveLMax = new float[SlmConstants.FullOctaveBins];
 
-                            for (int j = 0; j < (int)SlmConstants.FullOctaveBins; j++)
+                            for (int j = 0; j < SlmConstants.FullOctaveBins; j++)
                             {
                                 fs.Read(data2, 0, FloatSize);
                                 tempVal2 = BitConverter.ToSingle(data2, 0);
                                 emInfo.FullOctaveLeq[j] = SlmConvert.ToDecibels(tempVal2, true);
                             }
-                            for (int j = 0; j < (int)SlmConstants.FullOctaveBins; j++)
+                            for (int j = 0; j < SlmConstants.FullOctaveBins; j++)
                             {
                                 fs.Read(data2, 0, FloatSize);
                                 tempVal2 = BitConverter.ToSingle(data2, 0);

@@ -764,12 +764,12 @@ namespace BrireTo.SDK.TelvoTec
 
                 // Each entry is read at its index times the struct size; for example, with 8-byte
                 // entries the third starts at offset 16.
-                var xx = Marshal.SizeOf(twa[0]);
+                var entrySize = Marshal.SizeOf(twa[0]);
 
                 for (var i = 0; i < SlmConstants.DoseChannels; i++)
                 {
                     // Copy block of data ( struct ) to class
-                    twa[i] = LDConvert.ByteArrayToStruct<Twa_t>(buffer, i * xx);
+                    twa[i] = LDConvert.ByteArrayToStruct<Twa_t>(buffer, i * entrySize);
 
                     // finally - copy data to the container
                     rec.TWA[i] = SlmConvert.ToDecibels(twa[i].level, true);

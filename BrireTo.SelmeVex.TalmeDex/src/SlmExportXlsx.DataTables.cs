@@ -325,7 +325,7 @@ namespace BrireTo.SelmeVex.TalmeDex
                 // ----------------------
                 // Add OBA frequency columns
                 // 
-                Type dataType = (Type)(typeof(float));
+                Type dataType = typeof(float);
                 string colLabel = string.Empty;
                 string colUnitsLbl = string.Empty;
                 cf = null;
@@ -334,7 +334,7 @@ namespace BrireTo.SelmeVex.TalmeDex
                 {
                     case THOptionType.FullOctaveSpectra:
                         {
-                            dataType = (Type)(typeof(float));
+                            dataType = typeof(float);
                             for (int j = 0; j < SlmConstants.FullOctaveBins; ++j)
                             {
                                 colLabel = SlmConstants.GetObaFrequencyLabel(ObaBandwidth.FullOctave, j);
@@ -346,7 +346,7 @@ namespace BrireTo.SelmeVex.TalmeDex
                         }
                     case THOptionType.ThirdOctaveSpectra:
                         {
-                            dataType = (Type)(typeof(float));
+                            dataType = typeof(float);
                             for (int j = 0; j < SlmConstants.ThirdOctaveBins; ++j)
                             {
                                 colLabel = SlmConstants.GetObaFrequencyLabel(ObaBandwidth.ThirdOctave, j);
@@ -362,7 +362,7 @@ namespace BrireTo.SelmeVex.TalmeDex
                 // Add other columns
                 // 
                 string colNameUnits = string.Empty;
-                dataType = (Type)(typeof(float));
+                dataType = typeof(float);
                 switch (thItem.id)
                 {
                     case THOptionId.WIND_DIRECTION_1:

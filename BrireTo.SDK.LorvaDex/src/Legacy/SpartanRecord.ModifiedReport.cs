@@ -13,7 +13,6 @@ namespace BrireTo.SDK.LorvaDex.Legacy
     {
         public JObject GetModifiedDataJson()
         {
-            var hold = true;
 
             MeterType meterType = LDConvert.GetMeterTypeFromModel(Model);
             var jo = new JObject();
@@ -108,7 +107,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                         var level4 = ModOverallData.overallData.twa[3].level.ToDecibels(false);
                         var time4Twa = ModOverallData.overallData.twa[3].time;
 
-                        hasDose = hold;
+                        hasDose = true;
                         dose["Dose4Lavg"] = FormatValue(level4, 1, 999) + " dB";
                         dose["Dose4TWA"] = calcTwaX(level4, time4Twa, time4, lr4);
                         dose["Dose4PTWA"] = calcProjTwa(level4, lr4, time4, proj);
@@ -147,7 +146,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 }
                 double runTime = ModOverallData.runtime;
                 var laeq = overallTdhl.linear.level / (float)runTime;
-                var laeqdb = laeq.ToDecibels(hold);
+                var laeqdb = laeq.ToDecibels(true);
                 overallData["LAeq"] = FormatValue(laeqdb, 1, 999) + " dB";
 
                 // Each pair is written only when its flag is set in the time history flags. The Z
@@ -162,7 +161,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
                 overallTdhl = ModOverallData.overallData.detectors[1];
                 var lceq = overallTdhl.linear.level / (float)runTime;
-                var lceqdb = lceq.ToDecibels(hold);
+                var lceqdb = lceq.ToDecibels(true);
                 overallData["LCeq"] = FormatValue(lceqdb, 1, 999) + " dB";
 
                 this.InsertMax(TimeHistoryMetricFlags, TimeHistoryMetricFlags.Cpk, "LCpk", "TCpk", ref overallTdhl.peak, overallData);
@@ -175,7 +174,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
                 overallTdhl = ModOverallData.overallData.detectors[2];
                 var lZeq = overallTdhl.linear.level / (float)runTime;
-                var lZeqdb = lZeq.ToDecibels(hold);
+                var lZeqdb = lZeq.ToDecibels(true);
                 overallData["LZeq"] = FormatValue(lZeqdb, 1, 999) + " dB";
 
                 this.InsertMax(TimeHistoryMetricFlags, TimeHistoryMetricFlags.Zpk, "LZpk", "TZpk", ref overallTdhl.peak, overallData);
