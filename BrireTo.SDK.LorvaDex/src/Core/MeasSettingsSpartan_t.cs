@@ -431,8 +431,8 @@ namespace BrireTo.SDK.LorvaDex.Core
             {
                 //destination field with same name
                 var fieldTo = t2.GetField(fieldFrom.Name);
-                // Where the enum types differ, the value is matched by member name, not by raw
-                // number, so a renumbered member keeps its meaning.
+                // Where the enum types differ, the raw number is looked up in the new enum, so
+                // OBAEnable's PROP_ON (1) becomes PROP_11, as the V2 downgrade maps it back.
                 if ((fieldTo.FieldType.IsEnum) && (fieldTo.FieldType != fieldFrom.FieldType))
                 {
                     var tmp = fieldFrom.GetValue(from);

@@ -452,8 +452,8 @@ namespace BrireTo.SDK.LorvaDex.Core
             foreach (var upField in inType.GetFields())
             {
                 var downField = outType.GetField(upField.Name);
-                // Where the enum types differ between layouts, the value is mapped by member name.
-                // A value with no matching name in the V2 enum leaves the V2 default.
+                // Where the enum types differ between layouts, the raw number is looked up in the
+                // V2 enum. A number with no member there leaves the V2 default.
                 if (upField.FieldType.IsEnum && upField.FieldType != downField.FieldType)
                 {
                     var val = downField.GetValue(up);
