@@ -381,7 +381,6 @@ namespace BrireTo.SDK.TelvoTec
             slm.TimeHistOptions.MetricsOrderMapping.Clear();
             slm.TimeHistOptions.MetricsArrayIndexes.Clear();
             var isFirstRecord = true;
-            var recordsUpperIndex = 0;
 
             // Process each time history record
             for (var h = 0; h < numTHRecords && h < maxTHRecords; ++h)

@@ -321,7 +321,6 @@ namespace BrireTo.SelmeVex.TalmeDex
             // ctlRow and ctlCol are filled in by this call and are later shown as the actual
             // positions and decays per position.
             var prevMeasurementGrade = rec.GetRT60MeasurementGrade(ref ctlRow, ref ctlCol, ref measurementGradeSetting);
-            var finalMeasurementGrade = Rt60MeasurementGrade.RT60_MEASUREMENT_GRADE_A;
             var isoGradeIndex = rec.GetRT60GradeIndex(prevMeasurementGrade);
 
             // The full 120 s grade setting always reports the BASIC grade, whatever grade was

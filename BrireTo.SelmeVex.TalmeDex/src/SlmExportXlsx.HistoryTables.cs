@@ -394,7 +394,6 @@ namespace BrireTo.SelmeVex.TalmeDex
 						for (var i = 0; i < SlmConstants.FullOctaveBins; i++)
 						{
 							bandText = SlmConstants.GetObaFrequencyLabel(ObaBandwidth.FullOctave, i);
-							tmpStr = bandText;
 							tmpStr = $"{str[j]}{bandText}";
 							dt.Columns.Add(tmpStr, typeof(float));
 							// Columns.Count is read right after the Add, so the format is attached
@@ -417,7 +416,6 @@ namespace BrireTo.SelmeVex.TalmeDex
 						for (var i = 0; i < SlmConstants.ThirdOctaveBins; i++)
 						{
 							bandText = SlmConstants.GetObaFrequencyLabel(ObaBandwidth.ThirdOctave, i);
-							tmpStr = bandText;
 							tmpStr = $"{str[j]}{bandText}";
 							dt.Columns.Add(tmpStr, typeof(float));
 							AddObaConditionalFormat(ObaBandwidth.ThirdOctave, dt.Columns.Count, i);
