@@ -385,9 +385,7 @@ namespace BrireTo.SDK.BraviRa.Monitors
             bool found;
             using (_lock.Lock())
             {
-                found = _foundDevices.TryGetValue(entry.Id, out conn);
-                if (found)
-                    _foundDevices.Remove(entry.Id);
+                found = _foundDevices.Remove(entry.Id, out conn);
             }
             if (found)
             {

@@ -266,12 +266,7 @@ namespace BrireTo.SDK.BraviRa.Utilities
 
             lock (_awaitingResponse)
             {
-                found = _awaitingResponse.TryGetValue(responseId, out tcs);
-
-                if (found)
-                {
-                    _awaitingResponse.Remove(responseId);
-                }
+                found = _awaitingResponse.Remove(responseId, out tcs);
             }
 
             if (found)

@@ -53,10 +53,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 			if (other is OptionsFileManager optMgr)
 			{
 				_dataStore = dataStoreProvider.CreateDataStore(optMgr._dataStore.FullPath);
-				_data = (JObject)optMgr._data?.DeepClone() ?? new JObject
-				{
-					["Version"] = ldEnvironment?.BuildConstants?.Version // Add version
-				};
+				_data = (JObject)optMgr._data.DeepClone();
 			}
 			else
 			{
