@@ -247,6 +247,30 @@ namespace BrireTo.Tests
         }
 
         [Fact]
+        public void TwaSumsCarryAndAverageOverTheirOwnTime()
+        {
+            // Six seconds of 90 dB at 3 dB sum to 6e9, past the low 32 bits of the dose sum.
+            var rec = WithHistory(NewRecord(), 90, 90, 90, 90, 90, 90);
+            rec.Options[0] = (uint)OptionsBank0Flags.IH;
+            var ms = rec.MeasSettings;
+            ms.Dos1ExchangeRate = ExchangeRateId_t.offset;
+            rec.MeasSettings = ms;
+            rec.RecalculateModifiedSectionFromTimes(0, 0);
+            Assert.Equal("90.0 dB", (string)rec.GetModifiedDataJson()["OverallFile"]["dose"]["Dose1Lavg"]);
+
+            // The running form: 90 and 80 dB, then a second under the 85 dB threshold that counts
+            // as time only, then the 80 dB second taken out again.
+            var twa = new Twa_t();
+            rec.addTwaSample(90, ref twa, 0, 3);
+            rec.addTwaSample(80, ref twa, 0, 3);
+            Assert.Equal(87.4, twa.level.ToDecibels(), 1);
+            rec.addTwaSample(60, ref twa, 85, 3);
+            Assert.Equal(85.6, twa.level.ToDecibels(), 1);
+            rec.removeTwaSample(80, ref twa, 0, 3);
+            Assert.Equal((87.0, 2f), (Math.Round(twa.level.ToDecibels(), 1), twa.time));
+        }
+
+        [Fact]
         public void UserFieldsAreWrittenBackToTheDataFile()
         {
             var path = Path.Combine(Path.GetTempPath(), $"spartan-{Guid.NewGuid():N}.bin");

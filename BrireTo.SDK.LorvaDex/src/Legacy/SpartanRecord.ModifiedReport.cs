@@ -369,17 +369,17 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 Threshold = (float)Math.Exp(0.23025851 * Threshold);
             }
 
+            // Undoes one second of the running average. It raises the mean back to the exchange
+            // power, multiplies by the count of seconds to get the sum, subtracts this sample's
+            // term when it reached the threshold, divides by the seconds that remain, and takes
+            // the root again.
+            var PreviousAValue = Math.Exp(Math.Log(pTwa.level) * signalExchange) * pTwa.time;
             if (Sample >= Threshold)
             {
-                // Undoes one second of the running average. It raises the mean back to the
-                // exchange power, multiplies by the count of seconds to get the sum, subtracts
-                // this sample's term, divides, and takes the root again. The average is divided by
-                // pTwa.time before that time is decremented.
-                var PreviousAValue = Math.Exp(Math.Log(pTwa.level) * signalExchange) * pTwa.time;
                 PreviousAValue = PreviousAValue - Math.Exp(signalExchange * Math.Log(Sample));
-                pTwa.level = (float)(PreviousAValue / pTwa.time);
-                pTwa.level = (float)Math.Exp(Math.Log(pTwa.level) / signalExchange);
             }
+            pTwa.level = (float)(PreviousAValue / (pTwa.time - 1));
+            pTwa.level = (float)Math.Exp(Math.Log(pTwa.level) / signalExchange);
             //level is now averaged linear
             pTwa.time--;
         }
@@ -412,17 +412,17 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 Threshold = (float)Math.Exp(0.23025851 * Threshold);
             }
 
+            // Mirror of removeTwaSample. The sum is rebuilt from the mean and the time, this
+            // sample's term is added, and the result is divided by the time including this
+            // second. A sample below the threshold adds nothing, but it still counts as time,
+            // which lowers the average.
+            var PreviousAValue = Math.Exp(Math.Log(pTwa.level) * signalExchange) * pTwa.time;
             if (Sample >= Threshold)
             {
-                // Mirror of removeTwaSample. The sum is rebuilt from the mean and the time, this
-                // sample's term is added, and the result is divided by the time before it is
-                // incremented. A sample below the threshold adds nothing, but it still counts as
-                // time, which lowers the average.
-                var PreviousAValue = Math.Exp(Math.Log(pTwa.level) * signalExchange) * pTwa.time;
                 PreviousAValue = PreviousAValue + Math.Exp(signalExchange * Math.Log(Sample));
-                pTwa.level = (float)(PreviousAValue / pTwa.time);
-                pTwa.level = (float)Math.Exp(Math.Log(pTwa.level) / signalExchange);
             }
+            pTwa.level = (float)(PreviousAValue / (pTwa.time + 1));
+            pTwa.level = (float)Math.Exp(Math.Log(pTwa.level) / signalExchange);
             //level is now averaged linear
             pTwa.time++;
         }
@@ -468,10 +468,12 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             if (Sample >= Threshold)
             {
                 // The weighted sample term is scaled by the period and split into 32-bit halves.
-                // The low half goes to dosefract and the high half goes to dose.
+                // The low half goes to dosefract and the high half, with the carry out of the
+                // low half, goes to dose.
                 ulong uCurrVal = (ulong)(Math.Exp(signalExchange * Math.Log(Sample)) * period);
-                pTwa.dosefract += (uint)(uCurrVal);
-                pTwa.dose += (uint)(uCurrVal >> 32);
+                ulong low = (ulong)pTwa.dosefract + (uint)(uCurrVal);
+                pTwa.dosefract = (uint)low;
+                pTwa.dose += (uint)(uCurrVal >> 32) + (uint)(low >> 32);
             }
 
             // The two halves are put back together as dose * 2^32 + dosefract before dividing by
