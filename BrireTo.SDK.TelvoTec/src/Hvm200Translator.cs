@@ -12,6 +12,7 @@ using BrireTo.SDK.TelvoTec.Base;
 using BrireTo.SDK.TelvoTec.Interface;
 using System.Globalization;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using BrireTo.SDK.LorvaDex.Extension;
 
@@ -276,10 +277,10 @@ namespace BrireTo.SDK.TelvoTec
                                         // Notes, EditBands and Summary.
                                         block.Append("{" + line_history);
                                         block.Append(sr.ReadToEnd());
-                                        block.Replace("inf", "-99.9");
-                                        block.Replace("nan", "-99.9");
 
-                                        jObject = JObject.Parse(block.ToString());
+                                        // inf and nan are replaced outside string literals only,
+                                        // so note and edit band text keeps words holding them.
+                                        jObject = JObject.Parse(Regex.Replace(block.ToString(), @"""(?:[^""\\]|\\.)*""|inf|nan", m => m.Value[0] == '"' ? m.Value : "-99.9"));
 
                                         // footerTranslated starts true and is ANDed with each
                                         // section result, so one failing section marks the whole
@@ -303,7 +304,7 @@ namespace BrireTo.SDK.TelvoTec
                     // if the parser failed to translate either the Header or the Footer sections,
                     // then the file is most-likely unrecoverable and we need to report it as
                     // such to the caller via the 'reply' object.
-                    if (footerTranslated)
+                    if (footerTranslated && reply.Response != ServiceResponse.Warning)
                     {
                         reply.Response = ServiceResponse.Successful;
                         reply.Message = String.Format("Successfully translated file: [{0}].", fileName);
@@ -511,7 +512,7 @@ namespace BrireTo.SDK.TelvoTec
                             // A summary failure or exception still leaves success as set by the
                             // header and setup. An incomplete file can therefore still return its
                             // header data.
-                            success = ProcessSummarySection(FindingFunctions.FindJObjectFromEnd(ioFile, "Summary"), record, reply) && success;
+                            ProcessSummarySection(FindingFunctions.FindJObjectFromEnd(ioFile, "Summary"), record, reply);
                         }
                         catch
                         {
@@ -622,11 +623,10 @@ namespace BrireTo.SDK.TelvoTec
 
                         string[] delim = new string[] { "e", " " };
                         string[] split = ((string)measProps["TAG_CAL_LEVEL_49"]).Split(delim, StringSplitOptions.None);
-                        // The cal level is split on "e" and space, then computed as first part
-                        // raised to the power of the second. This differs from ExtractSensitivity,
-                        // which uses mantissa × 10^exponent. Without an exponent the value is
+                        // The cal level is split on "e" and space, then computed as mantissa ×
+                        // 10^exponent, as in ExtractSensitivity. Without an exponent the value is
                         // InvalidVal.
-                        rec.CalLevel = split.Length > 1 ? Math.Pow(Convert.ToDouble(split[0]), Convert.ToDouble(split[1])) : LDConstants.InvalidVal;
+                        rec.CalLevel = split.Length > 1 ? Convert.ToDouble(split[0], CultureInfo.InvariantCulture) * Math.Pow(10, Convert.ToDouble(split[1], CultureInfo.InvariantCulture)) : LDConstants.InvalidVal;
 
 
                         rec.Sum_X = (float)measProps["TAG_SUM_FACTOR_KX_34"];
@@ -752,15 +752,15 @@ namespace BrireTo.SDK.TelvoTec
                     {
                         // A part that fails to parse becomes 0, so a bad mantissa gives 0 rather
                         // than InvalidVal. Example: "1.2e-3" gives 0.0012.
-                        double.TryParse(split[0], out double mantissa);
-                        double.TryParse(split[1], out double exponent);
+                        double.TryParse(split[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double mantissa);
+                        double.TryParse(split[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double exponent);
                         retVal = (float)(mantissa * Math.Pow(10, exponent));
                     }
                     else
                     {
-                        // A plain number with no exponent is parsed directly, using the current
-                        // culture.
-                        retVal = float.TryParse(sensitivity, out float result) ? result : LDConstants.InvalidVal;
+                        // A plain number with no exponent is parsed directly, with a dot for the
+                        // decimal point whatever the current culture.
+                        retVal = float.TryParse(sensitivity, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float result) ? result : LDConstants.InvalidVal;
                     }
                 }
             }
@@ -795,12 +795,12 @@ namespace BrireTo.SDK.TelvoTec
                             DateTime noteTime = LDConstants.Epoch.AddSeconds(seconds);
                             string text = noteItem.Value.ToString();
 
-                            // An interrupted measurement is reported through the reply, but
-                            // translation carries on.
+                            // An interrupted measurement is reported through the reply as a
+                            // warning, which keeps the record, and translation carries on.
                             if (text.Contains("Measurement interrupted"))
                             {
                                 reply.Message = "Measurement interrupted";
-                                reply.Response = ServiceResponse.NotImplemented;
+                                reply.Response = ServiceResponse.Warning;
                             }
 
                             if (isOverall != false)
@@ -993,8 +993,8 @@ namespace BrireTo.SDK.TelvoTec
 
                     // A zero run time, or a zero Duration, falls back to the span from the first
                     // to the last sample plus one interval. Example: samples 0 s and 60 s apart at
-                    // 5 s give 65 s. MissingSummary is set only on this path. WholeBodyA8 has
-                    // already been computed from the earlier value.
+                    // 5 s give 65 s. MissingSummary is set only on this path. WholeBodyA8 is
+                    // computed again from the run time found here.
                     if (rec.RunTimeSeconds == 0)
                     {
                         // Last ditch effort to set the run time from the first and last
@@ -1009,6 +1009,7 @@ namespace BrireTo.SDK.TelvoTec
                         {
                             rec.RunTimeSeconds = rec.Duration;
                         }
+                        rec.WholeBodyA8 = GetA8ForWholeBody(rec, rec.RunTimeSeconds);
                     }
                 }
                 else

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -61,6 +62,36 @@ namespace BrireTo.Tests
             Assert.Equal(ServiceResponse.Successful, reply.Response);
             Assert.Equal((50f, 10, 0), ((float)Math.Round(rec.OvAeqX, 3), rec.Duration, rec.HVMSampleData.Count));
             Assert.Equal(HvmUnits.SelectUnitsCms, rec.SelectedUnits);
+            // No samples: the whole-body A(8) takes the summary's 10 s.
+            Assert.Equal(1.4 * 0.5 * Math.Sqrt(10 / 28800.0) * 100, rec.WholeBodyA8, 4);
+        }
+
+        [Fact]
+        public void SetupNumbersAndNoteTextAreReadAsWritten()
+        {
+            string file = WriteHvm2(true);
+            File.WriteAllText(file, File.ReadAllText(file).Replace("\"TAG_SENSITIVITY_X_46\":0", "\"TAG_SENSITIVITY_X_46\":\"1.25e1\"")
+                .Replace("\"TAG_SENSITIVITY_Y_47\":0", "\"TAG_SENSITIVITY_Y_47\":\"2.5\"").Replace("\"TAG_CAL_LEVEL_49\":0", "\"TAG_CAL_LEVEL_49\":\"1.5e2\"")
+                .Replace("\"overall\"", "\"Measurement interrupted for maintenance\""));
+            // A culture that writes 1.000,5 reads the file's dot decimals all the same.
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            (comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator) = (",", ".");
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                var (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, file);
+                Assert.Equal((ServiceResponse.Warning, "Measurement interrupted"), (reply.Response, reply.Message));
+                var rec = (HvmRecord)recs.Single();
+                Assert.Equal((12.5f, 2.5f, 150.0), (rec.Sensitivity_X, rec.Sensitivity_Y, rec.CalLevel));
+                Assert.Equal("Measurement interrupted for maintenance", rec.OverallNote.noteText);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            // The exporters' import keeps an interrupted record.
+            Assert.Single(new BrireTo.SelmeVex.TalmeDex.TranslateManager().TranslateHvm200BinaryData(file));
         }
 
         [Fact]
@@ -79,6 +110,9 @@ namespace BrireTo.Tests
             (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, file, overallOnly: true);
             Assert.Equal(ServiceResponse.Successful, reply.Response);
             Assert.Equal("2001", recs.Single().SerialNumber);
+            File.WriteAllText(file, File.ReadAllText(WriteHvm2(true)).Replace(",\"PESum\":7", ""));
+            (reply, recs) = new TranslateManager().TranslateBinaryData(TranslateType.Hvm200, file, overallOnly: true);
+            Assert.Equal((ServiceResponse.Successful, "2001"), (reply.Response, recs.Single().SerialNumber));
 
             // Cut after the rows: no closing marker, no footer. It ends with the rows read.
             File.WriteAllLines(file, File.ReadAllLines(file).Take(6));
